@@ -1,0 +1,52 @@
+using System.Windows.Forms;
+using Remote_Drive_Manager.API;
+
+namespace Remote_Drive_Manager;
+
+public partial class Main : Form
+{
+	private void LogOutIt()
+	{
+		// Unmounting has its own try so a failure there still lets the token be released and
+		// sign-in data cleared.
+		try
+		{
+			DiskMountControlFile(unmount: true, Program.ClientProfile.asusid);
+		}
+		catch
+		{
+		}
+		try
+		{
+			// An exception here skips every clearing step below it.
+			string text = API.ApiProxy.releaseToken(Program.ClientProfile, inSAPIData);
+			Program.log.WriteLog("releaseToken: " + text);
+			SetRegistryKey("USID", "");
+			SetRegistryKey("USPD", "");
+			SetRegistryKey("SGR", "");
+			textBox_Password.Text = "";
+			textBox_userID.Text = "";
+			checkBox_PjSpace.Checked = false;
+			checkBox_Collaboration.Checked = false;
+			checkBox_MySyncFolder.Checked = false;
+			checkBox_MyCollectionx.Checked = false;
+			SetRegistryKey("AutoMount", "");
+			isLogout = true;
+			button_Back.Enabled = false;
+			button_Login.Enabled = true;
+			isloginfinish = false;
+		}
+		catch
+		{
+		}
+	}
+
+	protected override void Dispose(bool disposing)
+	{
+		if (disposing && components != null)
+		{
+			components.Dispose();
+		}
+		base.Dispose(disposing);
+	}
+}
