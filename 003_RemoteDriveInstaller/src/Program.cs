@@ -265,10 +265,10 @@ namespace RemoteDriveInstaller
                         // end with a backslash; for example "C:\Links\" plus "Drive" gives
                         // "C:\Links\Drive.lnk".
                         string objShortCutLink = args[4] + args[1] + ".lnk";//args[4]捷徑所放位置
-                        // This creates the Windows Script Host shell object from its CLSID. Any
+                        // This creates the Windows Script Host shell object (its CoClass). Any
                         // failure while building or saving the shortcut is swallowed without a log
                         // entry.
-                        WshShell objShell = (WshShell)Activator.CreateInstance(System.Runtime.InteropServices.Marshal.GetTypeFromCLSID(new Guid("72C24DD5-D70A-438B-8A42-98424B88AFB8")));
+                        WshShell objShell = new WshShell();
                         IWshShortcut objShortCut = (IWshShortcut)objShell.CreateShortcut(objShortCutLink);
                         objShortCut.Description = args[1];
                         objShortCut.IconLocation = args[2];// icon檔案
@@ -278,6 +278,10 @@ namespace RemoteDriveInstaller
                     catch
                     {
                     }
+                }
+                else if (args[0] == "/check")
+                {
+                    WriteLog("args /check");
                 }
                 else if (args[0] == "/usc") // 移除捷徑
                 {
@@ -296,8 +300,14 @@ namespace RemoteDriveInstaller
                     return;
                 }
 
-                // 內部模組安裝與移除check, True 表示成功，False表示失敗。
+                // 內部模組安裝與移除check: True 表示驅動已安裝 (driver installed).
                 bool errorCode = false;
+                if (args[0] == "/i" || args[0] == "/u" || args[0] == "/check")
+                {
+                    callback.CBFSConnect.Cbfs Chfs = new callback.CBFSConnect.Cbfs();
+                    Chfs.RuntimeLicense = "YOUR_CBFS_RUNTIME_LICENSE";
+                    errorCode = Chfs.GetDriverStatus(mGuid, 2) != 0;
+                }
 
                 if (args[0] == "/i")
                 {
