@@ -10,7 +10,7 @@ namespace RalvoRio
     /// Holds the client identity, service URLs, device values, signing key and current proxy that
     /// every gateway request reads.
     /// </summary>
-    public class SAPI_Data
+    public partial class SAPI_Data
     {
         public bool commandIsGroupaware = false;
         public bool commandUserEarnToken = false;
