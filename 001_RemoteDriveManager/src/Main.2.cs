@@ -7,7 +7,6 @@ using System.Threading;
 using System.Windows.Forms;
 using System.Xml;
 using Obsaza.Utility;
-using Obsaza.Utility.Win32;
 using log4net;
 using Microsoft.Win32;
 using Newtonsoft.Json;
@@ -398,7 +397,7 @@ namespace Remote_Drive_Manager
 
 		private void BuyNow(object sender, EventArgs e)
 		{
-			OpenUrl("https://store.cloudshop.example/personal/", ForceClose: false);
+			OpenUrl("https://store.cloudshop.example/personal/", WithLogin: false);
 		}
 
 		private void TrackEvent(string strGA_EventAction, string strGA_EventCategory)

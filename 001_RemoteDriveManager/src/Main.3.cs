@@ -393,7 +393,7 @@ namespace Remote_Drive_Manager
 			Login_Return result = default(Login_Return);
 			string regReflashTicket = TokenHandler.RegReflashTicket;
 			SimpleEncrypt.SimpleEncrypt_init(TokenHandler.PCID);
-			regReflashTicket = SimpleEncrypt.StringDecrypt(regReflashTicket, toferry: false);
+			regReflashTicket = SimpleEncrypt.StringDecrypt(regReflashTicket, UseSystemKey: false);
 			if (!string.IsNullOrEmpty(regReflashTicket))
 			{
 				XmlDocument xmlDocument = new XmlDocument();
@@ -406,7 +406,7 @@ namespace Remote_Drive_Manager
 				{
 					result.Token = documentElement.SelectSingleNode("token").InnerText;
 					Program.ClientProfile.token = result.Token;
-					string st = SimpleEncrypt.StringEncrypt(Program.ClientProfile.token, toferry: false);
+					string st = SimpleEncrypt.StringEncrypt(Program.ClientProfile.token, UseSystemKey: false);
 					TokenHandler.RegToken = st;
 					TokenHandler.RegSG = Program.ClientProfile.servicegw;
 					Program.ClientProfile.inforelay = TokenHandler.RegIR;
@@ -472,7 +472,7 @@ namespace Remote_Drive_Manager
 					if (text == "0")
 					{
 						Program.ClientProfile.token = documentElement.SelectSingleNode("token").InnerText;
-						string st = SimpleEncrypt.StringEncrypt(Program.ClientProfile.token, toferry: false);
+						string st = SimpleEncrypt.StringEncrypt(Program.ClientProfile.token, UseSystemKey: false);
 						TokenHandler.RegToken = st;
 						TokenHandler.RegSG = Program.ClientProfile.servicegw;
 						Program.ClientProfile.inforelay = "https://" + documentElement.SelectSingleNode("inforelay").InnerText;

@@ -15,7 +15,6 @@ using System.Web;
 using Microsoft.Win32;
 using System.Linq;
 using Remote_Drive_Manager.Lorravel;
-using Remote_Drive_Manager.BackupHelper;
 using Microsoft.Web.WebView2.Core;
 using Remote_Drive_Manager.Properties;
 using Remote_Drive_Manager.Strings;

@@ -11,7 +11,7 @@ public partial class Main : Form
 		// sign-in data cleared.
 		try
 		{
-			DiskMountControlFile(unmount: true, Program.ClientProfile.asusid);
+			DiskMountControlFile(UnMountIt: true, Program.ClientProfile.asusid);
 		}
 		catch
 		{

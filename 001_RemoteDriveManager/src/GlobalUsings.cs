@@ -1,0 +1,2 @@
+global using RalvoRio;
+global using Remote_Drive_Manager.Utility;
