@@ -13,7 +13,6 @@ namespace Remote_Drive_Manager
         public static void Main()
         {
             Application.EnableVisualStyles();
-            Application.SetCompatibleTextRenderingDefault(false);
             Application.Run(new Main());
         }
 
