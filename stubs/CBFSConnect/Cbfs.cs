@@ -1,6 +1,7 @@
 // Stand-in for the CBFS Connect library's Cbfs component. There is no driver here: the installed state of a
 // driver GUID is kept in a small file of its own, mounting keeps the list of mounting points and raises
-// OnMount/OnUnmount, and the file events are raised by whoever plays the OS (see Raise).
+// OnMount/OnUnmount, and the file events are raised by whoever plays the OS (see Raise; OsPlayer.cs plays it from
+// commands on standard input while mounted).
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -159,6 +160,7 @@ namespace callback.CBFSConnect
             if (!storageCreated) throw new CBFSConnectCbfsException("The storage is not created");
             MountingPoints.Add(new MountingPoint(mountingPoint, flags, authenticationId));
             Console.WriteLine("CBFS stand-in: mounted at " + mountingPoint);
+            StartPlayer();
         }
 
         public void RemoveMountingPoint(int index, string mountingPoint, int flags, long authenticationId)
@@ -193,8 +195,8 @@ namespace callback.CBFSConnect
             try { return getuid(); } catch (Exception) { return 0; }
         }
 
-        /// <summary>Name of the process that opened the file; the OS player sets it.</summary>
-        public string HandleCreatorProcessName { get; set; } = @"C:\Windows\explorer.exe";
+        /// <summary>Name of the process that opened the file: an ordinary application, not Explorer.</summary>
+        public string HandleCreatorProcessName { get; set; } = @"C:\Windows\System32\cmd.exe";
 
         public string GetHandleCreatorProcessName(long handleInfo) => HandleCreatorProcessName;
 
