@@ -115,6 +115,7 @@ namespace Remote_Drive_Manager
         {
             sProductName = strProductName;
             sgw = IniHelper.getSocketConfig("sgw", IniFile);
+            serviceportal_URL = Ini("serviceportal", serviceportal_URL);
             visInputSGW = Ini("isInputSGW", visInputSGW);
             showOPENIDLogin = Ini("showOPENID", "false").ToLower() == "true";
             issslpass = Ini("PassSSL", "false").ToLower() == "true";

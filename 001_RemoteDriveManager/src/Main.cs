@@ -201,7 +201,7 @@ namespace Remote_Drive_Manager
 
         private void fsw_Created(object sender, FileSystemEventArgs e)
         {
-            string lower = e.FullPath.ToLower(CultureInfo.InvariantCulture);
+            string lower = e.FullPath.Replace('/', '\\').ToLower(CultureInfo.InvariantCulture);
             StringBuilder stringBuilder = new StringBuilder("\\");
             stringBuilder.Append(this.inSAPIData.RuningUserID.ToLower(CultureInfo.InvariantCulture));
             stringBuilder.Append(".flg");

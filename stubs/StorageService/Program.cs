@@ -3,6 +3,8 @@
 // Start: mono StorageService.exe <settings file> <port>   (port 0 = any free port; the port is printed)
 using System;
 using System.Collections.Generic;
+using System.Drawing;
+using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
 using System.Security;
@@ -28,6 +30,8 @@ namespace StorageService
         const string TeamFolder = "TeamFolder";
         static readonly object Gate = new object();
         static readonly Dictionary<string, string> Tokens = new Dictionary<string, string>();
+        /// <summary>Refresh tickets and the user each was issued to; second-step challenges (validateid) and their user.</summary>
+        static readonly Dictionary<string, string> Tickets = new Dictionary<string, string>(), Challenges = new Dictionary<string, string>();
         static readonly Dictionary<string, string> IdPath = new Dictionary<string, string>(), PathId = new Dictionary<string, string>();
         static readonly Dictionary<string, Tx> Txs = new Dictionary<string, Tx>();
         static readonly HashSet<string> Finished = new HashSet<string>();
@@ -81,6 +85,7 @@ namespace StorageService
             {
                 Reload();
                 if (area == "rest") return Rest(req, cmd);
+                if (cmd == "captcha") return Captcha(req.Query["validateid"]);
                 if (!SignatureOk(req)) return new Response(401, "bad signature", "text/plain");
                 if (area == "webrelay") return WebRelay(req, cmd, extra);
                 XmlElement x;
@@ -187,11 +192,27 @@ namespace StorageService
                 case "requesttoken":
                 case "earntoken":
                     {
-                        // Unknown account and wrong password: 2; locked account: 1533 (LDAP "account disabled").
+                        // Unknown account and wrong password: 2; locked account: 1533 (LDAP "account disabled");
+                        // unknown refresh ticket: 31. A user with an otp code signs in in two steps (508, then
+                        // validateid + otp) unless a token of an earlier sign-in is still live.
                         User u = FindUser(F(x, "userid"));
-                        if (u == null) return Status("aaa", "2");
+                        if (u == null) return Status("aaa", F(x, "refreshticket") != "" ? "31" : "2");
                         if (u.Locked) return Status("aaa", "1533");
-                        if (cmd == "requesttoken" && !PasswordOk(u, F(x, "symmetrypwd"))) return Status("aaa", "2");
+                        string ticket = F(x, "refreshticket"), vid = F(x, "validateid");
+                        if (ticket != "" && (!Tickets.TryGetValue(ticket, out var owner) || owner != u.Name)) return Status("aaa", "31");
+                        bool second = vid != "" && Challenges.TryGetValue(vid, out var who) && who == u.Name && F(x, "otp") == u.Otp;
+                        if (second) Challenges.Remove(vid);
+                        else if (cmd == "requesttoken" && ticket == "")
+                        {
+                            bool retry = vid != "" && u.Otp != "";
+                            if (!retry && !PasswordOk(u, F(x, "symmetrypwd"))) return Status("aaa", "2");
+                            if (u.Otp != "" && (retry || !Tokens.ContainsValue(u.Name)))
+                            {
+                                vid = Guid.NewGuid().ToString("N");
+                                Challenges[vid] = u.Name;
+                                return Xml("aaa", El("status", 508), El("captchaURL", "https://" + host + "/member/captcha/"), El("validateid", vid));
+                            }
+                        }
                         if (u.Status != "") return Status("aaa", u.Status);
                         return Xml("aaa", El("status", 0), El("token", NewToken(u)), El("userid", u.Name),
                             El("inforelay", host), El("webrelay", host), Package(u));
@@ -207,8 +228,32 @@ namespace StorageService
                     }
                 case "releasetoken":
                     return Status(cmd, Tokens.Remove(F(x, "token")) ? "0" : "2");
+                case "getrefreshticket":
+                    {
+                        User u = TokenUser(F(x, "token"));
+                        if (u == null) return Status(cmd, "2");
+                        string ticket = Guid.NewGuid().ToString("N");
+                        Tickets[ticket] = u.Name;
+                        return Xml(cmd, El("status", 0), El("refreshticket", ticket));
+                    }
             }
             return Status(cmd, "1");
+        }
+
+        /// <summary>The second-step image of a challenge: the user's code drawn on it (PNG, the size of the client's picture box).</summary>
+        static Response Captcha(string vid)
+        {
+            if (vid == null || !Challenges.TryGetValue(vid, out var name)) return new Response(404, "no such challenge", "text/plain");
+            using (var bmp = new Bitmap(230, 50))
+            using (var g = Graphics.FromImage(bmp))
+            using (var font = new Font(FontFamily.GenericSansSerif, 22, FontStyle.Bold))
+            using (var png = new MemoryStream())
+            {
+                g.Clear(Color.White);
+                g.DrawString(FindUser(name)?.Otp ?? "", font, Brushes.DarkBlue, 10, 6);
+                bmp.Save(png, ImageFormat.Png);
+                return new Response(200) { Type = "image/png", Body = png.ToArray() };
+            }
         }
 
         // ---- Files and ids ----

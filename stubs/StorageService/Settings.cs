@@ -4,8 +4,9 @@
 //   restbrowse = off                    on: REST browse is served (its probe answers 401); off: 404
 //   publickey = YOUR_PUBLIC_PROGRAM_KEY_HERE
 //   privatekey = YOUR_PRIVATE_PROGRAM_KEY_HERE
-//   user = alice password=secret123 quota=1024 maxfilesize=100 [locked=yes] [status=22]
-// quota and maxfilesize are MiB; status makes requesttoken and getinfo answer that status (20 expired, 22 reset).
+//   user = alice password=secret123 quota=1024 maxfilesize=100 [locked=yes] [status=22] [otp=428913]
+// quota and maxfilesize are MiB; status makes requesttoken and getinfo answer that status (20 expired, 22 reset);
+// otp makes sign-in a second step: requesttoken answers 508 (captchaURL, validateid), the code is drawn in the image.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -14,7 +15,7 @@ namespace StorageService
 {
     public class User
     {
-        public string Name, Password = "", Status = "";
+        public string Name, Password = "", Status = "", Otp = "";
         public long QuotaMiB = 1024, MaxFileMiB = 100;
         public bool Locked;
         public long Quota => QuotaMiB << 20;
@@ -54,6 +55,7 @@ namespace StorageService
                         else if (k == "maxfilesize") u.MaxFileMiB = long.Parse(v);
                         else if (k == "locked") u.Locked = v.ToLowerInvariant() == "yes";
                         else if (k == "status") u.Status = v;
+                        else if (k == "otp") u.Otp = v;
                     }
                     s.Users[u.Name] = u;
                 }

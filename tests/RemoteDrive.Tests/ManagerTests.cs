@@ -17,7 +17,7 @@ namespace RemoteDrive.Tests
     /// The manager started by its own Program.Main on an STA thread of this process (one per test), driven through its
     /// controls. Its StartupPath is then the test host's folder, without the ini: product name and switches are the defaults.
     /// </summary>
-    public sealed class ManagerTests : IDisposable
+    public sealed partial class ManagerTests : IDisposable
     {
         const string Exe = "Remote Drive Manager.exe", Product = "Remote Drive Manager", RunKey = "Software\\Microsoft\\Windows\\CurrentVersion\\Run";
         const BindingFlags Private = BindingFlags.NonPublic | BindingFlags.Instance;
@@ -25,7 +25,10 @@ namespace RemoteDrive.Tests
 
         static ManagerTests()
         {
-            // Mono reads $HOME once at start: point this process's HKCU, HKLM, APPDATA and LOCALAPPDATA at a temp folder.
+            // Mono reads $HOME once at start: point this process's HKCU, HKLM, APPDATA and LOCALAPPDATA at a temp folder
+            // (a child run by SignInTests has a sandbox HOME already, shared with the drive programs it starts).
+            if (SignInTests.InChild)
+                return;
             Type keys = typeof(object).Assembly.GetType("Microsoft.Win32.KeyHandler");
             keys.GetField("user_store", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, Path.Combine(Root, "user"));
             keys.GetField("machine_store", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, Path.Combine(Root, "machine"));
@@ -37,12 +40,15 @@ namespace RemoteDrive.Tests
         readonly Thread ui;
         readonly Main main;
 
-        public ManagerTests()
+        public ManagerTests() : this(f => f.Visible) { }
+
+        /// <summary>ready: when the started window may be used (a start with /s hides it at once).</summary>
+        internal ManagerTests(Func<Main, bool> ready)
         {
             ui = new Thread(() => typeof(Main).Assembly.GetType("Remote_Drive_Manager.Program").GetMethod("Main").Invoke(null, null));
             ui.SetApartmentState(ApartmentState.STA);
             ui.Start();
-            main = Wait(() => Application.OpenForms.Cast<Form>().OfType<Main>().FirstOrDefault(f => f.Visible));
+            main = Wait(() => Application.OpenForms.Cast<Form>().OfType<Main>().FirstOrDefault(ready));
         }
 
         public void Dispose()
