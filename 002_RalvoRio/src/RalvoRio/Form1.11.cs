@@ -1,4 +1,3 @@
-using AWSv4;
 using callback.CBFSConnect;
 using Obsaza.Utility;
 using RalvoRio;
@@ -765,7 +764,7 @@ namespace RalvoRio
 			}
 		}
 
-		private InfoRelay.RestBrowsefolder_Return CallRestBrowsefolder(string inUserID, bool isShared, string inToken, string folderBrowseID, string ParentPrivilege, long ParentFilesizelimit, bool debubLog)
+		private InfoRelay.RestBrowsefolder_Return CallRestBrowsefolder(string inUserID, bool isShared, string inToken, string folderBrowseID, string ParentPrivilege, long ParentFilesizelimit, bool debubLog = false)
 		{
 			InfoRelay.RestBrowsefolder_field inSelectFields_Return = default(InfoRelay.RestBrowsefolder_field);
 			inSelectFields_Return.lastModifiedTimestampMillis = true;

@@ -1,6 +1,5 @@
 using callback.CBFSConnect;
 using Obsaza.Utility;
-using RalvoRio.Properties;
 using Microsoft.VisualBasic;
 using Microsoft.Win32;
 using Microsoft.Win32.SafeHandles;

@@ -22,7 +22,6 @@ using System.Web;
 using System.Windows.Forms;
 using callback.CBFSConnect;
 using Obsaza.Utility;
-using BrivetixService.AWSv4;
 
 namespace RalvoRio
 {
@@ -35,11 +34,11 @@ namespace RalvoRio
 			{
 				string userName = "";
 				string userToken = "";
-				if (Form1.commandUserEarnToken)
+				if (this.commandUserEarnToken)
 				{
 					try
 					{
-						WindowsIdentity windowsIdentity = new WindowsIdentity(new IntPtr(this.mCbFs.GetOriginatorToken()));
+						WindowsIdentity windowsIdentity = new WindowsIdentity(new IntPtr(mCbFs.GetOriginatorToken()));
 						userName = windowsIdentity.Name;
 						windowsIdentity.Dispose();
 					}
@@ -57,7 +56,7 @@ namespace RalvoRio
 					catch
 					{
 					}
-					if (userName != Form1.commandUserID)
+					if (userName != this.commandUserID)
 					{
 						userToken = this.GetEventUserToken("GetFileInfo", userName);
 					}
@@ -65,7 +64,7 @@ namespace RalvoRio
 					{
 						userToken = Form1.tokenReturn.token;
 					}
-					if (Form1.stringDebug > 3)
+					if (this.stringDebug > 3)
 					{
 						log.writeLog2("GetFileInfo user WindowsIdentity userToken: " + (string.IsNullOrEmpty(userToken) ? "empty" : "set"), false);
 					}
@@ -78,7 +77,7 @@ namespace RalvoRio
 				bool isFile = false;
 				try
 				{
-					Form1.OP_FItem.OP_FitemType itemType = Form1.FITEM_OP.OP_Fitem_Type(e.FileName);
+					Form1.OP_FItem.OP_FitemType itemType = this.FITEM_OP.OP_Fitem_Type(e.FileName);
 					if (itemType == Form1.OP_FItem.OP_FitemType.file || itemType == Form1.OP_FItem.OP_FitemType.both)
 					{
 						isFile = true;
@@ -94,14 +93,14 @@ namespace RalvoRio
 				try
 				{
 					this.LoopBrowseParentFolderInfo(e.FileName, userName, userToken, 0);
-					Form1.itemStorage item = Form1.FITEM_OP.OP_Fitem_Get(e.FileName, isFile);
+					Form1.itemStorage item = this.FITEM_OP.OP_Fitem_Get(e.FileName, isFile);
 					int retry = 0;
 					while (item == null)
 					{
 						retry++;
 						try
 						{
-							item = Form1.FITEM_OP.OP_Fitem_Get(e.FileName, isFile);
+							item = this.FITEM_OP.OP_Fitem_Get(e.FileName, isFile);
 						}
 						catch
 						{
@@ -115,7 +114,7 @@ namespace RalvoRio
 					if (item == null)
 					{
 						e.FileExists = false;
-						if (Form1.stringDebug > 0)
+						if (this.stringDebug > 0)
 						{
 							log.writeLog2("GetFileInformation :" + e.FileName + ", FileExists = false", false);
 						}
@@ -152,18 +151,18 @@ namespace RalvoRio
 									{
 										parentPath = "\\";
 									}
-									parentItem = Form1.FITEM_OP.OP_Fitem_Get(parentPath, false);
+									parentItem = this.FITEM_OP.OP_Fitem_Get(parentPath, false);
 									if (parentItem.id == "co" || parentItem.id == "ps")
 									{
 										privilege = default(Form1.Function_Class.PrivilegeRight);
 									}
 									if (!string.IsNullOrEmpty(parentItem.contributor))
 									{
-										privilege = Form1.FC.GetRightFromEntityMode(parentItem.contributor_contributor, parentItem.contributor_teamMember);
+										privilege = this.FC.GetRightFromEntityMode(parentItem.contributor_contributor, parentItem.contributor_teamMember);
 									}
 									else
 									{
-										privilege = Form1.FC.GetRightFromPrivilege(parentItem.Privilege, parentItem.userId);
+										privilege = this.FC.GetRightFromPrivilege(parentItem.Privilege, parentItem.userId);
 									}
 								}
 							}
@@ -206,7 +205,7 @@ namespace RalvoRio
 						{
 							e.Size = item.size;
 						}
-						if (Form1.stringDebug > 0)
+						if (this.stringDebug > 0)
 						{
 							log.writeLog2("GetFileInformation :" + e.FileName + ", AllocationSize = " + e.AllocationSize.ToString(), false);
 						}
@@ -491,13 +490,13 @@ namespace RalvoRio
 
 		public static string commandFilePath = "";
 
-		internal static string sequenceID_O = "YOUR_SEQUENCE_ID_O";
+		internal static string sequenceID_O = "YOUR_PRIVATE_SID";
 
-		internal static string stringProgKey_O = "YOUR_PROGRAM_KEY_O";
+		internal static string stringProgKey_O = "YOUR_PRIVATE_PROGRAM_KEY_HERE";
 
-		internal static string sequenceID_N = "YOUR_SEQUENCE_ID_N";
+		internal static string sequenceID_N = "YOUR_PUBLIC_SID";
 
-		internal static string stringProgKey_N = "YOUR_PROGRAM_KEY_N";
+		internal static string stringProgKey_N = "YOUR_PUBLIC_PROGRAM_KEY_HERE";
 
 		private static int inisPrivate = -1;
 

@@ -84,7 +84,7 @@ namespace RalvoRio
                 None,
             }
 
-            public void OP_Fitem_Add(string FPath, itemStorage Fitem, bool isFile)
+            public void OP_Fitem_Add(string FPath, itemStorage Fitem, bool isFile = false)
             {
                 // An empty path or a null item is ignored. Other failures are logged and not
                 // rethrown.
@@ -222,7 +222,7 @@ namespace RalvoRio
                 return itemList_DE_FI.Count + itemList_DE_FO.Count;
             }
 
-            public itemStorage OP_Fitem_Get(string FPathIn, bool isFIle)
+            public itemStorage OP_Fitem_Get(string FPathIn, bool isFIle = false)
             {
                 itemStorage Fitem = null;
                 FPathIn = OP_Fitem_PathFix(FPathIn);

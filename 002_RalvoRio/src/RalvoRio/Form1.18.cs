@@ -580,7 +580,7 @@ public partial class Form1 : System.Windows.Forms.Form
                         {
                             Attributes = System.IO.FileAttributes.Normal
                         };
-                        Function_Class.PrivilegeRight privilegeRight = new Function_Class.PrivilegeRight(InitRight: true);
+                        Function_Class.PrivilegeRight privilegeRight = new Function_Class.PrivilegeRight(true);
                         // Entity-mode rights apply only when both contributor values are set.
                         // Otherwise the rights come from ParentPrivilege, not from the item's own
                         // Privilege.

@@ -144,15 +144,15 @@ namespace RalvoRio
 
                     Microsoft.Win32.RegistryKey rk1 = rk_64.OpenSubKey(@"SOFTWARE\Microsoft\Cryptography", Microsoft.Win32.RegistryKeyPermissionCheck.ReadSubTree);
                     Microsoft.Win32.RegistryKey rk2 = rk_32.OpenSubKey(@"SOFTWARE\Microsoft\Cryptography", Microsoft.Win32.RegistryKeyPermissionCheck.ReadSubTree);
-                    object sp64 = rk1.GetValue("MachineGuid", "default");
+                    object sp64 = rk1?.GetValue("MachineGuid", "") ?? ""; // "" when absent (Mono)
 
-                    object sp32 = rk2.GetValue("MachineGuid", "default");
-                    rk1.Close();
-                    rk2.Close();
+                    object sp32 = rk2?.GetValue("MachineGuid", "") ?? "";
+                    rk1?.Close();
+                    rk2?.Close();
                     rk_64.Close();
                     rk_32.Close();
-                    rk1.Dispose();
-                    rk2.Dispose();
+                    rk1?.Dispose();
+                    rk2?.Dispose();
                     rk_64.Dispose();
                     rk_32.Dispose();
                     rk1 = null;
@@ -303,11 +303,11 @@ namespace RalvoRio
         {
             try
             {
-                if (!string.IsNullOrEmpty(this.commandFilePath) && !File.Exists(this.commandFilePath))
+                if (!string.IsNullOrEmpty(commandFilePath) && !File.Exists(commandFilePath))
                 {
                     log.writeLog2("CheckTimer_Tick - check setting file not Exists,Remote drive terminate!", true);
                     this.Unmount_RemoteDrive();
-                    this.RunIt = false;
+                    RunIt = false;
                     return;
                 }
             }
@@ -346,18 +346,18 @@ namespace RalvoRio
 
         private void ReLoadRegTokenInfo()
         {
-            if (this.RegKeyToken != this.tokenReturn.token_en)
+            if (this.RegKeyToken != tokenReturn.token_en)
             {
                 SimpleEncrypt.SimpleEncrypt_init(this.PCID);
-                this.tokenReturn.token = SimpleEncrypt.StringDecrypt(this.RegKeyToken);
-                this.tokenReturn.token_en = this.RegKeyToken;
-                this.infoRelayURL = this.RegIR;
-                this.inInfoRelayC.infoRelayURL = this.infoRelayURL;
-                this.inInfoRelayC.tokenString = this.tokenReturn.token;
-                this.webRelayURL = this.RegWR;
-                this.inSAPIData.webRelayURL = this.webRelayURL;
-                this.inSAPIData.InfoRelayURL = this.infoRelayURL;
-                this.serviceGatewayURL = this.RegSG;
+                tokenReturn.token = SimpleEncrypt.StringDecrypt(this.RegKeyToken);
+                tokenReturn.token_en = this.RegKeyToken;
+                infoRelayURL = this.RegIR;
+                inInfoRelayC.infoRelayURL = infoRelayURL;
+                inInfoRelayC.tokenString = tokenReturn.token;
+                webRelayURL = this.RegWR;
+                this.inSAPIData.webRelayURL = webRelayURL;
+                this.inSAPIData.InfoRelayURL = infoRelayURL;
+                serviceGatewayURL = this.RegSG;
                 this.commandServiceGatewayURL = this.RegSG;
             }
         }
@@ -380,12 +380,12 @@ namespace RalvoRio
                     {
                         log.writeLog2("Command mode = false");
                         log.writeLog2("Clear userid and token ok!");
-                        this.tokenReturn = this.requestToken();
-                        if (string.IsNullOrEmpty(this.tokenReturn.token) ||
-                            (string.IsNullOrEmpty(this.infoRelayURL) && string.IsNullOrEmpty(this.commandRequestTokenReturn)))
+                        tokenReturn = this.requestToken();
+                        if (string.IsNullOrEmpty(tokenReturn.token) ||
+                            (string.IsNullOrEmpty(infoRelayURL) && string.IsNullOrEmpty(this.commandRequestTokenReturn)))
                         {
                             log.writeLog2("requestToken fail! End Application!", true);
-                            this.RunIt = false;
+                            RunIt = false;
                         }
                         else
                         {
@@ -400,35 +400,35 @@ namespace RalvoRio
                         this.GetCommandFromSettingFileString();
                         this.WriteProcessInfoFile();
 
-                        this.RuningUserID = this.commandUserID;
-                        this.userPassword = this.commandUserPassword;
+                        RuningUserID = this.commandUserID;
+                        userPassword = this.commandUserPassword;
 
-                        if (!string.IsNullOrEmpty(this.commandInfoRelayURL)) this.infoRelayURL = this.commandInfoRelayURL;
-                        if (!string.IsNullOrEmpty(this.commandWebRelayURL)) this.webRelayURL = this.commandWebRelayURL;
+                        if (!string.IsNullOrEmpty(this.commandInfoRelayURL)) infoRelayURL = this.commandInfoRelayURL;
+                        if (!string.IsNullOrEmpty(this.commandWebRelayURL)) webRelayURL = this.commandWebRelayURL;
                         if (!string.IsNullOrEmpty(this.commandServiceGatewayURL))
-                            this.serviceGatewayURL = this.commandServiceGatewayURL;
+                            serviceGatewayURL = this.commandServiceGatewayURL;
                         if (!string.IsNullOrEmpty(this.commandToken))
                         {
-                            this.tokenReturn.token = this.commandToken;
-                            this.tokenReturn.status = "0";
+                            tokenReturn.token = this.commandToken;
+                            tokenReturn.status = "0";
                         }
 
                         try
                         {
-                            this.inInfoRelayC.init(this.infoRelayURL, this.sequenceID, this.stringProgKey, this.RuningUserID,
-                                this.tokenReturn.token, this.SystemManufacturer, this.SystemModel, this.isPrivate);
+                            inInfoRelayC.init(infoRelayURL, sequenceID, stringProgKey, RuningUserID,
+                                tokenReturn.token, SystemManufacturer, SystemModel, isPrivate);
                         }
                         catch
                         {
                         }
 
-                        this.tokenReturn = this.requestToken();
+                        tokenReturn = this.requestToken();
 
-                        if (string.IsNullOrEmpty(this.tokenReturn.token) ||
-                            (string.IsNullOrEmpty(this.infoRelayURL) && string.IsNullOrEmpty(this.commandRequestTokenReturn)))
+                        if (string.IsNullOrEmpty(tokenReturn.token) ||
+                            (string.IsNullOrEmpty(infoRelayURL) && string.IsNullOrEmpty(this.commandRequestTokenReturn)))
                         {
                             log.writeLog2("ID/PWD error or Internet error, please restart this program!", true);
-                            this.RunIt = false;
+                            RunIt = false;
                         }
                         else
                         {
@@ -438,14 +438,14 @@ namespace RalvoRio
                     else
                     {
                         log.writeLog2("Command mode = true");
-                        this.tokenReturn = this.requestToken();
-                        if (string.IsNullOrEmpty(this.tokenReturn.token) ||
-                            (string.IsNullOrEmpty(this.infoRelayURL) && string.IsNullOrEmpty(this.commandRequestTokenReturn)))
+                        tokenReturn = this.requestToken();
+                        if (string.IsNullOrEmpty(tokenReturn.token) ||
+                            (string.IsNullOrEmpty(infoRelayURL) && string.IsNullOrEmpty(this.commandRequestTokenReturn)))
                         {
                             log.writeLog2("ID/PWD error or Internet error, please restart this program!", true);
-                            if (!this.isPrivate)
+                            if (!isPrivate)
                             {
-                                this.RunIt = false;
+                                RunIt = false;
                             }
                         }
                         else
@@ -454,6 +454,7 @@ namespace RalvoRio
                         }
                     }
 
+                    if (!RunIt) return; // no token: the program ends without mounting
                     this.CheckServerHadRestBrowse();
                     try
                     {
@@ -515,7 +516,7 @@ namespace RalvoRio
                         try
                         {
                             log.writeLog2("driveTimer_Tick CreateStorage");
-                            this.mCbFs.CreateStorage();
+                            mCbFs.CreateStorage();
                         }
                         catch (Exception ex4)
                         {
@@ -524,7 +525,7 @@ namespace RalvoRio
 
                         try
                         {
-                            this.mCbFs.MountMedia(120000);
+                            mCbFs.MountMedia(120000);
                         }
                         catch (Exception ex5)
                         {
@@ -539,20 +540,20 @@ namespace RalvoRio
                                 {
                                     try
                                     {
-                                        this.mCbFs.AddMountingPoint(this.commandMountPointPath, 131072, 0L);
+                                        mCbFs.AddMountingPoint(this.commandMountPointPath, 131072, 0L);
                                         log.writeLog2("driveTimer_Tick AddMountingPoint 1");
                                     }
                                     catch (Exception ex7)
                                     {
                                         log.writeLog2("Mount mode - folder,AddMountingPoint 1 error:" + ex7.Message, true);
-                                        this.RunIt = false;
+                                        RunIt = false;
                                     }
                                 }
                                 else
                                 {
                                     log.writeLog2("Mount mode - folder,but MountPointPath not exist! Remote drive end!",
                                         true);
-                                    this.RunIt = false;
+                                    RunIt = false;
                                 }
                             }
                             else
@@ -561,18 +562,18 @@ namespace RalvoRio
                                 {
                                     log.writeLog2("Mount mode - disk,but drivePrefixString is null! Remote drive end!",
                                         true);
-                                    this.RunIt = false;
+                                    RunIt = false;
                                 }
 
                                 try
                                 {
-                                    this.mCbFs.AddMountingPoint(this.drivePrefixString, 65536, 0L);
+                                    mCbFs.AddMountingPoint(this.drivePrefixString, 65536, 0L);
                                     log.writeLog2("driveTimer_Tick AddMountingPoint 2");
                                 }
                                 catch (Exception ex8)
                                 {
                                     log.writeLog2("Mount mode - disk,AddMountingPoint 1 error:" + ex8.Message, true);
-                                    this.RunIt = false;
+                                    RunIt = false;
                                 }
                             }
                         }
@@ -583,13 +584,13 @@ namespace RalvoRio
                             {
                                 try
                                 {
-                                    this.mCbFs.AddMountingPoint(this.drivePrefixString, 65536, 0L);
+                                    mCbFs.AddMountingPoint(this.drivePrefixString, 65536, 0L);
                                     log.writeLog2("driveTimer_Tick AddMountingPoint 3");
                                 }
                                 catch (Exception ex9)
                                 {
                                     log.writeLog2("Mount mode - folder,AddMountingPoint 2 error:" + ex9.Message, true);
-                                    this.RunIt = false;
+                                    RunIt = false;
                                 }
                             }
                             else
@@ -598,11 +599,11 @@ namespace RalvoRio
                                 {
                                     if (this.globalSession == "True")
                                     {
-                                        this.mCbFs.AddMountingPoint(this.drivePrefixString, 65536, 0L);
+                                        mCbFs.AddMountingPoint(this.drivePrefixString, 65536, 0L);
                                     }
                                     else
                                     {
-                                        this.mCbFs.AddMountingPoint(this.drivePrefixString, 268435456, 0L);
+                                        mCbFs.AddMountingPoint(this.drivePrefixString, 268435456, 0L);
                                     }
 
                                     log.writeLog2("driveTimer_Tick AddMountingPoint 4");
@@ -610,7 +611,7 @@ namespace RalvoRio
                                 catch (Exception ex10)
                                 {
                                     log.writeLog2("Mount mode - disk,AddMountingPoint 2 error:" + ex10.Message, true);
-                                    this.RunIt = false;
+                                    RunIt = false;
                                 }
                             }
                         }
@@ -618,7 +619,7 @@ namespace RalvoRio
                     catch (Exception ex11)
                     {
                         log.writeLog2("Drive 1 error:" + ex11.Message + "\n" + ex11.StackTrace, true);
-                        this.RunIt = false;
+                        RunIt = false;
                     }
 
                     log.writeLog2("driveTimer_Tick ok");
@@ -639,12 +640,12 @@ namespace RalvoRio
         private bool CheckServerHadRestBrowse()
         {
             var flag = false;
-            if (!string.IsNullOrEmpty(this.infoRelayURL))
+            if (!string.IsNullOrEmpty(infoRelayURL))
             {
                 try
                 {
                     var webClient = new WebClient();
-                    var text = this.infoRelayURL;
+                    var text = infoRelayURL;
                     var address = text + "/rest/browsefolder";
                     webClient.DownloadString(address);
                 }
@@ -666,14 +667,14 @@ namespace RalvoRio
         {
             var num = 0;
             var num2 = 0;
-            if (this.mCbFs == null)
+            if (mCbFs == null)
             {
-                this.mCbFs = new Cbfs();
-                this.mCbFs.RuntimeLicense =
+                mCbFs = new Cbfs();
+                mCbFs.RuntimeLicense =
                     "YOUR_CBFS_CONNECT_RUNTIME_LICENSE";
             }
 
-            var driverStatus = this.mCbFs.GetDriverStatus(this.mGuid, 2);
+            var driverStatus = mCbFs.GetDriverStatus(this.mGuid, 2);
             if (driverStatus == 0)
             {
                 log.writeLog2("Driver not installed");
@@ -734,28 +735,28 @@ namespace RalvoRio
                 var key = Microsoft.Win32.Registry.CurrentUser.CreateSubKey("Software\\OBSAZA\\OmniStore\\" +
                                                                             this.commandRegPDNAME + "\\");
                 SimpleEncrypt.SimpleEncrypt_init(this.PCID);
-                this.tokenReturn.token = SimpleEncrypt.StringDecrypt(this.RegKeyToken);
-                this.tokenReturn.token_en = this.RegKeyToken;
+                tokenReturn.token = SimpleEncrypt.StringDecrypt(this.RegKeyToken);
+                tokenReturn.token_en = this.RegKeyToken;
                 var text = (string)key.GetValue("IR", this.commandInfoRelayURL);
                 var text2 = (string)key.GetValue("WR", this.commandWebRelayURL);
                 var text3 = (string)key.GetValue("SG", this.commandServiceGatewayURL);
                 if (!string.IsNullOrEmpty(text))
                 {
-                    this.infoRelayURL = text;
-                    this.commandInfoRelayURL = this.infoRelayURL;
-                    this.inInfoRelayC.infoRelayURL = this.infoRelayURL;
+                    infoRelayURL = text;
+                    this.commandInfoRelayURL = infoRelayURL;
+                    inInfoRelayC.infoRelayURL = infoRelayURL;
                 }
 
                 if (!string.IsNullOrEmpty(text2))
                 {
-                    this.webRelayURL = text2;
-                    this.commandWebRelayURL = this.webRelayURL;
+                    webRelayURL = text2;
+                    this.commandWebRelayURL = webRelayURL;
                 }
 
                 if (!string.IsNullOrEmpty(text3))
                 {
-                    this.serviceGatewayURL = text3;
-                    this.commandServiceGatewayURL = this.serviceGatewayURL;
+                    serviceGatewayURL = text3;
+                    this.commandServiceGatewayURL = serviceGatewayURL;
                 }
             }
             catch (Exception ex)
@@ -763,9 +764,9 @@ namespace RalvoRio
                 log.writeLog2("Reg StatsChanged error:" + ex.Message, true);
             }
 
-            log.writeLog2("Reg StatsChanged infoRelayURL:" + this.infoRelayURL);
-            log.writeLog2("Reg StatsChanged webRelayURL:" + this.webRelayURL);
-            log.writeLog2("Reg StatsChanged serviceGatewayURL:" + this.serviceGatewayURL);
+            log.writeLog2("Reg StatsChanged infoRelayURL:" + infoRelayURL);
+            log.writeLog2("Reg StatsChanged webRelayURL:" + webRelayURL);
+            log.writeLog2("Reg StatsChanged serviceGatewayURL:" + serviceGatewayURL);
         }
 
         private string DecodeEnSetting(string inString)
@@ -849,24 +850,24 @@ namespace RalvoRio
                 this.inSAPIData = new SAPI_Data();
                 var server_Url = new SAPI_Data.Server_Url
                 {
-                    ServicePortal = this.servicePortalURL,
-                    ServiceGateway = this.serviceGatewayURL,
-                    InfoRelay = this.infoRelayURL,
-                    WebRelay = this.webRelayURL
+                    ServicePortal = servicePortalURL,
+                    ServiceGateway = serviceGatewayURL,
+                    InfoRelay = infoRelayURL,
+                    WebRelay = webRelayURL
                 };
-                this.inSAPIData.init_SAPIDATA("RemoteDrive", versionString, this.sequenceID,
-                    this.stringProgKey, this.RuningUserID, server_Url, this.commandIsGroupaware, this.commandUserEarnToken,
-                    this.commandLocalCacheMaxSize, this.commandReadMaxRetry, this.SystemManufacturer, this.SystemModel);
+                this.inSAPIData.init_SAPIDATA("RemoteDrive", versionString, sequenceID,
+                    stringProgKey, RuningUserID, server_Url, this.commandIsGroupaware, this.commandUserEarnToken,
+                    this.commandLocalCacheMaxSize, this.commandReadMaxRetry, SystemManufacturer, SystemModel);
             }
         }
 
         private Return_GetOPUidToken Event_GetOPToken(itemStorage tempItem)
         {
             var result = default(Return_GetOPUidToken);
-            result.UID = this.RuningUserID;
-            result.TOKEN = this.tokenReturn.token;
+            result.UID = RuningUserID;
+            result.TOKEN = tokenReturn.token;
             result.isG = false;
-            _ = this.RuningUserID;
+            _ = RuningUserID;
             try
             {
                 if (!string.IsNullOrEmpty(tempItem.LastOpUserName))
@@ -885,7 +886,7 @@ namespace RalvoRio
                 var text2 = "";
                 try
                 {
-                    var windowsIdentity = new WindowsIdentity(new IntPtr(this.mCbFs.GetOriginatorToken()));
+                    var windowsIdentity = new WindowsIdentity(new IntPtr(mCbFs.GetOriginatorToken()));
                     text = windowsIdentity.Name;
                     windowsIdentity.Dispose();
                 }
@@ -955,7 +956,7 @@ namespace RalvoRio
             {
                 if (string.IsNullOrEmpty(PUid))
                 {
-                    return this.RuningUserID;
+                    return RuningUserID;
                 }
 
                 return PUid;
@@ -968,7 +969,7 @@ namespace RalvoRio
 
             if (string.IsNullOrEmpty(PUid))
             {
-                return this.RuningUserID;
+                return RuningUserID;
             }
 
             return PUid;

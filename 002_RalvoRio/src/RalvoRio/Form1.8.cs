@@ -583,7 +583,7 @@ namespace RalvoRio
 
         #region "Compare files and browse server files"
 
-        private void LoopBrowseParentFolderInfo(string inPath, string inUser, string inToken, int startIndex)
+        private void LoopBrowseParentFolderInfo(string inPath, string inUser, string inToken, int startIndex = 0)
         {
         }
 

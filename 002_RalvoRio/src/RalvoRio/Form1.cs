@@ -18,7 +18,6 @@ using System.Resources;
 
 using Microsoft.Win32;
 using log = Obsaza.Utility.log;
-using OAuth30;
 using Alleren.Utility;
 
 namespace RalvoRio
@@ -590,8 +589,8 @@ namespace RalvoRio
         private void fsw_Created(object sender, FileSystemEventArgs e)
         {
             // Both sides are lowercased with the invariant culture, so the control file name
-            // matches regardless of case.
-            string temo_S1 = e.FullPath.ToLower(System.Globalization.CultureInfo.InvariantCulture);
+            // matches regardless of case; '/' separators (Mono) are compared as '\'.
+            string temo_S1 = e.FullPath.Replace('/', '\\').ToLower(System.Globalization.CultureInfo.InvariantCulture);
 
             // The leading backslash makes this match the whole file name: for user "bob",
             // "...\jimbob.cfg" does not end with "\bob.cfg", but "...\bob.cfg" does.
@@ -685,7 +684,7 @@ namespace RalvoRio
             Thread.Sleep(300);
             // SHCNE_MEDIAREMOVED makes Explorer drop the drive letter. FlushNowait returns without
             // waiting for the notification to be processed.
-            SHChangeNotify(HChangeNotifyEventID.SHCNE_MEDIAREMOVED, HChangeNotifyFlags.DriveItem | HChangeNotifyFlags.FlushNowait, drivePrefixString, new IntPtr(0));
+            try { SHChangeNotify(HChangeNotifyEventID.SHCNE_MEDIAREMOVED, HChangeNotifyFlags.SHCNF_PATHW | HChangeNotifyFlags.SHCNF_FLUSHNOWAIT, drivePrefixString, new IntPtr(0)); } catch (DllNotFoundException) { }
         }
 
         private static void Form1_Closing()

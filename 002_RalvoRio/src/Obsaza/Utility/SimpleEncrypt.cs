@@ -100,7 +100,7 @@ namespace Obsaza.Utility
         /// Decrypts Base64 made by StringEncrypt with the same key choice. Each stage has its own
         /// try, so a failure at any stage logs to the console and returns "".
         /// </summary>
-        public static string StringDecrypt(String WEStr, bool UseSystemKey)
+        public static string StringDecrypt(String WEStr, bool UseSystemKey = false)
         {
             string strOutput = null;
             AES ku;

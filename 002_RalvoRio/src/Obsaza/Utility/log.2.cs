@@ -25,7 +25,7 @@ namespace Obsaza.Utility
         /// <summary>
         /// Never throws; any failure is swallowed.
         /// </summary>
-        public static void writeLog2(string strLog, bool isError)
+        public static void writeLog2(string strLog, bool isError = false, bool isDebug = false)
         {
             try
             {
@@ -151,7 +151,7 @@ namespace Obsaza.Utility
             catch (Exception ex)
             {
                 writeLog3("GetApExeFolder err:" + ex.Message);
-                strTemp = Environment.CurrentDirectory + "\\";
+                strTemp = AppDomain.CurrentDomain.BaseDirectory;
             }
 
             return strTemp;
