@@ -879,7 +879,7 @@ namespace Remote_Drive_Manager
 						try
 						{
 							Process process = new Process();
-							process.StartInfo.FileName = Application.StartupPath + "\\RemoteDrive_" + sProductName + ".exe";
+							process.StartInfo.FileName = Path.Combine(Application.StartupPath, "RemoteDrive_" + sProductName + ".exe");
 							process.StartInfo.UseShellExecute = false;
 							process.StartInfo.CreateNoWindow = false;
 							process.StartInfo.WorkingDirectory = Application.StartupPath.ToString();

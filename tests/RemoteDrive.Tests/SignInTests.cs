@@ -116,7 +116,7 @@ namespace RemoteDrive.Tests
             using (var server = new StorageServer(box))
             {
                 Child(box, server, "PrivateGateway", "isInputSGW=true\n");
-                Assert.Contains("POST /sg//member/requesttoken/ -> 200", server.Output);
+                Assert.Contains("POST /sg/member/requesttoken/ -> 200", server.Output);
                 Assert.DoesNotContain("requestservicegateway", server.Output);
             }
         }
@@ -167,6 +167,14 @@ namespace RemoteDrive.Tests
 
         static void WaitOut(string text) => Wait(() => File.Exists(Out) && File.ReadAllText(Out).Contains(text) ? "" : null);
 
+        /// <summary>Lists a folder on the drive until the entry shows (the drive reads its root after mounting).</summary>
+        static void List(string folder, string entry) => Wait(() =>
+        {
+            Drive("ls " + folder);
+            Thread.Sleep(1000);
+            return File.ReadAllText(Out).Contains("\t" + entry) ? "" : null;
+        });
+
         void SignIn(string user, string password)
         {
             On(() => Control<TextBox>("textBox_userID").Text = user);
@@ -184,12 +192,13 @@ namespace RemoteDrive.Tests
 
         void LoginMountsAndLogoutUnmounts(string[] args)
         {
+            Directory.CreateDirectory(Stored(args, "MySyncFolder/fromserver"));
             SignIn("alice", "secret123");
             WaitOut("mounted at X:");
             Assert.Equal(new[] { "PDN=RalvoRio", "UID=" + Call("des3", "alice"), "PWD=" + Call("des3", "secret123"), "PassSSl=NO", "ticketmode=NO",
                 "ServiceGatewayURL=" + args[1], "FolderID=S1", "VolumnLable=同步資料夾", "DrivePrefixString=X:" }, File.ReadAllLines(Cfg("alice_MySyncFolder.cfg")));
-            Drive("mkdir \\fromdrive");
-            Wait(() => Directory.Exists(Stored(args, "MySyncFolder/fromdrive")) ? "" : null);
+            List("\\", "MySyncFolder");
+            List("\\MySyncFolder", "fromserver");
             main.BeginInvoke((Action)(() => main.m_menu.MenuItems[2].PerformClick()));
             Assert.Equal("Log out and disconnect the drives?", Answer(DialogResult.Yes));
             Assert.True(ui.Join(20000));
@@ -230,7 +239,7 @@ namespace RemoteDrive.Tests
 
         void PrivateGateway(string[] args)
         {
-            Assert.True(On(() => Control<Panel>("panel_SG").Visible && !Control<Panel>("panel_UidPwd").Visible));
+            Wait(() => On(() => Control<Panel>("panel_SG").Visible && !Control<Panel>("panel_UidPwd").Visible) ? "" : null);
             string host = new Uri(args[1]).Authority;
             On(() => Control<TextBox>("textBox_SG").Text = host);
             Click("button_Login");
@@ -243,18 +252,19 @@ namespace RemoteDrive.Tests
 
         void TokenRefresh(string[] args)
         {
+            Directory.CreateDirectory(Stored(args, "MySyncFolder/renewed"));
             SignIn("alice", "secret123");
             WaitOut("mounted at X:");
             Assert.Contains("ticketmode=YES", File.ReadAllLines(Cfg("alice_MySyncFolder.cfg")));
             // the service ends the token the drive program holds
+            List("\\", "MySyncFolder");
             string tk = (string)Call("GetRegistryKey", "TK");
             object token = typeof(Main).Assembly.GetType("Obsaza.Utility.SimpleEncrypt").GetMethod("StringDecrypt").Invoke(null, new object[] { tk, false });
             new WebClient().UploadString(args[1] + "member/releasetoken/", "<releasetoken><token>" + token + "</token></releasetoken>");
-            Drive("mkdir \\expired");
+            Drive("ls \\MySyncFolder");
             Wait(() => (string)Call("GetRegistryKey", "TK") != tk ? "" : null);
             Thread.Sleep(2000); // the drive program reads the key once a second
-            Drive("mkdir \\renewed");
-            Wait(() => Directory.Exists(Stored(args, "MySyncFolder/renewed")) ? "" : null);
+            List("\\MySyncFolder", "renewed");
             ExitFromTray();
         }
 

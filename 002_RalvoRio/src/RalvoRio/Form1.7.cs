@@ -207,6 +207,7 @@ namespace RalvoRio
             {
                 Microsoft.Win32.RegistryKey keyDRVER = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(@"Software\OBSAZA\OmniStore\" + commandRegPDNAME + @"\");
                 string regData = (string)keyDRVER.GetValue("TK", "");
+                keyDRVER.Close(); // an open key keeps Mono's copy of the values: the manager's new token would not be seen
                 return regData;
             }
             set
