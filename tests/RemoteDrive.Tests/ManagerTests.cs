@@ -21,19 +21,6 @@ namespace RemoteDrive.Tests
     {
         const string Exe = "Remote Drive Manager.exe", Product = "Remote Drive Manager", RunKey = "Software\\Microsoft\\Windows\\CurrentVersion\\Run";
         const BindingFlags Private = BindingFlags.NonPublic | BindingFlags.Instance;
-        static readonly string Root = Path.Combine(Path.GetTempPath(), "rdmgr-" + Guid.NewGuid().ToString("N"));
-
-        static ManagerTests()
-        {
-            // Mono reads $HOME once at start: point this process's HKCU, HKLM, APPDATA and LOCALAPPDATA at a temp folder.
-            Type keys = typeof(object).Assembly.GetType("Microsoft.Win32.KeyHandler");
-            keys.GetField("user_store", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, Path.Combine(Root, "user"));
-            keys.GetField("machine_store", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, Path.Combine(Root, "machine"));
-            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Root, "config"));
-            Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Root, "data"));
-            AppDomain.CurrentDomain.ProcessExit += (s, e) => { try { Directory.Delete(Root, true); } catch (Exception) { } };
-        }
-
         readonly Thread ui;
         readonly Main main;
 
@@ -93,7 +80,6 @@ namespace RemoteDrive.Tests
             using (var box = new Sandbox())
             {
                 ProcessStartInfo psi = box.StartInfo(Exe);
-                psi.WorkingDirectory = Sandbox.Bin("");
                 using (Process p = Process.Start(psi))
                 {
                     bool ended = p.WaitForExit(8000);
@@ -101,7 +87,8 @@ namespace RemoteDrive.Tests
                         p.Kill();
                     Assert.False(ended, p.StandardOutput.ReadToEnd() + p.StandardError.ReadToEnd());
                 }
-                Assert.Contains("RDP version = ", File.ReadAllText(Path.Combine(box.Home, ".config", "RemoteDrive", "Log", "RemoteDriveManager.log")));
+                string log = Path.Combine(box.Home, ".config", "RemoteDrive", "Log");
+                Assert.Contains(Directory.GetFiles(log, "RemoteDrive_*.log"), f => File.ReadAllText(f).Contains("RDP version = "));
             }
         }
 
@@ -149,7 +136,7 @@ namespace RemoteDrive.Tests
         [Fact]
         public void TrayMenuOpensTheLogFolderAndExitEndsTheProgram()
         {
-            string logs = Path.Combine(Root, "config", "RemoteDrive", "Log");
+            string logs = Path.Combine(Sandbox.InProcess, "config", "RemoteDrive", "Log");
             Directory.Delete(logs, true);
             On(() => { main.m_menu.MenuItems[1].PerformClick(); return 0; });
             Assert.True(Directory.Exists(logs));

@@ -1,12 +1,30 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Reflection;
+
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
 
 namespace RemoteDrive.Tests
 {
     /// <summary>A temporary home, registry and data folder, and a way to run a built program in it under mono.</summary>
     public sealed class Sandbox : IDisposable
     {
+        /// <summary>Where this test process's own HKCU, HKLM, APPDATA and LOCALAPPDATA point (set before any test runs).</summary>
+        public static readonly string InProcess = Path.Combine(Path.GetTempPath(), "rdtest-inproc-" + Guid.NewGuid().ToString("N"));
+
+        [System.Runtime.CompilerServices.ModuleInitializer]
+        internal static void IsolateThisProcess()
+        {
+            // Mono reads $HOME and MONO_REGISTRY_PATH once at start, and a registry root once used keeps its folder.
+            Type keys = typeof(object).Assembly.GetType("Microsoft.Win32.KeyHandler");
+            keys.GetField("user_store", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, Path.Combine(InProcess, "user"));
+            keys.GetField("machine_store", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, Path.Combine(InProcess, "machine"));
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(InProcess, "config"));
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(InProcess, "data"));
+            AppDomain.CurrentDomain.ProcessExit += (s, e) => { try { Directory.Delete(InProcess, true); } catch (Exception) { } };
+        }
+
         public string Root { get; } = Path.Combine(Path.GetTempPath(), "rdtest-" + Guid.NewGuid().ToString("N"));
         public string Home => Path.Combine(Root, "home");
 
@@ -45,4 +63,10 @@ namespace RemoteDrive.Tests
             try { Directory.Delete(Root, true); } catch (Exception) { }
         }
     }
+}
+
+namespace System.Runtime.CompilerServices
+{
+    [AttributeUsage(AttributeTargets.Method)]
+    sealed class ModuleInitializerAttribute : Attribute { }
 }

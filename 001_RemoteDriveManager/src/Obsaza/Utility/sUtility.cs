@@ -443,9 +443,8 @@ namespace Obsaza.Utility
             catch (Exception ex)
             {
                 writeLog3("GetApExeFolder err:" + ex.Message);
-                // If parsing throws, the process's current directory is used with a trailing
-                // backslash, which may differ from the executable's folder.
-                mainPath = System.Environment.CurrentDirectory + "\\";
+                // If parsing throws, the executable's own folder is used.
+                mainPath = AppDomain.CurrentDomain.BaseDirectory;
             }
             return mainPath;
         }
