@@ -566,7 +566,7 @@ public partial class Form1 : Form
 							}
 							// Status 2 from either form runs Status2Handle, then retries the same
 							// browse once.
-							if (browseResult.IndexOf("<status>2</status>") != -1 || restResult.status == "2")
+							if (browseResult.IndexOf("<status>2</status>") != -1 || restResult?.status == "2")
 							{
 								log.writeLog2(" CbFsEnumerateDirectory folderBrowse status 2");
 								Status2Handle(browseUserId);

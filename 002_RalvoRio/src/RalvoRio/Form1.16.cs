@@ -826,6 +826,8 @@ namespace RalvoRio
 				{
 					return "";
 				}
+				// Under Mono with MONO_IOMAP, Path.GetDirectoryName gives "/" separators.
+				inPath = inPath.Replace('/', '\\');
 				if (inPath == "\\")
 				{
 					return inPath;

@@ -845,7 +845,8 @@ namespace RalvoRio
 
         private void Init_SAPIData()
         {
-            if (this.inSAPIData == null)
+            // The field starts as an empty SAPI_Data (Form1.cs), so "not yet set up" is also an empty sequence id.
+            if (this.inSAPIData == null || string.IsNullOrEmpty(this.inSAPIData.sequenceID))
             {
                 this.inSAPIData = new SAPI_Data();
                 var server_Url = new SAPI_Data.Server_Url

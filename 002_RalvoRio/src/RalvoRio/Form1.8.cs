@@ -583,8 +583,45 @@ namespace RalvoRio
 
         #region "Compare files and browse server files"
 
+        /// <summary>
+        /// Walks inPath from segment startIndex and browses each folder on the way whose child is
+        /// not in the item cache and whose listing is not fresh, so that the item for inPath (when
+        /// it exists) is cached. Listings fill the cache as in CbFsEnumerateDirectory.
+        /// </summary>
         private void LoopBrowseParentFolderInfo(string inPath, string inUser, string inToken, int startIndex = 0)
         {
+            try
+            {
+                string[] names = inPath.Trim('\\').Split('\\');
+                string parentPath = @"\";
+                for (int i = 0; i < names.Length && names[0] != ""; parentPath = (parentPath == @"\" ? "" : parentPath) + @"\" + names[i++])
+                {
+                    string childPath = (parentPath == @"\" ? "" : parentPath) + @"\" + names[i];
+                    itemStorage folder = FITEM_OP.OP_Fitem_Get(parentPath, false);
+                    if (i < startIndex || FITEM_OP.OP_Fitem_Type(childPath) != OP_FItem.OP_FitemType.None) continue;
+                    if (folder == null || DateTime.Now.Ticks - folder.lastFolderBrowseTime <= folderBrowseCacheExpireSeconds * 10000000L) return;
+                    bool isG = folder.userId != RuningUserID || commandIsGroupaware;
+                    if (IsServerHadRestBrowse && folder.id != "top" && folder.id != "co" && folder.id != "ps")
+                    {
+                        Obsaza.Utility.InfoRelay.RestBrowsefolder_Return rest = CallRestBrowsefolder(folder.userId, isG, inToken, folder.id, folder.Privilege, folder.Filesizelimit);
+                        if (rest.status != "0") return;
+                        new DirectoryEnumerationContext(rest, "*", ref FITEM_OP, parentPath, folder.id, folder.userId, teamFolderID, teamFolderAdmin, folder.Privilege, folder.contributor_contributor, folder.contributor_teamMember, folder.isRootFolderisG);
+                        folder.folderBrowseCache_Rest = rest;
+                        folder.lastFolderBrowseTime = DateTime.Now.Ticks;
+                        continue;
+                    }
+                    string listing = folder.id == "top" ? GetTopXmlFromFolderIdList(commandFolderID, commandFolderName)
+                        : inInfoRelayC.BrowseFolder(folder.userId, inToken, folder.id, folder.Privilege, folder.Filesizelimit, false, isG);
+                    if (folder.id != "top" && listing.IndexOf("<status>0</status>") < 0) return;
+                    new DirectoryEnumerationContext(listing, "*", ref FITEM_OP, parentPath, folder.id, folder.userId, teamFolderID, teamFolderAdmin, folder.Privilege, folder.isRootFolderisG);
+                    folder.folderBrowseCache = listing;
+                    folder.lastFolderBrowseTime = DateTime.Now.Ticks;
+                }
+            }
+            catch (Exception ex)
+            {
+                Obsaza.Utility.log.writeLog2("LoopBrowseParentFolderInfo " + inPath + " err:" + ex.Message, true);
+            }
         }
 
         #endregion "Compare files and browse server files"
