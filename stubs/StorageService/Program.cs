@@ -542,7 +542,7 @@ namespace StorageService
                     + ",\"hasChildren\":" + (folder && Directory.EnumerateFileSystemEntries(path).Any() ? 1 : 0)
                     + ",\"treesize\":" + (folder ? size : 0) + ",\"filesize\":" + (folder ? 0 : size)
                     + ",\"createdTimestampMillis\":" + Unix(i.CreationTimeUtc) * 1000 + ",\"lastModifiedTimestampMillis\":" + Unix(i.LastWriteTimeUtc) * 1000
-                    + ",\"contributor\":" + J(Owner(path)?.Name) + ",\"entityMode\":{\"contributor\":0,\"teamMember\":0}"
+                    + ",\"contributor\":" + J(Owner(path)?.Name) + ",\"entityMode\":{\"contributor\":31,\"teamMember\":31}" // 31: download, create, read, write, delete
                     + ",\"isShared\":0,\"nonmemberPrivilege\":0,\"isOrigDeleted\":0}";
             });
             string folderId = long.TryParse(parent, out _) ? parent : IdOf(dir);

@@ -659,7 +659,7 @@ public partial class Form1 : Form
 				{
 					folderPriv2 = itemStorage.Privilege;
 				}
-				if (IsServerHadRestBrowse && !(folderId == "co") && !(folderId == "ps"))
+				if (IsServerHadRestBrowse && !(folderId == "co") && !(folderId == "ps") && folderId != "top")
 				{
 					if (restResult.fileNodes.Count > largeFolderCount)
 					{

@@ -193,7 +193,7 @@ namespace RalvoRio
                         catch
                         {
                         }
-                        targetItem = this.FITEM_OP.OP_Fitem_Get(path, isFolder);
+                        targetItem = this.FITEM_OP.OP_Fitem_Get(path, !isFolder);
                         if (targetItem != null || lookupTries > maxRetries)
                         {
                             break;
@@ -215,7 +215,7 @@ namespace RalvoRio
                             // The item is looked up again here. The retry loop runs only if this
                             // second lookup is null. If it is still null afterwards, reading
                             // userId throws, and the catch below sets 16.
-                            Form1.itemStorage folderItem = this.FITEM_OP.OP_Fitem_Get(path, isFolder);
+                            Form1.itemStorage folderItem = this.FITEM_OP.OP_Fitem_Get(path, !isFolder);
                             bool removed = false;
                             try
                             {
@@ -223,7 +223,7 @@ namespace RalvoRio
                                 while (folderItem == null)
                                 {
                                     tries++;
-                                    folderItem = this.FITEM_OP.OP_Fitem_Get(path, isFolder);
+                                    folderItem = this.FITEM_OP.OP_Fitem_Get(path, !isFolder);
                                     if (folderItem != null || tries > maxRetries)
                                     {
                                         break;
@@ -385,6 +385,7 @@ namespace RalvoRio
                                         // folder's own entry is removed.
                                         this.FITEM_OP.ClearSubItemListByPath(path);
                                         this.FITEM_OP.OP_Fitem_Remove(path);
+                                        JustDeleteH.Add_DeleteEvent(path, true);
                                         e.ResultCode = 0;
                                     }
                                     else
@@ -582,6 +583,7 @@ namespace RalvoRio
                                         // ResultCode is not set to 0.
                                         this.freeSpace += fileItem.size;
                                         this.FITEM_OP.OP_Fitem_Remove(fileName);
+                                        JustDeleteH.Add_DeleteEvent(fileName, false);
                                         e.ResultCode = 0;
                                     }
                                     catch (Exception ex)
