@@ -80,6 +80,7 @@ namespace StorageService
             lock (Gate)
             {
                 Reload();
+                if (cfg.Fails.TryGetValue(cmd, out Fail fail) && fail.Left-- > 0) return Reply(Status(cmd, fail.Status));
                 if (area == "rest") return Rest(req, cmd);
                 if (!SignatureOk(req)) return new Response(401, "bad signature", "text/plain");
                 if (area == "webrelay") return WebRelay(req, cmd, extra);
@@ -314,6 +315,8 @@ namespace StorageService
             bool folder = Directory.Exists(path);
             FileSystemInfo i = folder ? new DirectoryInfo(path) : (FileSystemInfo)new FileInfo(path);
             string size = folder ? El("treesize", Size(path)) : El("size", Size(path)) + El("filesize", Size(path));
+            // A folder carries its owner's max file size as its limit on new files (-1: none).
+            if (folder) size += El("filesizelimit", Owner(path)?.MaxFileMiB > 0 ? Owner(path).MaxFile : -1);
             return Xml(folder ? "folder" : "file", El("id", IdOf(path)), El("uid", Owner(path)?.Name), El("display", B64(i.Name)),
                 El("isencrypted", 0), El("isharing", 0), size, Attribute(i), El("createdtime", i.CreationTimeUtc.ToString("yyyy-MM-dd HH:mm:ss.fff")));
         }

@@ -5,6 +5,7 @@
 //   publickey = YOUR_PUBLIC_PROGRAM_KEY_HERE
 //   privatekey = YOUR_PRIVATE_PROGRAM_KEY_HERE
 //   user = alice password=secret123 quota=1024 maxfilesize=100 [locked=yes] [status=22]
+//   fail = resumebinaryupload 4901 2    the next 2 calls of that command answer that status (1 when no count given)
 // quota and maxfilesize are MiB; status makes requesttoken and getinfo answer that status (20 expired, 22 reset).
 using System;
 using System.Collections.Generic;
@@ -21,11 +22,18 @@ namespace StorageService
         public long MaxFile => MaxFileMiB << 20;
     }
 
+    public class Fail
+    {
+        public string Status;
+        public int Left;
+    }
+
     public class Settings
     {
         public string Files;
         public bool RestBrowse;
         public List<string> Keys = new List<string>();
+        public Dictionary<string, Fail> Fails = new Dictionary<string, Fail>();
         public Dictionary<string, User> Users = new Dictionary<string, User>(StringComparer.OrdinalIgnoreCase);
 
         public static Settings Load(string path)
@@ -40,6 +48,11 @@ namespace StorageService
                 if (key == "files") s.Files = value;
                 else if (key == "restbrowse") s.RestBrowse = value.ToLowerInvariant() == "on" || value.ToLowerInvariant() == "yes";
                 else if (key == "publickey" || key == "privatekey") s.Keys.Add(value);
+                else if (key == "fail")
+                {
+                    string[] f = value.Split(new[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries);
+                    s.Fails[f[0]] = new Fail { Status = f[1], Left = f.Length > 2 ? int.Parse(f[2]) : 1 };
+                }
                 else if (key == "user")
                 {
                     string[] parts = value.Split(new[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries);

@@ -75,6 +75,8 @@ namespace RalvoRio
 					userToken = Form1.tokenReturn.token;
 				}
 				bool isFile = false;
+				// Parents first, so that the type check below sees the item of a path not yet listed.
+				this.LoopBrowseParentFolderInfo(e.FileName, userName, userToken, 0);
 				try
 				{
 					Form1.OP_FItem.OP_FitemType itemType = this.FITEM_OP.OP_Fitem_Type(e.FileName);
@@ -92,7 +94,6 @@ namespace RalvoRio
 				}
 				try
 				{
-					this.LoopBrowseParentFolderInfo(e.FileName, userName, userToken, 0);
 					Form1.itemStorage item = this.FITEM_OP.OP_Fitem_Get(e.FileName, isFile);
 					int retry = 0;
 					while (item == null)
