@@ -13,7 +13,7 @@ namespace RemoteDrive.Tests
     /// The drive program started as the manager starts it (mono RalvoRio.exe, MONO_IOMAP=all) against the storage
     /// service stand-in; the CBFS stand-in prints its mounting points and plays the OS from standard input.
     /// </summary>
-    public sealed class RalvoRioStartTests : IDisposable
+    public sealed partial class RalvoRioStartTests : IDisposable
     {
         const string Exe = "RalvoRio.exe";
         readonly Sandbox box = new Sandbox();
