@@ -84,6 +84,7 @@ namespace StorageService
             lock (Gate)
             {
                 Reload();
+                if (cfg.Fails.TryGetValue(cmd, out Fail fail) && fail.Left-- > 0) return Reply(Status(cmd, fail.Status));
                 if (area == "rest") return Rest(req, cmd);
                 if (cmd == "captcha") return Captcha(req.Query["validateid"]);
                 if (!SignatureOk(req)) return new Response(401, "bad signature", "text/plain");
@@ -359,6 +360,8 @@ namespace StorageService
             bool folder = Directory.Exists(path);
             FileSystemInfo i = folder ? new DirectoryInfo(path) : (FileSystemInfo)new FileInfo(path);
             string size = folder ? El("treesize", Size(path)) : El("size", Size(path)) + El("filesize", Size(path));
+            // A folder carries its owner's max file size as its limit on new files (-1: none).
+            if (folder) size += El("filesizelimit", Owner(path)?.MaxFileMiB > 0 ? Owner(path).MaxFile : -1);
             return Xml(folder ? "folder" : "file", El("id", IdOf(path)), El("uid", Owner(path)?.Name), El("display", B64(i.Name)),
                 El("isencrypted", 0), El("isharing", 0), size, Attribute(i), El("createdtime", i.CreationTimeUtc.ToString("yyyy-MM-dd HH:mm:ss.fff")));
         }
@@ -587,7 +590,7 @@ namespace StorageService
                     + ",\"hasChildren\":" + (folder && Directory.EnumerateFileSystemEntries(path).Any() ? 1 : 0)
                     + ",\"treesize\":" + (folder ? size : 0) + ",\"filesize\":" + (folder ? 0 : size)
                     + ",\"createdTimestampMillis\":" + Unix(i.CreationTimeUtc) * 1000 + ",\"lastModifiedTimestampMillis\":" + Unix(i.LastWriteTimeUtc) * 1000
-                    + ",\"contributor\":" + J(Owner(path)?.Name) + ",\"entityMode\":{\"contributor\":0,\"teamMember\":0}"
+                    + ",\"contributor\":" + J(Owner(path)?.Name) + ",\"entityMode\":{\"contributor\":31,\"teamMember\":31}" // 31: download, create, read, write, delete
                     + ",\"isShared\":0,\"nonmemberPrivilege\":0,\"isOrigDeleted\":0}";
             });
             string folderId = long.TryParse(parent, out _) ? parent : IdOf(dir);

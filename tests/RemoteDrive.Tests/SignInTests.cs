@@ -22,11 +22,8 @@ namespace RemoteDrive.Tests
     /// </summary>
     public sealed class SignInTests
     {
-        internal static bool InChild;
-
         public static int Main(string[] args)
         {
-            InChild = true;
             int code = 0;
             try
             {
