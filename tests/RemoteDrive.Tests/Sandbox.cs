@@ -18,7 +18,7 @@ namespace RemoteDrive.Tests
         {
             // Mono reads $HOME and MONO_REGISTRY_PATH once at start, and a registry root once used keeps its folder.
             // (This assembly started as a program is a SignInTests child: its sandbox HOME is shared with the drive programs.)
-            if (Assembly.GetEntryAssembly() == typeof(Sandbox).Assembly)
+            if (Path.GetFileName(Environment.GetCommandLineArgs()[0]) == Path.GetFileName(typeof(Sandbox).Assembly.Location))
                 return;
             Type keys = typeof(object).Assembly.GetType("Microsoft.Win32.KeyHandler");
             keys.GetField("user_store", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, Path.Combine(InProcess, "user"));
