@@ -17,8 +17,8 @@ namespace RemoteDrive.Tests
         internal static void IsolateThisProcess()
         {
             // Mono reads $HOME and MONO_REGISTRY_PATH once at start, and a registry root once used keeps its folder.
-            // (This assembly started as a program is a SignInTests child: its sandbox HOME is shared with the drive programs.)
-            if (Path.GetFileName(Environment.GetCommandLineArgs()[0]) == Path.GetFileName(typeof(Sandbox).Assembly.Location))
+            // (A SignInTests child keeps its sandbox HOME, which the drive programs it starts share.)
+            if (Environment.GetEnvironmentVariable("RDTEST_CHILD") != null)
                 return;
             Type keys = typeof(object).Assembly.GetType("Microsoft.Win32.KeyHandler");
             keys.GetField("user_store", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, Path.Combine(InProcess, "user"));

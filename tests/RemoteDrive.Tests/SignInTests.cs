@@ -29,6 +29,7 @@ namespace RemoteDrive.Tests
             {
                 using (var t = args[3] == "/s" ? new ManagerTests(f => f.IsHandleCreated) : new ManagerTests())
                     typeof(ManagerTests).GetMethod(args[0], BindingFlags.NonPublic | BindingFlags.Instance).Invoke(t, new object[] { args });
+                Console.WriteLine("@job done");
             }
             catch (Exception e)
             {
@@ -54,6 +55,7 @@ namespace RemoteDrive.Tests
             var closed = new ManualResetEventSlim();
             using (var p = new Process { StartInfo = box.StartInfo(Path.Combine(bin, "RemoteDrive.Tests.exe"), job, server.Url, server.SettingsFile, arg) })
             {
+                p.StartInfo.EnvironmentVariables["RDTEST_CHILD"] = "1";
                 p.OutputDataReceived += (s, e) =>
                 {
                     if (e.Data == null) { closed.Set(); return; }
@@ -70,7 +72,7 @@ namespace RemoteDrive.Tests
                     try { if (File.ReadAllText(Path.Combine(dir, "cmdline")).Contains(bin)) Process.GetProcessById(int.Parse(Path.GetFileName(dir))).Kill(); } catch (Exception) { }
                 lock (output)
                 {
-                    Assert.True(exited && p.ExitCode == 0, output.ToString());
+                    Assert.True(exited && p.ExitCode == 0 && output.ToString().Contains("@job done"), output.ToString());
                     Assert.True(drivesEnded, "a drive program did not end\n" + output);
                     return output.ToString();
                 }
