@@ -225,11 +225,14 @@ namespace RemoteDrive.Tests
         {
             SignIn("alice", "secret123");
             Assert.Equal("The user id or password is incorrect.", Answer(DialogResult.OK));
-            Wait(() => On(() => Control<Panel>("panel508").Visible && Control<PictureBox>("pictureBox508").Image != null) ? "" : null);
+            // the panel is ready once the image is loaded and the validate id kept in its Tag
+            Func<string> validateId = () => On(() => Control<Panel>("panel508").Visible ? (string)Control<PictureBox>("pictureBox508").Tag : null);
+            string first = Wait(() => string.IsNullOrEmpty(validateId()) ? null : validateId());
             Assert.Equal(230, On(() => Control<PictureBox>("pictureBox508").Image.Width));
             On(() => Control<TextBox>("textBox508").Text = "000000");
             SignIn("alice", "secret123");
             Assert.Equal("The verification code is incorrect.", Answer(DialogResult.OK));
+            Wait(() => validateId() != first ? "" : null);
             On(() => Control<TextBox>("textBox508").Text = "428913");
             SignIn("alice", "secret123");
             WaitOut("mounted at X:");
