@@ -139,6 +139,17 @@ namespace RemoteDrive.Tests
             Start(SettingsFile());
             WaitFor("CBFS stand-in: mounted at R:");
             Thread.Sleep(1500);
+            WriteManagerToken();
+            int tokens = server.Output.Split(new[] { "/member/requesttoken/" }, StringSplitOptions.None).Length;
+            drive.StandardInput.WriteLine("ls \\");
+            WaitFor("MySyncFolder");
+            Assert.Contains("InfoRelay status 2 from", Log());
+            Assert.Equal(tokens + 1, server.Output.Split(new[] { "/member/requesttoken/" }, StringSplitOptions.None).Length);
+        }
+
+        /// <summary>Writes a token to the registry as the manager does; this one is unknown to the server.</summary>
+        void WriteManagerToken()
+        {
             // The manager stores TK encrypted with the user key PCID (MachineGuid "" under Mono); this one is unknown
             // to the server, so the next request answers status 2.
             string pcid = BitConverter.ToString(SHA1.Create().ComputeHash(Encoding.UTF8.GetBytes(Environment.UserName))).Replace("-", "").Substring(0, 16);
@@ -150,11 +161,19 @@ namespace RemoteDrive.Tests
             File.WriteAllText(Path.Combine(key, "values.xml"), "<values><value name=\"TK\" type=\"string\">" + tk + "</value><value name=\"IR\" type=\"string\">https://"
                 + server.Host + "</value><value name=\"SG\" type=\"string\">" + server.Url + "</value></values>");
             for (int i = 0; i < 100 && Log().IndexOf("Reg StatsChanged infoRelayURL", StringComparison.Ordinal) < 0; i++) Thread.Sleep(100);
-            int tokens = server.Output.Split(new[] { "/member/requesttoken/" }, StringSplitOptions.None).Length;
+        }
+
+        [Fact]
+        public void FolderListingAnsweredWithStatus2_RenewsTheTokenAndListsAgain()
+        {
+            Start(SettingsFile());
+            WaitFor("CBFS stand-in: mounted at R:");
             drive.StandardInput.WriteLine("ls \\");
             WaitFor("MySyncFolder");
-            Assert.Contains("InfoRelay status 2 from", Log());
-            Assert.Equal(tokens + 1, server.Output.Split(new[] { "/member/requesttoken/" }, StringSplitOptions.None).Length);
+            File.WriteAllText(Path.Combine(server.FilesFolder, "alice", "MySyncFolder", "seen.txt"), "x");
+            WriteManagerToken();
+            drive.StandardInput.WriteLine("ls \\MySyncFolder");
+            WaitFor("seen.txt");
         }
 
         [Fact]

@@ -569,7 +569,9 @@ public partial class Form1 : Form
 							if (browseResult.IndexOf("<status>2</status>") != -1 || restResult?.status == "2")
 							{
 								log.writeLog2(" CbFsEnumerateDirectory folderBrowse status 2");
+								bool sharedToken = userToken == tokenReturn.token;
 								Status2Handle(browseUserId);
+								if (sharedToken) userToken = tokenReturn.token;
 								string retryPriv = "FF";
 								long retryLimit = -1L;
 								if (itemStorage != null)
