@@ -120,6 +120,8 @@ namespace Remote_Drive_Manager
             showOPENIDLogin = Ini("showOPENID", "false").ToLower() == "true";
             issslpass = Ini("PassSSL", "false").ToLower() == "true";
             ReflahsTickMode = Ini("ticketmode", "false").ToLower() == "true";
+            if (ReflahsTickMode)
+                Program.ClientProfile.servicegw = TokenHandler.RegSG; // the gateway the stored refresh ticket belongs to
             isAddDomain = Ini("isAddDomain", isAddDomain);
             AddDomain = Ini("AddDomain", AddDomain);
             visMySyncFolder = Ini("MySyncFolder", "true");

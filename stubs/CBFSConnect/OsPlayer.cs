@@ -1,5 +1,6 @@
 // Stand-in for the CBFS Connect library: plays the OS on a mounted drive. Once the first mounting point is added, a
-// background thread reads one command a line from standard input (until its end, or until the drive is unmounted)
+// background thread raises the volume queries Windows makes for a new drive (label, id, size; nothing printed), then
+// reads one command a line from standard input (until its end, or until the drive is unmounted)
 // and raises the event sequence Windows would raise for it, on unmanaged buffers, printing what comes back.
 // Paths on the drive are in Windows form (\folder\file.txt); '/' is read as '\'; quote an argument with spaces.
 //
@@ -44,6 +45,9 @@ namespace callback.CBFSConnect
             if (player != null) return;
             player = new Thread(() =>
             {
+                // Windows asks a new drive for its label, id and size as soon as it appears; what they answer is not shown.
+                try { Call(new CbfsGetVolumeLabelEventArgs()); Call(new CbfsGetVolumeIdEventArgs()); Call(new CbfsGetVolumeSizeEventArgs()); }
+                catch (OsError) { }
                 string line;
                 while ((line = Console.In.ReadLine()) != null && mediaMounted && MountingPoints.Count > 0)
                 {

@@ -129,6 +129,27 @@ namespace RemoteDrive.Tests
         }
 
         [Fact]
+        public void TicketModeSignsInAtTheNextStartByTheStoredRefreshTicket()
+        {
+            using (var box = new Sandbox())
+            using (var server = new StorageServer(box))
+            {
+                Child(box, server, "AutoMountStored", "ticketmode=true\n");
+                // the stored password no longer signs in: only the refresh ticket can
+                File.WriteAllText(server.SettingsFile, StorageServer.DefaultSettings.Replace("secret123", "changed"));
+                Child(box, server, "AutoStart", "", "/s");
+            }
+        }
+
+        [Fact]
+        public void TicketModeDriveWritesAFile()
+        {
+            using (var box = new Sandbox())
+            using (var server = new StorageServer(box))
+                Child(box, server, "TicketModeWrite", "ticketmode=true\n");
+        }
+
+        [Fact]
         public void AccountCheckLogsOutWhenThePasswordHasExpired()
         {
             using (var box = new Sandbox())
@@ -267,6 +288,18 @@ namespace RemoteDrive.Tests
             Wait(() => (string)Call("GetRegistryKey", "TK") != tk ? "" : null);
             Thread.Sleep(2000); // the drive program reads the key once a second
             List("\\MySyncFolder", "renewed");
+            ExitFromTray();
+        }
+
+        void TicketModeWrite(string[] args)
+        {
+            SignIn("alice", "secret123");
+            WaitOut("mounted at X:");
+            string local = Path.Combine(Path.GetDirectoryName(Out), "a.txt");
+            File.WriteAllText(local, "hello!");
+            Drive("put " + local + " \\MySyncFolder\\a.txt");
+            WaitOut("written 6\nok");
+            Assert.Equal("hello!", File.ReadAllText(Stored(args, "MySyncFolder/a.txt")));
             ExitFromTray();
         }
 
