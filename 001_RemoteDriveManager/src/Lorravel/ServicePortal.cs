@@ -303,19 +303,19 @@ namespace Remote_Drive_Manager.Lorravel
                     return false;
                 }
 
-                // Values are appended as given. A null field appends nothing and yields an empty
+                // Values are XML-escaped. A null field appends nothing and yields an empty
                 // element.
                 postdata_str.Append("<applymerchandise><userid>");
-                postdata_str.Append(userID);
+                postdata_str.Append(System.Security.SecurityElement.Escape(userID));
                 postdata_str.Append("</userid>");
                 postdata_str.Append("<merchandisename>");
-                postdata_str.Append(merchandise.merchandisename);
+                postdata_str.Append(System.Security.SecurityElement.Escape(merchandise.merchandisename));
                 postdata_str.Append("</merchandisename>");
                 postdata_str.Append("<merchandisedisplayname>");
-                postdata_str.Append(merchandise.merchandisedisplayname);
+                postdata_str.Append(System.Security.SecurityElement.Escape(merchandise.merchandisedisplayname));
                 postdata_str.Append("</merchandisedisplayname>");
                 postdata_str.Append("<remark>");
-                postdata_str.Append(merchandise.remark);
+                postdata_str.Append(System.Security.SecurityElement.Escape(merchandise.remark));
                 postdata_str.Append("</remark>");
                 // One merchandisetrait element is written per entry, in list order. name, type,
                 // displayname, quantity, unit and begintime are always written, empty or not.
@@ -325,24 +325,24 @@ namespace Remote_Drive_Manager.Lorravel
                         for (int i = 0; i <= merchandise.dinosaurs.Count - 1; i++)
                         {
                             postdata_str.Append("<merchandisetrait><name>");
-                            postdata_str.Append(merchandise.dinosaurs[i].name);
+                            postdata_str.Append(System.Security.SecurityElement.Escape(merchandise.dinosaurs[i].name));
                             postdata_str.Append("</name><type>");
-                            postdata_str.Append(merchandise.dinosaurs[i].type);
+                            postdata_str.Append(System.Security.SecurityElement.Escape(merchandise.dinosaurs[i].type));
                             postdata_str.Append("</type><displayname>");
-                            postdata_str.Append(merchandise.dinosaurs[i].displayname);
+                            postdata_str.Append(System.Security.SecurityElement.Escape(merchandise.dinosaurs[i].displayname));
                             postdata_str.Append("</displayname><quantity>");
-                            postdata_str.Append(merchandise.dinosaurs[i].quantity);
+                            postdata_str.Append(System.Security.SecurityElement.Escape(merchandise.dinosaurs[i].quantity));
                             postdata_str.Append("</quantity><unit>");
-                            postdata_str.Append(merchandise.dinosaurs[i].unit);
+                            postdata_str.Append(System.Security.SecurityElement.Escape(merchandise.dinosaurs[i].unit));
                             postdata_str.Append("</unit><begintime>");
-                            postdata_str.Append(merchandise.dinosaurs[i].begintime);
+                            postdata_str.Append(System.Security.SecurityElement.Escape(merchandise.dinosaurs[i].begintime));
                             postdata_str.Append("</begintime>");
                             // endtime is left out entirely when null or empty rather than sent as
                             // an empty element.
                             if (!string.IsNullOrEmpty(merchandise.dinosaurs[i].endtime))
                             {
                                 postdata_str.Append("<endtime>");
-                                postdata_str.Append(merchandise.dinosaurs[i].endtime);
+                                postdata_str.Append(System.Security.SecurityElement.Escape(merchandise.dinosaurs[i].endtime));
                                 postdata_str.Append("</endtime>");
                             }
 
