@@ -369,6 +369,7 @@ namespace Remote_Drive_Manager
 				Program.log.WriteLog("bt1 click error!!");
 				Program.log.WriteLog(ex.ToString());
 				isaloginok = false;
+				result = false;
 			}
 			if (result)
 			{
@@ -611,6 +612,7 @@ namespace Remote_Drive_Manager
 								MessageBox.Show((IWin32Window)this, Strings.Strings.errorhint_server_connection_fail, FormTitle);
 							}
 							Program.log.WriteLog(Strings.Strings.errorhint_server_connection_fail);
+							result.loginOK = false;
 						}
 					}
 					else
