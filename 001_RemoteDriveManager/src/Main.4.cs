@@ -498,7 +498,7 @@ namespace Remote_Drive_Manager
 
                 catch
                 {
-
+                    BFT.ShowInMinFlag = 999;
                 }
 
 
