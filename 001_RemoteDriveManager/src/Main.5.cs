@@ -18,9 +18,16 @@ public partial class Main : Form
 		}
 		try
 		{
-			// An exception here skips every clearing step below it.
-			string text = API.ApiProxy.releaseToken(Program.ClientProfile, inSAPIData);
-			Program.log.WriteLog("releaseToken: " + text);
+			// A failure here is logged and the clearing steps below still run.
+			try
+			{
+				string text = API.ApiProxy.releaseToken(Program.ClientProfile, inSAPIData);
+				Program.log.WriteLog("releaseToken: " + text);
+			}
+			catch (System.Exception ex)
+			{
+				Program.log.WriteLog("releaseToken: " + ex.Message);
+			}
 			SetRegistryKey("USID", "");
 			SetRegistryKey("USPD", "");
 			SetRegistryKey("SGR", "");
