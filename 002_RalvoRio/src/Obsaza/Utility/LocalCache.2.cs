@@ -33,7 +33,10 @@ namespace Obsaza.Utility
             WR = inWR;
 
             if (!string.IsNullOrEmpty(indataProgramPath))
+            {
                 dataProgramPath = indataProgramPath;
+                NewLocalCacheFolder = dataProgramPath + "LocalCache" + Path.DirectorySeparatorChar;
+            }
 
             //判斷路徑
             try
