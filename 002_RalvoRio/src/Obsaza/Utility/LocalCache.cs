@@ -38,6 +38,7 @@ namespace Obsaza.Utility
             if (!String.IsNullOrEmpty(indataProgramPath))
             {
                 dataProgramPath = indataProgramPath;
+                NewLocalCacheFolder = dataProgramPath + "LocalCache" + System.IO.Path.DirectorySeparatorChar;
             }
 
             try
