@@ -209,6 +209,7 @@ namespace Obsaza.Utility
         public static string BinaryEncrypt(byte[] bytIn, bool UseSystemKey)
         {
             byte[] bytOut = new byte[bytIn.Length];
+            bytIn = (byte[])bytIn.Clone();
             byte[] bytKey = new byte[System.Text.Encoding.UTF8.GetBytes(ECKey).Length];
 
             try
@@ -224,8 +225,7 @@ namespace Obsaza.Utility
                     bytKey = System.Text.Encoding.UTF8.GetBytes(ECKUey);
                 }
 
-                // Unless EncryptData reassigns bytIn, the clearing below writes zeros into the
-                // caller's own array.
+                // bytIn is a local copy, so the clearing below leaves the caller's array intact.
                 bytOut = a1c.EncryptData(ref bytIn, ref bytKey, EnB, EnK);
 
                 string strEncoding = Convert.ToBase64String(bytOut, 0, bytOut.Length);
