@@ -172,7 +172,11 @@ public class WebRelay {
                                         } while (bytesread > 0);
                                     } else {
                                         retryFlag = true;
-                                        break;
+                                        noOflCheck++;
+                                        if (noOflCheck > commandReadMaxRetry) {
+                                            break;
+                                        }
+                                        Thread.Sleep(1000);
                                     }
                                 }
                             } else {
@@ -191,9 +195,9 @@ public class WebRelay {
                         retryFlag = true;
                     }
                     webRequest = null;
-                } catch (WebException exception) {
+                } catch (Exception exception) {
                     retryFlag = true;
-                    // Only WebException attempts count toward the limit. With commandReadMaxRetry
+                    // Every attempt that throws counts toward the limit. With commandReadMaxRetry
                     // = 3, the fourth failure ends the loop, after three one-second pauses.
                     noOflCheck++;
                     log.writeLog2("TempFileReadFromDirectdownload retry " + Convert.ToString(noOflCheck - 1) + ": exception 2:" + exception.Message + "\n" + exception.StackTrace, true);
@@ -206,11 +210,11 @@ public class WebRelay {
         } catch (Exception ex1) {
             log.writeLog2("TempFileReadFromDirectdownload : exception :" + ex1.Message + "\n" + ex1.StackTrace, true);
         }
-        // Logs True only when exactly Size bytes arrived. The file below is written with whatever
-        // was received.
+        // Logs True only when exactly Size bytes arrived. The file below is written only when all
+        // Size bytes were received.
         log.writeLog2("TempFileReadFromDirectdownload end: " + (bytesProcessed == Size).ToString(), false);
         string RES = "";
-        if (bytesProcessed >= 0) {
+        if (bytesProcessed == Size) {
             try {
                 RES = localFilename;
                 // The file is deleted and recreated so it holds only this segment's bytes.
