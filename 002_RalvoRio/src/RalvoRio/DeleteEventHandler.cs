@@ -41,11 +41,13 @@ namespace RalvoRio {
             Finfo.FID = FID;
             Finfo.UserID = inUser;
             Finfo.isGW = isGW;
-            inDeleteEvent.Add(GetIndex(), Finfo);
-            // Deleting a folder covers everything under it, so queued entries below it are
-            // dropped. Adding "c:\a\" removes "c:\a\b.txt" but keeps "c:\a\" itself.
-            ClearChildDeleteEvent(path2, isFolder);
-            StartSendThread();
+            lock (inDeleteEvent) {
+                inDeleteEvent.Add(GetIndex(), Finfo);
+                // Deleting a folder covers everything under it, so queued entries below it are
+                // dropped. Adding "c:\a\" removes "c:\a\b.txt" but keeps "c:\a\" itself.
+                ClearChildDeleteEvent(path2, isFolder);
+                StartSendThread();
+            }
         }
         private void StartSendThread() {
             // CheckFlag allows only one sender thread. The thread clears it once the queue is
@@ -57,10 +59,15 @@ namespace RalvoRio {
             }
         }
         private void BackgroundTask() {
-            while (inDeleteEvent.Count > 0) {
+            while (true) {
+                lock (inDeleteEvent) {
+                    if (inDeleteEvent.Count == 0) {
+                        CheckFlag = false;
+                        return;
+                    }
+                }
                 SendFirstEvent();
             }
-            CheckFlag = false;
         }
         private void ClearChildDeleteEvent(string path, bool isFolder) {
             if (isFolder) {
@@ -94,19 +101,29 @@ namespace RalvoRio {
             }
         }
         private void SendDeleteEvent(long key) {
-            FINFO Finfo = inDeleteEvent[key];
+            FINFO Finfo;
+            lock (inDeleteEvent) {
+                if (inDeleteEvent.TryGetValue(key, out Finfo) == false) {
+                    return;
+                }
+            }
             string value = inIR.API_DeleteFitem(Finfo.UserID, Finfo.FID, Finfo.isFolder, Finfo.isGW);
             // A "999" reply gets exactly one more attempt. The entry is removed whatever the
             // outcome, so a failed delete is not queued again.
             if (value == "999") {
                 value = inIR.API_DeleteFitem(Finfo.UserID, Finfo.FID, Finfo.isFolder, Finfo.isGW);
             }
-            inDeleteEvent.Remove(key);
+            lock (inDeleteEvent) {
+                inDeleteEvent.Remove(key);
+            }
         }
         public void SendFirstEvent() {
             // SortedList keys ascend, so the first entry is the lowest index, the oldest queued
             // delete.
-            long key = System.Linq.Enumerable.First(inDeleteEvent).Key;
+            long key;
+            lock (inDeleteEvent) {
+                key = System.Linq.Enumerable.First(inDeleteEvent).Key;
+            }
             SendDeleteEvent(key);
         }
     }
