@@ -322,7 +322,7 @@ namespace RalvoRio {
         ServicePointManager.Expect100Continue = false;
         string myProxy = "http://" + tmp_proxyUrl + ":" + tmp_proxyPort + "/";
         WebClientproxy = new WebProxy(myProxy);
-        if (tmp_proxyUID.Length > 0) {
+        if (!string.IsNullOrEmpty(tmp_proxyUID)) {
           NetworkCredential MyCredentials = new NetworkCredential(tmp_proxyUID, tmp_proxyPassword);
           if (domainString.Length > 0)
             MyCredentials.Domain = domainString;
@@ -585,6 +585,7 @@ namespace RalvoRio {
     /// response body, or "" on any exception.
     /// </summary>
     public string UploadFileEx(string uploadfile, string url, string fileFormName, string fileName, string contenttype, NameValueCollection querystring, CookieContainer cookies, bool zeroByte) {
+      FileStream fileStream = null;
       try {
         if (stringDebug > 2) {
           log.writeLog2("UploadFileEx url:" + url, false);
@@ -664,7 +665,7 @@ namespace RalvoRio {
           ServicePointManager.Expect100Continue = false;
           string myProxy = "http://" + tmp_proxyUrl + ":" + tmp_proxyPort + "/";
           myWebProxy = new WebProxy(myProxy);
-          if (tmp_proxyUID.Length > 0) {
+          if (!string.IsNullOrEmpty(tmp_proxyUID)) {
             NetworkCredential MyCredentials = new NetworkCredential(tmp_proxyUID, tmp_proxyPassword);
             if (domainString.Length > 0)
               MyCredentials.Domain = domainString;
@@ -734,7 +735,6 @@ namespace RalvoRio {
         // The length uses the byte count, not the string length.
         byte[] postHeaderBytes = Encoding.UTF8.GetBytes(postHeader);
         byte[] boundaryBytes = Encoding.ASCII.GetBytes("\r\n--" + boundary + "\r\n");
-        FileStream fileStream = null;
         // A null or empty path forces a body with no file content, whatever zeroByte was.
         if (string.IsNullOrEmpty(uploadfile))
           zeroByte = true;
@@ -765,6 +765,7 @@ namespace RalvoRio {
           }
         }
         requestStream.Write(boundaryBytes, 0, boundaryBytes.Length);
+        requestStream.Close();
         HttpWebResponse httpWebResponse = (HttpWebResponse)myHttpWebRequest.GetResponse();
         StreamReader httpStreamReader = new StreamReader(httpWebResponse.GetResponseStream());
         if (!zeroByte) {
@@ -774,12 +775,16 @@ namespace RalvoRio {
         LorraVelKey = null;
         string responseString = "";
         responseString = httpStreamReader.ReadToEnd();
+        httpStreamReader.Close();
+        httpWebResponse.Close();
         Status995PopMsg(responseString);
         return responseString;
       } catch (Exception exceptionData) {
         if (stringDebug > 0) {
           log.writeLog2("uploadfileex web error:" + exceptionData.Message + "\n" + exceptionData.StackTrace, true);
         }
+        if (fileStream != null)
+          fileStream.Close();
         return "";
       }
     }
@@ -905,7 +910,10 @@ namespace RalvoRio {
           } catch { 
           }
         }
-        // Parsing here is not guarded. A reply without create or id throws to the caller.
+        // A reply that still is not status 0 gives "". Parsing here is not guarded, so a status 0
+        // reply without an id throws to the caller.
+        if (tmp_createrequest_status != "0")
+          return "";
         myXDocument.LoadXml(szdReceiveResponse);
         myXnodelists = myXDocument.SelectNodes("create");
         if (myXnodelists.Item(0).SelectNodes("scrip").Count>0) {
