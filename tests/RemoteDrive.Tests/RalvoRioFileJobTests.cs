@@ -91,11 +91,14 @@ namespace RemoteDrive.Tests
         [Fact]
         public void MakeFolder_AndWriteIntoIt()
         {
-            Mount();
+            Mount("4901retrynot=<220>\n");
             Assert.Equal("ok\n", Do(@"mkdir \MySyncFolder\docs"));
             Assert.True(Directory.Exists(Path.Combine(Sync, "docs")));
             Assert.Equal("written 2\nok\n", Do(@"put " + Local("a.txt", "hi") + @" \MySyncFolder\docs\a.txt"));
             Assert.Equal("hi", File.ReadAllText(Path.Combine(Sync, "docs", "a.txt")));
+            File.AppendAllText(server.SettingsFile, "fail = create 220 1\n");
+            Assert.Equal("error 29\n", Do(@"mkdir \MySyncFolder\refused"));
+            Assert.False(Directory.Exists(Path.Combine(Sync, "refused")));
         }
 
         [Fact]

@@ -2,6 +2,7 @@ using callback.CBFSConnect;
 using Obsaza.Utility;
 using RalvoRio;
 using Microsoft.Win32;
+using Microsoft.Win32.SafeHandles;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -64,9 +65,12 @@ namespace RalvoRio
 				{
 					try
 					{
-						WindowsIdentity winiden = new WindowsIdentity(new IntPtr(mCbFs.GetOriginatorToken()));
-						windownCF = winiden.Name;
-						winiden.Dispose();
+						using (SafeAccessTokenHandle originatorToken = new SafeAccessTokenHandle(new IntPtr(mCbFs.GetOriginatorToken())))
+						{
+							WindowsIdentity winiden = new WindowsIdentity(originatorToken.DangerousGetHandle());
+							windownCF = winiden.Name;
+							winiden.Dispose();
+						}
 					}
 					catch
 					{
@@ -145,7 +149,7 @@ namespace RalvoRio
 					{
 						try
 						{
-							if (e.DesiredAccess % 2L == 0)
+							if ((e.DesiredAccess & 2) != 0)
 							{
 								tempItem.OpenFileAccess_isWrite = true;
 							}
@@ -384,10 +388,11 @@ namespace RalvoRio
 							{
 							}
 						}
-						// Status 999 is logged, and the event ends without a result code.
+						// Status 999 is logged, and the event fails with ERROR_WRITE_FAULT.
 						if (sPage.IndexOf("<status>999</status>") != -1)
 						{
 							log.writeLog2("OnCreateDirectory http return error :" + sPage, false);
+							e.ResultCode = ERROR_WRITE_FAULT;
 							return;
 						}
 						if (stringDebug > 3)
@@ -451,7 +456,7 @@ namespace RalvoRio
 								tempItemP.lastFolderBrowseTime = 0;
 								try
 								{
-									if (e.DesiredAccess % 2L == 0)
+									if ((e.DesiredAccess & 2) != 0)
 									{
 										tempItemP.OpenFileAccess_isWrite = true;
 									}
@@ -485,9 +490,11 @@ namespace RalvoRio
 							log.writeLog2("CreateDirectory OK: " + expectedPath + " UID:" + tempItem.userId, false);
 							return;
 						}
+						e.ResultCode = ERROR_WRITE_FAULT;
 					}
 					catch
 					{
+						e.ResultCode = ERROR_WRITE_FAULT;
 						return;
 					}
 				}
@@ -802,9 +809,12 @@ namespace RalvoRio
 				{
 					try
 					{
-						WindowsIdentity winiden = new WindowsIdentity(new IntPtr(mCbFs.GetOriginatorToken()));
-						inUID = winiden.Name;
-						winiden.Dispose();
+						using (SafeAccessTokenHandle originatorToken = new SafeAccessTokenHandle(new IntPtr(mCbFs.GetOriginatorToken())))
+						{
+							WindowsIdentity winiden = new WindowsIdentity(originatorToken.DangerousGetHandle());
+							inUID = winiden.Name;
+							winiden.Dispose();
+						}
 					}
 					catch
 					{
