@@ -354,9 +354,11 @@ namespace RalvoRio
 
                 if (Use_New_ServerAPI)
                 {
-                    // This close-time lookup uses only the true variant, unlike the fallback
-                    // above.
+                    // This close-time lookup tries the true variant first and falls back to the
+                    // false variant, like the lookup above.
                     itemStorage ExItem = FITEM_OP.OP_Fitem_Get(e.FileName, true);
+                    if (ExItem == null)
+                        ExItem = FITEM_OP.OP_Fitem_Get(e.FileName, false);
 
                     bool isCloseToApiUploadDown = false;
                     bool isFinishOK = false;
@@ -385,7 +387,7 @@ namespace RalvoRio
                             // Both flags are read from the context before napiStream is set to
                             // null below, so this order must stay.
                             isFinishOK = Ctx.napiStream.isApiFinishOK;
-                            isHadUploadLimitError = Ctx.HadUploadLimitError;
+                            isHadUploadLimitError = Ctx.HadUploadLimitError || napiStream.isApiUploadFail_ServerLimit == true;
 
                             Ctx.napiStream = null;
 
@@ -429,14 +431,15 @@ namespace RalvoRio
                         }
 
                         // 如果是新檔還沒寫入就要關檔
-                        if (isFinishOK == false && ExItem.isFileJustCreate == true)
+                        if (Ctx.OpenCount == 0 && isFinishOK == false && ExItem.isFileJustCreate == true)
                         {
                             API_DeleteFile(_t2, e.FileName, OP_UserToken, OP_UserID);
                         }
 
-                        // Cleared on every close, so a later close of the same item does not
+                        // Cleared on the last close, so a later close of the same item does not
                         // delete it again.
-                        ExItem.isFileJustCreate = false;
+                        if (Ctx.OpenCount == 0)
+                            ExItem.isFileJustCreate = false;
 
                         // Cloud file with 0KB has not upload to server, so delete item
                         if (isHadUploadLimitError == true && ExItem.size == 0)
