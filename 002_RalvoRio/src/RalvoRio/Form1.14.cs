@@ -345,8 +345,8 @@ namespace RalvoRio
                                         }
                                         Task.Delay(20).Wait();
                                     }
-                                    // Both checks look only at the last response. Ticket mode and
-                                    // status 2 return without setting ResultCode.
+                                    // Both checks look only at the last response. Ticket mode
+                                    // returns without setting ResultCode, and status 2 returns 19.
                                     if (this.commandTicketMode && this.CheckStatus2_XML(response))
                                     {
                                         return;
@@ -354,6 +354,7 @@ namespace RalvoRio
                                     if (response.IndexOf("<status>2</status>") != -1)
                                     {
                                         this.Status2Handle(userName);
+                                        e.ResultCode = 19;
                                         return;
                                     }
                                 }
@@ -364,7 +365,7 @@ namespace RalvoRio
                                 {
                                     // The response root must be remove. If it does not parse, or
                                     // the status node is missing, the catch swallows the error and
-                                    // ResultCode is left unset.
+                                    // ResultCode is set to 19 unless the folder was removed.
                                     responseXml.LoadXml(response);
                                     XmlNodeList removeNodes = responseXml.SelectNodes("remove");
                                     if (removeNodes.Item(0).SelectNodes("scrip").Count > 0)
@@ -398,6 +399,10 @@ namespace RalvoRio
                                     if (writeProtected)
                                     {
                                         throw ex;
+                                    }
+                                    if (!removed)
+                                    {
+                                        e.ResultCode = 19;
                                     }
                                 }
                                 // The folder branch always returns here, so the file code below
@@ -666,8 +671,8 @@ namespace RalvoRio
 
         /// <summary>
         /// Deletes one file without any rights check and with a single post, no retries. Returns 2
-        /// when the item is not found, 5 in ticket mode, 19 on status 245, 1 on an exception, and 0
-        /// otherwise, including after status 2.
+        /// when the item is not found, 5 in ticket mode, 19 on status 245 or a failed removal, 1 on
+        /// an exception, and 0 otherwise, including after status 2.
         /// </summary>
         private int API_DeleteFile(string file, string FileName, string userToken, string usern)
         {
@@ -872,6 +877,7 @@ namespace RalvoRio
                         }
                         else
                         {
+                            result = 19;
                             log.writeLog2("API_DeleteFile fail:" + response, false);
                         }
                     }
