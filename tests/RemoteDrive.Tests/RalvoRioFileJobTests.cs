@@ -131,6 +131,8 @@ namespace RemoteDrive.Tests
             Assert.True(Directory.Exists(Path.Combine(Sync, "to", "gone")));
             Assert.Matches(@"(?m)^f\t1\t128\t.*\tb.txt\nok", Do(@"ls \MySyncFolder\to"));
             foreach (string call in new[] { "/file/rename/", "/file/move/", "/folder/rename/", "/folder/move/" }) Assert.Equal(1, Requests("POST " + call));
+            Assert.Equal("ok\n", Do(@"mv \MySyncFolder\to\b.txt \MySyncFolder\c.txt"));
+            Assert.Equal("a", File.ReadAllText(Path.Combine(Sync, "c.txt")));
         }
 
         [Fact]

@@ -514,9 +514,8 @@ private void CbFsRenameOrMoveFile( object sender , callback.CBFSConnect.CbfsRena
 
                 Obsaza.Utility.log.writeLog2("CbFsRenameOrMoveFile isMove :" + isMove.ToString(), false);
 
-                // When both the parent and the name change, only this branch runs, and it returns
-                // before the rename branch. The move request carries the new parent id but no new
-                // name.
+                // When both the parent and the name change, this branch sends the move and, once
+                // the move succeeds, the rename branch below sends the new name.
                 if (isMove)
                 {
 
@@ -713,12 +712,13 @@ private void CbFsRenameOrMoveFile( object sender , callback.CBFSConnect.CbfsRena
                         
                 }
 
-                return;
+                if (!isRename || resultXmlNode.IndexOf("<status>0</status>") < 0)
+                    return;
 
             }
 
-                // Only the old parent's rights are checked because isMove is false here, so the
-                // old and new parents are the same folder.
+                // Only the old parent's rights are checked here. When isMove is set, both parents
+                // were already checked in the move branch.
                 if (isRename)
                 {
 
@@ -951,8 +951,10 @@ private void CbFsRenameOrMoveFile( object sender , callback.CBFSConnect.CbfsRena
 
 
 
-                // Only status 0 touches the cache. Other replies leave both the cache and
-                // ResultCode untouched in this branch.
+                // Only status 0 touches the cache. Status 225 maps to write protect, and every
+                // other reply maps to result code 1.
+                if (resultXmlNode.IndexOf("<status>0</status>") < 0)
+                    e.ResultCode = resultXmlNode.IndexOf("<status>225</status>") >= 0 ? ERROR_WRITE_PROTECT : 1;
                 if (resultXmlNode.IndexOf("<status>0</status>") >= 0)
                 {
                     itemStorage item = new itemStorage();
