@@ -257,7 +257,7 @@ namespace RalvoRio
 		public string makeAuthorizeString()
 		{
 			string signatureMethod = "HMAC-SHA1";
-			string timestamp = Convert.ToString(Form1.GetTimestamp(DateTime.Now));
+			string timestamp = Convert.ToString(Form1.GetTimestamp(DateTime.UtcNow));
 			string nonce = timestamp;
 			StringBuilder stringBuilder = new StringBuilder();
 			stringBuilder.Append("nonce=").Append(nonce).Append("&signature_method=").Append(signatureMethod).Append("&timestamp=").Append(timestamp);
@@ -354,7 +354,11 @@ namespace RalvoRio
 				if (success)
 				{
 					tokenUser = (Form1.TOKEN_USER)Marshal.PtrToStructure(buffer, typeof(Form1.TOKEN_USER));
-					SID = tokenUser.User.Sid;
+					SecurityIdentifier sidCopy = new SecurityIdentifier(tokenUser.User.Sid);
+					byte[] sidBytes = new byte[sidCopy.BinaryLength];
+					sidCopy.GetBinaryForm(sidBytes, 0);
+					SID = Marshal.AllocHGlobal(sidBytes.Length);
+					Marshal.Copy(sidBytes, 0, SID, sidBytes.Length);
 				}
 				result = success;
 			}
@@ -381,6 +385,7 @@ namespace RalvoRio
 				if (Form1.DumpUserInfo(handle, out sidPtr))
 				{
 					ConvertSidToStringSid(sidPtr, ref SID);
+					Marshal.FreeHGlobal(sidPtr);
 				}
 				processName = processById.ProcessName;
 			}
@@ -712,9 +717,9 @@ namespace RalvoRio
 					tripleDESCryptoServiceProvider.Mode = CipherMode.CBC;
 					tripleDESCryptoServiceProvider.Padding = PaddingMode.PKCS7;
 					CryptoStream cryptoStream = new CryptoStream(stream, tripleDESCryptoServiceProvider.CreateDecryptor(key, iv), CryptoStreamMode.Read);
-					byte[] array = new byte[data.Length];
-					cryptoStream.Read(array, 0, array.Length);
-					result = array;
+					MemoryStream plain = new MemoryStream();
+					cryptoStream.CopyTo(plain);
+					result = plain.ToArray();
 				}
 				catch (CryptographicException ex)
 				{
@@ -759,9 +764,9 @@ namespace RalvoRio
 					tripleDESCryptoServiceProvider.Mode = CipherMode.ECB;
 					tripleDESCryptoServiceProvider.Padding = PaddingMode.PKCS7;
 					CryptoStream cryptoStream = new CryptoStream(stream, tripleDESCryptoServiceProvider.CreateDecryptor(key, iv), CryptoStreamMode.Read);
-					byte[] array = new byte[data.Length];
-					cryptoStream.Read(array, 0, array.Length);
-					result = array;
+					MemoryStream plain = new MemoryStream();
+					cryptoStream.CopyTo(plain);
+					result = plain.ToArray();
 				}
 				catch (CryptographicException ex)
 				{
@@ -949,7 +954,7 @@ namespace RalvoRio
 						try
 						{
 							string folderKey = (string)folderKeyObject;
-							if (folderKey.ToLower(CultureInfo.InvariantCulture).StartsWith(FPath.ToLower(CultureInfo.InvariantCulture)))
+							if (folderKey.ToLower(CultureInfo.InvariantCulture) == FPath.ToLower(CultureInfo.InvariantCulture) || folderKey.ToLower(CultureInfo.InvariantCulture).StartsWith(FPath.ToLower(CultureInfo.InvariantCulture) + "\\"))
 							{
 								Form1.itemStorage folderItem = (Form1.itemStorage)this.itemList_DE_FO[folderKey];
 								string newFolderKey = folderKey;
@@ -973,7 +978,7 @@ namespace RalvoRio
 						try
 						{
 							string fileKey = (string)fileKeyObject;
-							if (fileKey.ToLower(CultureInfo.InvariantCulture).StartsWith(FPath.ToLower(CultureInfo.InvariantCulture)))
+							if (fileKey.ToLower(CultureInfo.InvariantCulture) == FPath.ToLower(CultureInfo.InvariantCulture) || fileKey.ToLower(CultureInfo.InvariantCulture).StartsWith(FPath.ToLower(CultureInfo.InvariantCulture) + "\\"))
 							{
 								Form1.itemStorage fileItem = (Form1.itemStorage)this.itemList_DE_FI[fileKey];
 								string newFileKey = fileKey;
