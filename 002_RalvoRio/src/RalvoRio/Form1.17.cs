@@ -424,10 +424,10 @@ namespace RalvoRio
                             try
                             {
                                 xDisplay = Obsaza.Utility.SimpleBase64.Decode(folderNodes.Item(ni).SelectNodes("display").Item(0).InnerText);
-                                // Expected paths are built as parent + decoded display and run
-                                // through OP_Fitem_PathFix, so they compare against the keys
-                                // OP_Fitem_Add stored.
-                                xPath = OP_Fitem_PathFix(inPathP + xDisplay);
+                                // Expected paths are built as parent + backslash + decoded display
+                                // and run through OP_Fitem_PathFix, so they compare against the
+                                // keys OP_Fitem_Add stored.
+                                xPath = OP_Fitem_PathFix(inPathP.TrimEnd('\\') + "\\" + xDisplay);
                                 if (!(fliders.Contains(xPath)))
                                 {
                                     fliders.Add(xPath);
@@ -444,7 +444,7 @@ namespace RalvoRio
                             try
                             {
                                 xDisplay = Obsaza.Utility.SimpleBase64.Decode(fileNodes.Item(ni).SelectNodes("display").Item(0).InnerText);
-                                xPath = OP_Fitem_PathFix(inPathP + xDisplay);
+                                xPath = OP_Fitem_PathFix(inPathP.TrimEnd('\\') + "\\" + xDisplay);
                                 if (!(files.Contains(xPath)))
                                 {
                                     files.Add(xPath);
@@ -539,9 +539,9 @@ namespace RalvoRio
             public PrivilegeRight GetRightFromPrivilege(string inPrivilege, string inUserId)
             {
                 PrivilegeRight Sreturn = new PrivilegeRight(true);
-                // A privilege of zero or one character leaves every right on. inPrivilege must not
+                // An empty privilege leaves every right on. inPrivilege must not
                 // be null, because this check sits outside the try.
-                if (inPrivilege.Length > 1)
+                if (inPrivilege.Length >= 1)
                 {
                     try
                     {
