@@ -126,6 +126,10 @@ public partial class Form1 : System.Windows.Forms.Form
                 return;
             }
             xmlNodeList = xmlDocument.SelectNodes("browse");
+            if (xmlNodeList == null || xmlNodeList.Count == 0)
+            {
+                return;
+            }
             if (xmlNodeList.Item(0).SelectNodes("scrip") != null && xmlNodeList.Item(0).SelectNodes("scrip").Count != 0)
             {
                 _ = xmlNodeList.Item(0).SelectNodes("scrip").Item(0).InnerText;
