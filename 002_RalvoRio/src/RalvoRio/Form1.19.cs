@@ -493,6 +493,8 @@ namespace RalvoRio
                 {
                     Thread.Sleep(1000);
                     tokenReturn = requestToken();
+                    if (!useIgw)
+                        postUploadURL = webRelayURL + "/webrelay/directupload/" + tokenReturn.token + "/?" + "&dis=" + sequenceID;
                     result = UploadFileEx(f, postUploadURL, "", Path.GetFileName(file), "", formParam, HTTPOKCookies, true);
                 }
                 xmldom.LoadXml(result);
