@@ -64,8 +64,10 @@ namespace RalvoRio
                             requestTokenReturn = this.requestToken("");
                             if (!string.IsNullOrEmpty(requestTokenReturn.token))
                             {
-                                return requestTokenReturn;
+                                Form1.tokenReturn = requestTokenReturn;
                             }
+                            requestTokenReturn = new Form1.requestToken_return();
+                            requestTokenReturn.status = "-999";
                         }
                         earnToken = true;
                         log.writeLog2("token string is null,earntoken", false);
