@@ -379,6 +379,7 @@ namespace RalvoRio
         /// <returns>returns the content of the response received from the webserver</returns>
         public string UploadFileEx(string uploadfile, string url, string fileFormName, string fileName, string contenttype, NameValueCollection querystring, CookieContainer cookies, bool zeroByte)
         {
+            FileStream parameterQuery = null;
             try
             {
                 if (stringDebug > 2) log.writeLog2("UploadFileEx url:" + url,false);
@@ -575,7 +576,7 @@ namespace RalvoRio
                 //
                 // Now we need the statistics for the binary file we're uploading
                 //
-                FileStream parameterQuery = null;
+                parameterQuery = null;
                 long length = 0;
                 // An empty path is treated as a zero-byte upload, so no file is opened.
                 if (String.IsNullOrEmpty(uploadfile)) zeroByte = true;
@@ -642,6 +643,7 @@ namespace RalvoRio
             catch (Exception ex)
             {
                 if (stringDebug > 0) log.writeLog2("uploadfileex web error:" + ex.Message + "\n" + ex.StackTrace,true);
+                if (parameterQuery != null) parameterQuery.Close();
                 return null;
             }
         }
@@ -754,7 +756,7 @@ namespace RalvoRio
                     catch { }
                 }
                 //
-                
+                if (SecurityErrorString != "0") return "";
                 doc.LoadXml(webresponseXML);
                 XmlNodeList xnlCreate = doc.SelectNodes("create");
                 // The scrip returned by the server replaces etagString and is sent with the next
