@@ -344,6 +344,14 @@ namespace RalvoRio
 
                         parentItem = FITEM_OP.OP_Fitem_Get(tempFit, false);
 
+                        if (parentItem == null)
+
+                        {
+
+                            throw new CallbackFS.ECBFSError((uint)ERROR_ACCESS_DENIED_Privilege);
+
+                        }
+
                         // Creation under the parents with ids "co" or "ps" is always refused.
                         if (parentItem.id == "co" || parentItem.id == "ps")
 
@@ -663,16 +671,16 @@ namespace RalvoRio
 
 
 
-                        // Status 999 ends the callback without caching a folder. A reply that
+                        // Status 999 fails the callback without caching a folder. A reply that
                         // lacks <scrip> or <id> throws in the parsing below, and the catch
-                        // returns, so nothing is cached in that case either.
+                        // fails it too, so nothing is cached in that case either.
                         if (out_String.IndexOf("<status>999</status>") != -1)
 
                         {
 
                             Obsaza.Utility.log.writeLog2("OnCreateDirectory http return error :" + out_String, false);
 
-                            return;
+                            throw new CallbackFS.ECBFSError((uint)ERROR_ACCESS_DENIED_Privilege);
 
                         }
 
@@ -755,11 +763,10 @@ namespace RalvoRio
 
                     {
 
-                        // Any failure in the folder branch ends the callback without an error
-                        // reaching CBFS.
+                        // Any failure in the folder branch is reported to CBFS as an error.
                         ;
 
-                        return;
+                        throw new CallbackFS.ECBFSError((uint)ERROR_ACCESS_DENIED_Privilege);
 
                     }
 
