@@ -127,7 +127,8 @@ namespace RalvoRio
 						// Only the last open handle flushes, closes and frees the shared context.
 						// Earlier closes just decrement the count, so the stream stays usable for
 						// the other handles.
-						if (HC.OpenCount == 1)
+						bool isLastHandle = HC.OpenCount == 1;
+						if (isLastHandle)
 						{
 							ns.Flush();
 							ns.Close();
@@ -170,11 +171,11 @@ namespace RalvoRio
 						// A newly created file whose upload did not finish is deleted so no
 						// partial file stays on the server. Clearing isFileJustCreate afterwards
 						// stops later closes from deleting it again.
-						if (!HC.napiStream.isApiFinishOK && itemtempTMP.isFileJustCreate)
+						if (isLastHandle && !HC.napiStream.isApiFinishOK && itemtempTMP.isFileJustCreate)
 						{
 							API_DeleteFile(FileName, FileInfo.FileName, closeUserID, nowOPuserid);
 						}
-						itemtempTMP.isFileJustCreate = false;
+						if (isLastHandle) itemtempTMP.isFileJustCreate = false;
 
 						// An upload refused by the server limit that left an empty item is also
 						// removed.
@@ -325,7 +326,7 @@ namespace RalvoRio
 				}
 			}
 			catch (ECBFSError cbe) { QAL.Add_QuickLOG("CbFsWriteFile error 2: " + cbe.Message); throw cbe; }
-			catch { }
+			catch (Exception exp) { QAL.Add_QuickLOG("CbFsWriteFile error 3: " + exp.Message); throw; }
 		}
 
 		private bool OPisExplorer(string ProcessName)
