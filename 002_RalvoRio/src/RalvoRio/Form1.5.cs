@@ -143,14 +143,10 @@ namespace RalvoRio
                             isPostSuccess = true;
                         }
 
-                        // A reply with a status tag leaves the loop here even when it is an error.
-                        // The retry wait below therefore mainly serves requests that threw.
-                        if (backStr.IndexOf("<status>") >= 0 && backStr.IndexOf("<status>218</status>") < 0)
-                        {
-                            break;
-                        }
-
-                        if (backStr.IndexOf("<status>") >= 0 && backStr.IndexOf("<status>219</status>") < 0)
+                        // A reply with a status tag other than 218 or 219 leaves the loop here even
+                        // when it is an error. The retry wait below serves requests that threw or
+                        // got 218 or 219.
+                        if (backStr.IndexOf("<status>") >= 0 && backStr.IndexOf("<status>218</status>") < 0 && backStr.IndexOf("<status>219</status>") < 0)
                         {
                             break;
                         }
