@@ -398,7 +398,10 @@ namespace RalvoRio
                                         return;
                                     }
                                 }
-                                catch { 
+                                catch (Exception postErr)
+                                {
+                                    Obsaza.Utility.log.writeLog2(@"OnRemoveDirectory post error:" + postErr.Message, true);
+                                    return;
                                 }
 
                                 try
@@ -429,6 +432,7 @@ namespace RalvoRio
                                     {
                                         throw err;
                                     }
+                                    return;
                                 }
                             }
 
