@@ -34,7 +34,7 @@ namespace RalvoRio
     {
         /// <summary>
         /// Handles the CBFS rename/move callback. Write rights are checked on the parent of the
-        /// source path before anything is sent. A move or a rename request is then posted, and the
+        /// source path before anything is sent. A move request, a rename request or both are then posted, and the
         /// local item cache is rewritten only on a status 0 reply. An ECBFSError reaches CBFS and
         /// refuses the operation. Any other exception is logged or swallowed, and the callback
         /// returns to CBFS normally.
@@ -313,9 +313,8 @@ namespace RalvoRio
                         flag2 = true;
                     log.writeLog2("CbFsRenameOrMoveFile isRename :" + flag2.ToString(), false);
                     log.writeLog2("CbFsRenameOrMoveFile isMove :" + flag.ToString(), false);
-                    // This branch always returns. A change of both folder and name, e.g. "\a\x" to
-                    // "\b\y", therefore sends only the move request and never reaches the rename
-                    // branch.
+                    // A change of both folder and name, e.g. "\a\x" to "\b\y", goes on to the rename
+                    // branch after a successful move. Otherwise this branch returns.
                     if (flag)	 //Move 功能
                     {
                         //取得Parent ID
@@ -375,13 +374,14 @@ namespace RalvoRio
                             Form1.itemList.Keys.CopyTo(array, 0);
                             object[] array2 = array;
                             // The keys are copied to an array first because entries are removed
-                            // and added while looping. Every key that starts with the old path,
-                            // ignoring case, is re-keyed under the new path. This carries a moved
-                            // folder's children along with it.
+                            // and added while looping. The item's own key and every key under the
+                            // old path, ignoring case, are re-keyed under the new path. This carries
+                            // a moved folder's children along with it.
                             foreach (object obj in array2)
                             {
                                 string text = (string)obj;
-                                if (text.ToLower(CultureInfo.InvariantCulture).StartsWith(oldname.ToLower(CultureInfo.InvariantCulture)))
+                                bool isSelf = text.ToLower(CultureInfo.InvariantCulture) == oldname.ToLower(CultureInfo.InvariantCulture);
+                                if (isSelf || text.ToLower(CultureInfo.InvariantCulture).StartsWith(oldname.ToLower(CultureInfo.InvariantCulture).TrimEnd('\\') + "\\"))
                                 {
                                     string pathname2 = text;
                                     pathname2 = pathname2.Replace(oldname.ToLower(CultureInfo.InvariantCulture), pathname.ToLower(CultureInfo.InvariantCulture));
@@ -391,15 +391,27 @@ namespace RalvoRio
                                     {
                                         FITEM_OP.OP_Fitem_Remove(pathname2);
                                     }
-                                    tempItem.NameInServer = NewFileName;
-                                    FITEM_OP.OP_Fitem_Add(pathname2, tempItem, isfile);
+                                    itemStorage movedItem = tempItem;
+                                    bool movedIsFile = isfile;
+                                    if (isSelf)
+                                    {
+                                        tempItem.NameInServer = NewFileName.Substring(NewFileName.LastIndexOf("\\") + 1);
+                                    }
+                                    else
+                                    {
+                                        // A child keeps its own cached entry and type.
+                                        OP_FItem.OP_FitemType childType = FITEM_OP.OP_Fitem_Type(text);
+                                        movedIsFile = (int)childType == 0 || childType == OP_FItem.OP_FitemType.both;
+                                        movedItem = FITEM_OP.OP_Fitem_Get(text, movedIsFile);
+                                    }
+                                    FITEM_OP.OP_Fitem_Add(pathname2, movedItem, movedIsFile);
                                     FITEM_OP.OP_Fitem_Remove(text);
                                 }
                             }
-                            tempItem = null;
+                            if (!flag2) tempItem = null;
                             parentItem = null;
                         }
-                        return;
+                        if (!flag2 || str2.IndexOf("<status>0</status>") < 0) return;
                     }
 
                     if (flag2)	 // Rename 功能
