@@ -316,7 +316,11 @@ namespace RalvoRio
         if (flag)
         {
           Form1.TOKEN_USER structure = (Form1.TOKEN_USER) Marshal.PtrToStructure(num1, typeof (Form1.TOKEN_USER));
-          SID = structure.User.Sid;
+          SecurityIdentifier sidCopy = new SecurityIdentifier(structure.User.Sid);
+          byte[] sidBytes = new byte[sidCopy.BinaryLength];
+          sidCopy.GetBinaryForm(sidBytes, 0);
+          SID = Marshal.AllocHGlobal(sidBytes.Length);
+          Marshal.Copy(sidBytes, 0, SID, sidBytes.Length);
         }
         return flag;
       }
@@ -338,7 +342,10 @@ namespace RalvoRio
       {
         Process processById = Process.GetProcessById(PID);
         if (Form1.DumpUserInfo(processById.Handle, out SID1))
+        {
           Form1.ConvertSidToStringSid(SID1, ref SID);
+          Marshal.FreeHGlobal(SID1);
+        }
         return processById.ProcessName;
       }
       catch
@@ -576,7 +583,10 @@ namespace RalvoRio
           cryptoServiceProvider.Padding = PaddingMode.PKCS7;
           CryptoStream cryptoStream = new CryptoStream((Stream) memoryStream, cryptoServiceProvider.CreateDecryptor(key, iv), CryptoStreamMode.Read);
           byte[] buffer = new byte[data.Length];
-          cryptoStream.Read(buffer, 0, buffer.Length);
+          int total = 0, read;
+          while ((read = cryptoStream.Read(buffer, total, buffer.Length - total)) > 0)
+            total += read;
+          Array.Resize(ref buffer, total);
           return buffer;
         }
         catch (CryptographicException ex)
@@ -620,7 +630,10 @@ namespace RalvoRio
           cryptoServiceProvider.Padding = PaddingMode.PKCS7;
           CryptoStream cryptoStream = new CryptoStream((Stream) memoryStream, cryptoServiceProvider.CreateDecryptor(key, iv), CryptoStreamMode.Read);
           byte[] buffer = new byte[data.Length];
-          cryptoStream.Read(buffer, 0, buffer.Length);
+          int total = 0, read;
+          while ((read = cryptoStream.Read(buffer, total, buffer.Length - total)) > 0)
+            total += read;
+          Array.Resize(ref buffer, total);
           return buffer;
         }
         catch (CryptographicException ex)
