@@ -298,6 +298,11 @@ namespace RalvoRio
                     retryCount++;
                     System.Threading.Thread.Sleep(1000);
                     tokenReturn = requestToken();
+                    if (!useUserToken)
+                    {
+                        retToken = tokenReturn.token;
+                        mURL = webRelayURL + "/webrelay/directupload/" + tokenReturn.token + "/?&dis=" + sequenceID;
+                    }
                     responseXML = UploadFileEx(filename, mURL, "", Path.GetFileName(file), "", postData, cookieContainer, true);
                 }
 
