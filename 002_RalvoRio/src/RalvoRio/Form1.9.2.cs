@@ -68,7 +68,7 @@ namespace RalvoRio
 
                     try
                     {
-                        if (folderNodes == null || folderNodes.Count == 0)
+                        if (folderNodes == null)
                         {
                             return;
                         }
@@ -90,7 +90,7 @@ namespace RalvoRio
                                 // A node whose name cannot be read or decoded is skipped, so its
                                 // cached entry counts as gone and is pruned below.
                                 inNameOnServer = SimpleBase64.Decode(folderNodes.Item(i).SelectNodes("display").Item(0).InnerText);
-                                tmpDeletAbleItemPath = OP_Fitem_PathFix(inPathP + inNameOnServer);
+                                tmpDeletAbleItemPath = OP_Fitem_PathFix(inPathP.TrimEnd('\\') + "\\" + inNameOnServer);
                                 if (!folderServerPath_Have_Ary.Contains(tmpDeletAbleItemPath))
                                     folderServerPath_Have_Ary.Add(tmpDeletAbleItemPath);
                             }
@@ -103,7 +103,7 @@ namespace RalvoRio
                             try
                             {
                                 inNameOnServer = SimpleBase64.Decode(fileNodes.Item(i).SelectNodes("display").Item(0).InnerText);
-                                tmpDeletAbleItemPath = OP_Fitem_PathFix(inPathP + inNameOnServer);
+                                tmpDeletAbleItemPath = OP_Fitem_PathFix(inPathP.TrimEnd('\\') + "\\" + inNameOnServer);
                                 if (!fileServerPath_Have_Ary.Contains(tmpDeletAbleItemPath))
                                     fileServerPath_Have_Ary.Add(tmpDeletAbleItemPath);
                             }
