@@ -68,8 +68,10 @@ namespace RalvoRio
                             rt_return = requestToken("");
                             if (!string.IsNullOrEmpty(rt_return.token))
                             {
-                                return rt_return;
+                                tokenReturn = rt_return;
                             }
+                            rt_return = new requestToken_return();
+                            rt_return.status = "-999";
                         }
 
                         earnToken = true;
@@ -139,7 +141,7 @@ namespace RalvoRio
                             }
                         }
                     }
-                    else if (string.IsNullOrEmpty(rt_return.token) || string.IsNullOrEmpty(infoRelayURL))
+                    else if (string.IsNullOrEmpty(tokenReturn.token) || string.IsNullOrEmpty(infoRelayURL))
                     {
                         log.writeLog2("token string is null", false);
                         if (serviceGatewayURL == "")
@@ -265,6 +267,7 @@ namespace RalvoRio
                             }
                             serviceGatewayURL = "";
                             rt_return.status = "2";
+                            return rt_return;
                         }
                         else if (s_httpReturn.IndexOf("<status>22</status>") > 0)
                         {
@@ -279,6 +282,7 @@ namespace RalvoRio
                             }
 
                             rt_return.status = "22";
+                            return rt_return;
                         }
                     }
                     else
