@@ -15,7 +15,7 @@ namespace RalvoRio {
             public DateTime DelTime;
             public string ProcessName;
         }
-        private long inIndex = 0;
+        static private long inIndex = 0;
         private long GetIndex() {
             return inIndex++;
         }
@@ -86,13 +86,13 @@ namespace RalvoRio {
                     double elapsedSecs = new TimeSpan(now - k1.Value.DelTime.Ticks).TotalSeconds;
                     if (elapsedSecs < ProcessCheckSec) {
                         if (isExplorerEXE) {
-                            if (k1.Value.ProcessName.ToLower(System.Globalization.CultureInfo.InvariantCulture).EndsWith(@"\explorer.exe")) {
+                            if ((k1.Value.ProcessName ?? "").ToLower(System.Globalization.CultureInfo.InvariantCulture).EndsWith(@"\explorer.exe")) {
                                 RES = true;
                             } else {
                                 RES = false;
                             }
                         } else {
-                            if (k1.Value.ProcessName.ToLower(System.Globalization.CultureInfo.InvariantCulture).EndsWith(@"\explorer.exe")) {
+                            if ((k1.Value.ProcessName ?? "").ToLower(System.Globalization.CultureInfo.InvariantCulture).EndsWith(@"\explorer.exe")) {
                                 RES = false;
                             } else {
                                 RES = true;
