@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Text;
 using System.Net;
+using System.Security;
 using System.Xml;
 using Microsoft.Win32;
 using RalvoRio;
@@ -291,10 +292,10 @@ namespace RalvoRio.Lorravel
                                                 mer_temp_2 = new merchandisetrait();
                                                 try
                                                 {
-                                                    // traitid is read first, so a trait without it, as
-                                                    // in the sample reply, is still added with every
-                                                    // field null.
-                                                    mer_temp_2.traitid = xml_mer_temp_2.Item(j).SelectNodes("traitid").Item(0).InnerText;
+                                                    // traitid is optional and stays null when absent,
+                                                    // as in the sample reply.
+                                                    if (xml_mer_temp_2.Item(j).SelectNodes("traitid").Count > 0)
+                                                        mer_temp_2.traitid = xml_mer_temp_2.Item(j).SelectNodes("traitid").Item(0).InnerText;
                                                     mer_temp_2.name = xml_mer_temp_2.Item(j).SelectNodes("name").Item(0).InnerText;
                                                     mer_temp_2.type = xml_mer_temp_2.Item(j).SelectNodes("type").Item(0).InnerText;
                                                     mer_temp_2.quantity = xml_mer_temp_2.Item(j).SelectNodes("quantity").Item(0).InnerText;
@@ -372,13 +373,13 @@ namespace RalvoRio.Lorravel
                 }
             
                 paramString.Append("<applymerchandise><userid>");
-                paramString.Append(userID);
+                paramString.Append(SecurityElement.Escape(userID));
                 paramString.Append("</userid><merchandisename>");
-                paramString.Append(merchandise.merchandisename);
+                paramString.Append(SecurityElement.Escape(merchandise.merchandisename));
                 paramString.Append("</merchandisename><merchandisedisplayname>");
-                paramString.Append(merchandise.merchandisedisplayname);
+                paramString.Append(SecurityElement.Escape(merchandise.merchandisedisplayname));
                 paramString.Append("</merchandisedisplayname><remark>");
-                paramString.Append(merchandise.remark);
+                paramString.Append(SecurityElement.Escape(merchandise.remark));
                 paramString.Append("</remark>");
                 XmlNodeList xml_extended_temp;
                 // Traits are sent in list order with name, type, displayname, quantity, unit,
@@ -388,24 +389,25 @@ namespace RalvoRio.Lorravel
                     for (int i = 0; i <= merchandise.dinosaurs.Count - 1; i++)
                     {
                         paramString.Append("<merchandisetrait><name>");
-                        paramString.Append(merchandise.dinosaurs[i].name);
+                        paramString.Append(SecurityElement.Escape(merchandise.dinosaurs[i].name));
                         paramString.Append("</name><type>");
-                        paramString.Append(merchandise.dinosaurs[i].type);
+                        paramString.Append(SecurityElement.Escape(merchandise.dinosaurs[i].type));
                         paramString.Append("</type><displayname>");
-                        paramString.Append(merchandise.dinosaurs[i].displayname);
+                        paramString.Append(SecurityElement.Escape(merchandise.dinosaurs[i].displayname));
                         paramString.Append("</displayname><quantity>");
-                        paramString.Append(merchandise.dinosaurs[i].quantity);
+                        paramString.Append(SecurityElement.Escape(merchandise.dinosaurs[i].quantity));
                         paramString.Append("</quantity><unit>");
-                        paramString.Append(merchandise.dinosaurs[i].unit);
+                        paramString.Append(SecurityElement.Escape(merchandise.dinosaurs[i].unit));
                         paramString.Append("</unit><begintime>");
-                        paramString.Append(merchandise.dinosaurs[i].begintime);
+                        paramString.Append(SecurityElement.Escape(merchandise.dinosaurs[i].begintime));
                         paramString.Append("</begintime><endtime>");
-                        paramString.Append(merchandise.dinosaurs[i].endtime);
+                        paramString.Append(SecurityElement.Escape(merchandise.dinosaurs[i].endtime));
                         paramString.Append("</endtime></merchandisetrait>");
                     }
                 }
                 paramString.Append("</applymerchandise>");
                 WebClient lorravelWebClient = new WebClient();
+                lorravelWebClient.Encoding = Encoding.UTF8;
                 lorravelWebClient.Headers.Add("Cookie", "Cookie=OMNISTORE_VER=1_0;a=" + SAPIDATA.lastActionCommand + ";t=" + SAPIDATA.lastActionTime + ";d=" +
                     SAPIDATA.lastActionDelta + ";l=" + SAPIDATA.lastActionLength + ";c=0;v=" + SAPIDATA.versionString + ";BRIVETIX_MANU=;BRIVETIX_PROD=;OS_VER=" +
                     Convert.ToString(Environment.OSVersion.Version.Major) + " " + Convert.ToString(Environment.OSVersion.Version.Minor)
