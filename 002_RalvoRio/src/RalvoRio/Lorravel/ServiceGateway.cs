@@ -332,13 +332,13 @@ namespace RalvoRio.Lorravel
                 SendData.Append("<applymerchandise><userid>");
                 // Only userid, the two names, remark and traits are sent; the other
                 // merchandise_apply fields stay out of the body.
-                SendData.Append(userID);
+                SendData.Append(System.Security.SecurityElement.Escape(userID));
                 SendData.Append("</userid><merchandisename>");
-                SendData.Append(merchandise.merchandisename);
+                SendData.Append(System.Security.SecurityElement.Escape(merchandise.merchandisename));
                 SendData.Append("</merchandisename><merchandisedisplayname>");
-                SendData.Append(merchandise.merchandisedisplayname);
+                SendData.Append(System.Security.SecurityElement.Escape(merchandise.merchandisedisplayname));
                 SendData.Append("</merchandisedisplayname><remark>");
-                SendData.Append(merchandise.remark);
+                SendData.Append(System.Security.SecurityElement.Escape(merchandise.remark));
                 SendData.Append("</remark>");
                 if (merchandise.dinosaurs.Count > 0)
                 {
@@ -346,19 +346,19 @@ namespace RalvoRio.Lorravel
                     {
                         // Each trait becomes one merchandisetrait element, without its traitid.
                         SendData.Append("<merchandisetrait><name>");
-                        SendData.Append(merchandise.dinosaurs[i].name);
+                        SendData.Append(System.Security.SecurityElement.Escape(merchandise.dinosaurs[i].name));
                         SendData.Append("</name><type>");
-                        SendData.Append(merchandise.dinosaurs[i].type);
+                        SendData.Append(System.Security.SecurityElement.Escape(merchandise.dinosaurs[i].type));
                         SendData.Append("</type><displayname>");
-                        SendData.Append(merchandise.dinosaurs[i].displayname);
+                        SendData.Append(System.Security.SecurityElement.Escape(merchandise.dinosaurs[i].displayname));
                         SendData.Append("</displayname><quantity>");
-                        SendData.Append(merchandise.dinosaurs[i].quantity);
+                        SendData.Append(System.Security.SecurityElement.Escape(merchandise.dinosaurs[i].quantity));
                         SendData.Append("</quantity><unit>");
-                        SendData.Append(merchandise.dinosaurs[i].unit);
+                        SendData.Append(System.Security.SecurityElement.Escape(merchandise.dinosaurs[i].unit));
                         SendData.Append("</unit><begintime>");
-                        SendData.Append(merchandise.dinosaurs[i].begintime);
+                        SendData.Append(System.Security.SecurityElement.Escape(merchandise.dinosaurs[i].begintime));
                         SendData.Append("</begintime><endtime>");
-                        SendData.Append(merchandise.dinosaurs[i].endtime);
+                        SendData.Append(System.Security.SecurityElement.Escape(merchandise.dinosaurs[i].endtime));
                         SendData.Append("</endtime></merchandisetrait>");
                     }
                 }
