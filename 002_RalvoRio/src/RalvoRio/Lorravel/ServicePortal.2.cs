@@ -148,6 +148,7 @@ namespace RalvoRio.Lorravel
 					// Only status "0" fills the list. Any other status returns the empty result
 					// with status and Err_Msg left unset.
 					if (status == "0") {
+						ReturnObj.status = status;
 						//list merchandises
 						nodeMerchandises = nodeItems.Item (0).SelectNodes ("merchandise");
 						if (nodeMerchandises.Count > 0) {
@@ -252,32 +253,32 @@ namespace RalvoRio.Lorravel
 					return false;
 
 				sbXML.Append ("<applymerchandise><userid>");
-				sbXML.Append (userID);
+				sbXML.Append (System.Security.SecurityElement.Escape (userID));
 				sbXML.Append ("</userid><merchandisename>");
-				sbXML.Append (merchandise.merchandisename);
+				sbXML.Append (System.Security.SecurityElement.Escape (merchandise.merchandisename));
 				sbXML.Append ("</merchandisename><merchandisedisplayname>");
-				sbXML.Append (merchandise.merchandisedisplayname);
+				sbXML.Append (System.Security.SecurityElement.Escape (merchandise.merchandisedisplayname));
 				sbXML.Append ("</merchandisedisplayname><remark>");				
-				sbXML.Append (merchandise.remark);
+				sbXML.Append (System.Security.SecurityElement.Escape (merchandise.remark));
 				sbXML.Append (@"</remark>");
 
 				// traitid is not sent, only the descriptive trait fields.
 				if (merchandise.dinosaurs.Count > 0) {
 					for (int comcount = 0; comcount <= merchandise.dinosaurs.Count - 1; comcount++) {
 						sbXML.Append (@"<merchandisetrait><name>");
-						sbXML.Append (merchandise.dinosaurs [comcount].name);
+						sbXML.Append (System.Security.SecurityElement.Escape (merchandise.dinosaurs [comcount].name));
 						sbXML.Append (@"</name><type>");
-						sbXML.Append (merchandise.dinosaurs [comcount].type);
+						sbXML.Append (System.Security.SecurityElement.Escape (merchandise.dinosaurs [comcount].type));
 						sbXML.Append (@"</type><displayname>");
-						sbXML.Append (merchandise.dinosaurs [comcount].displayname);
+						sbXML.Append (System.Security.SecurityElement.Escape (merchandise.dinosaurs [comcount].displayname));
 						sbXML.Append (@"</displayname><quantity>");
-						sbXML.Append (merchandise.dinosaurs [comcount].quantity);
+						sbXML.Append (System.Security.SecurityElement.Escape (merchandise.dinosaurs [comcount].quantity));
 						sbXML.Append (@"</quantity><unit>");
-						sbXML.Append (merchandise.dinosaurs [comcount].unit);
+						sbXML.Append (System.Security.SecurityElement.Escape (merchandise.dinosaurs [comcount].unit));
 						sbXML.Append (@"</unit><begintime>");
-						sbXML.Append (merchandise.dinosaurs [comcount].begintime);
+						sbXML.Append (System.Security.SecurityElement.Escape (merchandise.dinosaurs [comcount].begintime));
 						sbXML.Append (@"</begintime><endtime>");
-						sbXML.Append (merchandise.dinosaurs [comcount].endtime);
+						sbXML.Append (System.Security.SecurityElement.Escape (merchandise.dinosaurs [comcount].endtime));
 						sbXML.Append (@"</endtime></merchandisetrait>");
 
 					}
