@@ -348,13 +348,13 @@ namespace RalvoRio.Lorravel
 
 
                 sbPost.Append("<applymerchandise><userid>");
-                sbPost.Append(userID);
+                sbPost.Append(System.Security.SecurityElement.Escape(userID));
                 sbPost.Append("</userid><merchandisename>");
-                sbPost.Append(merchandise.merchandisename);
+                sbPost.Append(System.Security.SecurityElement.Escape(merchandise.merchandisename));
                 sbPost.Append("</merchandisename><merchandisedisplayname>");
-                sbPost.Append(merchandise.merchandisedisplayname);
+                sbPost.Append(System.Security.SecurityElement.Escape(merchandise.merchandisedisplayname));
                 sbPost.Append("</merchandisedisplayname><remark>");
-                sbPost.Append(merchandise.remark);
+                sbPost.Append(System.Security.SecurityElement.Escape(merchandise.remark));
                 sbPost.Append("</remark>");
 
                 // dinosaurs must have been set with init; a null list throws here, and the outer
@@ -367,19 +367,19 @@ namespace RalvoRio.Lorravel
                         // traitid is not sent; each trait goes out with name, type, displayname,
                         // quantity, unit, begintime and endtime.
                         sbPost.Append("<merchandisetrait><name>");
-                        sbPost.Append(merchandise.dinosaurs[i].name);
+                        sbPost.Append(System.Security.SecurityElement.Escape(merchandise.dinosaurs[i].name));
                         sbPost.Append("</name><type>");
-                        sbPost.Append(merchandise.dinosaurs[i].type);
+                        sbPost.Append(System.Security.SecurityElement.Escape(merchandise.dinosaurs[i].type));
                         sbPost.Append("</type><displayname>");
-                        sbPost.Append(merchandise.dinosaurs[i].displayname);
+                        sbPost.Append(System.Security.SecurityElement.Escape(merchandise.dinosaurs[i].displayname));
                         sbPost.Append("</displayname><quantity>");
-                        sbPost.Append(merchandise.dinosaurs[i].quantity);
+                        sbPost.Append(System.Security.SecurityElement.Escape(merchandise.dinosaurs[i].quantity));
                         sbPost.Append("</quantity><unit>");
-                        sbPost.Append(merchandise.dinosaurs[i].unit);
+                        sbPost.Append(System.Security.SecurityElement.Escape(merchandise.dinosaurs[i].unit));
                         sbPost.Append("</unit><begintime>");
-                        sbPost.Append(merchandise.dinosaurs[i].begintime);
+                        sbPost.Append(System.Security.SecurityElement.Escape(merchandise.dinosaurs[i].begintime));
                         sbPost.Append("</begintime><endtime>");
-                        sbPost.Append(merchandise.dinosaurs[i].endtime);
+                        sbPost.Append(System.Security.SecurityElement.Escape(merchandise.dinosaurs[i].endtime));
                         sbPost.Append("</endtime></merchandisetrait>");
                     }
                 }
