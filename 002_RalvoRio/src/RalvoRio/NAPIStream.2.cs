@@ -181,13 +181,17 @@ namespace RalvoRio
 					}
 					if (inReadBytes < count) {
 						for (int i = 0; i < Write_Buffer.Count; i++) {
-							if (((byte[])Write_Buffer.GetByIndex(i)).Length < (count - inReadBytes)) {
-								System.Array.Copy(((byte[])Write_Buffer.GetByIndex(i)), buffer, ((byte[])Write_Buffer.GetByIndex(i)).Length);
-								inReadBytes += ((byte[])Write_Buffer.GetByIndex(i)).Length;
-								inPosition += ((byte[])Write_Buffer.GetByIndex(i)).Length;
+							long tmpBlockStart = offset + inReadBytes - (long)Write_Buffer.GetKey(i);
+							if (tmpBlockStart < 0 || tmpBlockStart >= ((byte[])Write_Buffer.GetByIndex(i)).Length)
+								continue;
+							if ((((byte[])Write_Buffer.GetByIndex(i)).Length - tmpBlockStart) < (count - inReadBytes)) {
+								long tmpBlockBytes = ((byte[])Write_Buffer.GetByIndex(i)).Length - tmpBlockStart;
+								System.Array.Copy(((byte[])Write_Buffer.GetByIndex(i)), tmpBlockStart, buffer, inReadBytes, tmpBlockBytes);
+								inReadBytes += tmpBlockBytes;
+								inPosition += tmpBlockBytes;
 							}
 							else {
-								System.Array.Copy(((byte[])Write_Buffer.GetByIndex(i)), buffer, count - inReadBytes);
+								System.Array.Copy(((byte[])Write_Buffer.GetByIndex(i)), tmpBlockStart, buffer, inReadBytes, count - inReadBytes);
 								inReadBytes = inReadBytes + (count - inReadBytes);
 								inPosition = inPosition + (count - inReadBytes);
 							}
@@ -202,8 +206,10 @@ namespace RalvoRio
                         }
                         else
                         {
-                            if (API_readreplica(ref buffer, (offset + inReadBytes), (count - inReadBytes)).status)
+                            byte[] tmpReadBuffer = new byte[count - inReadBytes];
+                            if (API_readreplica(ref tmpReadBuffer, (offset + inReadBytes), (count - inReadBytes)).status)
                             {
+                                System.Array.Copy(tmpReadBuffer, 0, buffer, inReadBytes, tmpReadBuffer.Length);
                                 /// 讀取成功則修改為該次讀取的長度
                                 inReadBytes = inReadBytes + (count - inReadBytes);
                                 inPosition = inPosition + (count - inReadBytes);
@@ -239,10 +245,12 @@ namespace RalvoRio
 					}
                     else
                     {
-                        if (API_readreplica(ref buffer, offset, count).status)
+                        API_readreplica_Reyurn tmpWrittenReadReturn = API_readreplica(ref buffer, offset, count);
+                        if (tmpWrittenReadReturn.status)
                         {
                             /// 讀取成功則修改為該次讀取的長度
-                            inPosition += count;
+                            inPosition += tmpWrittenReadReturn.bytesProcessed;
+                            return (int)tmpWrittenReadReturn.bytesProcessed;
 						}
 						else
 						{
@@ -250,7 +258,7 @@ namespace RalvoRio
 						}
 					}
 							
-					return count;
+					return 0;
 				}
 				
 				
@@ -277,25 +285,29 @@ namespace RalvoRio
 						return 0;
 					}
 					else {
-						if (API_readreplica(ref buffer, offset, count).status)
+						API_readreplica_Reyurn tmpReadReturn = API_readreplica(ref buffer, offset, count);
+						if (tmpReadReturn.status)
 						{
 							/// 讀取成功則修改為該次讀取的長度
-							inPosition += count;
+							inPosition += tmpReadReturn.bytesProcessed;
+							return (int)tmpReadReturn.bytesProcessed;
 						}
 						else
 						{
 							QAL.Add_QuickLOG("API_readreplica ERR 4 !!!");
 						}
 					}
-					return count;
+					return 0;
 				}
 				else {
 					
 					// Explorer reads on a handle never written go through the block cache, which
 					// fetches by file ID and needs no session.
-					Read_Buffer_Check(ref buffer, offset, count);
-					inPosition += count;
-					return count;
+					long tmpReadCount = Math.Min((long)count, Length - offset);
+					if (tmpReadCount <= 0 || !Read_Buffer_Check(ref buffer, offset, (int)tmpReadCount))
+						return 0;
+					inPosition += tmpReadCount;
+					return (int)tmpReadCount;
 				}
 			}
 								
@@ -421,6 +433,7 @@ namespace RalvoRio
                             }
                         }
                     }
+					OK = rtnReadBytesCount >= count;
 					int j2 = 0;
 					// Three downloads cap one call at 15,728,640 uncached bytes.
 					while (rtnReadBytesCount < count && j2 < 3) {
@@ -439,6 +452,8 @@ namespace RalvoRio
 						byte[] tmpBuffer = new byte[OneReadBytesCount];
 
 						bool status = API_DirectDownload(ref tmpBuffer, Tmp_Offset, OneReadBytesCount);
+						if (!status)
+							break;
 						Read_Buffer.Add(Tmp_Offset, tmpBuffer);
 
 
@@ -447,6 +462,7 @@ namespace RalvoRio
 						}
 						System.Array.Copy(tmpBuffer, 0, inbuffer, rtnReadBytesCount, OneReadBytesCount);
 						rtnReadBytesCount += OneReadBytesCount;
+						OK = rtnReadBytesCount >= count;
 
 					}
 				}
@@ -513,7 +529,21 @@ namespace RalvoRio
 							
 							byte[] tmpbuffer = new byte[count];
 							System.Array.Copy(inbuffer, tmpbuffer, count);
-							Write_Buffer.Add(Offset, tmpbuffer);
+							if (Write_Buffer.Count == 0)
+								Write_Buffer.Add(Offset, tmpbuffer);
+							else if (API_Resumebinaryupload(Stream_TOKEN, Stream_isG, Offset, tmpbuffer, count).statsu == "0")
+							{
+								// Overlapping buffered bytes take the new values, so a later flush keeps them.
+								for (int ii = 0; ii < Write_Buffer.Count; ii++)
+								{
+									long blockStart = (long)Write_Buffer.GetKey(ii);
+									byte[] block = (byte[])Write_Buffer.GetByIndex(ii);
+									long ovStart = Math.Max(blockStart, Offset);
+									long ovEnd = Math.Min(blockStart + block.Length, Offset + count);
+									if (ovStart < ovEnd)
+										System.Array.Copy(tmpbuffer, ovStart - Offset, block, ovStart - blockStart, ovEnd - ovStart);
+								}
+							}
 						}
 					}
 					else {
@@ -718,6 +748,7 @@ namespace RalvoRio
 			if (CloudMaxFileSize > 0 && value > CloudMaxFileSize) {
                 throw new CallbackFS.ECBFSError(ERROR_FILE_TOO_LARGE);
 			}
+			SetLengthOK = false;
 			if (API_setreplicalength(value).SetLenOK) {
 				SetLengthOK = true;
 			}
@@ -839,7 +870,7 @@ namespace RalvoRio
                     {
                         Write_Buffer.Clear();
                     }
-					if (API_finishbinaryupload(Replica_ID))
+					if (Write_Buffer.Count == 0 && API_finishbinaryupload(Replica_ID))
                     {
                         Replica_ID = "";
                     }
