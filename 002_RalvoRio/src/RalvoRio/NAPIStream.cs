@@ -67,7 +67,7 @@ namespace RalvoRio
         private const int ERROR_WRITE_PROTECT = 19;
 
         /// <summary>
-        /// Once set true by a successful SetLength, this flag is never cleared.
+        /// Holds whether the most recent SetLength call succeeded.
         /// </summary>
         private bool SetLengthOK;
         private HttpWebRequest wc;
@@ -230,18 +230,24 @@ namespace RalvoRio
                     {
                         for (isend = 0; isend <= Write_Buffer.Count - 1; isend++)
                         {
-                            if (((byte[])(Write_Buffer.GetByIndex(isend))).Length < count - allReadBytes)
+                            byte[] chunk = (byte[])(Write_Buffer.GetByIndex(isend));
+                            long chunkSkip = offset + allReadBytes - (long)(Write_Buffer.GetKey(isend));
+                            if ((chunkSkip < 0) || (chunkSkip >= chunk.Length))
                             {
-                                Array.Copy((byte[])(Write_Buffer.GetByIndex(isend)), buffer, ((byte[])(Write_Buffer.GetByIndex(isend))).Length);
+                                continue;
+                            }
+                            if (chunk.Length - chunkSkip < count - allReadBytes)
+                            {
+                                Array.Copy(chunk, chunkSkip, buffer, allReadBytes, chunk.Length - chunkSkip);
 
-                                allReadBytes = allReadBytes + ((byte[])(Write_Buffer.GetByIndex(isend))).Length;
-                                inPosition = inPosition + ((byte[])(Write_Buffer.GetByIndex(isend))).Length;
+                                allReadBytes = allReadBytes + (chunk.Length - chunkSkip);
+                                inPosition = inPosition + (chunk.Length - chunkSkip);
                             }
                             else
                             {
-                                Array.Copy((byte[])(Write_Buffer.GetByIndex(isend)), buffer, count - allReadBytes);
-                                allReadBytes = allReadBytes + (count - allReadBytes);
+                                Array.Copy(chunk, chunkSkip, buffer, allReadBytes, count - allReadBytes);
                                 inPosition = inPosition + (count - allReadBytes);
+                                allReadBytes = allReadBytes + (count - allReadBytes);
                             }
 
                             if (allReadBytes >= count)
@@ -259,10 +265,13 @@ namespace RalvoRio
                         }
                         else
                         {
-                            if (API_readreplica(ref buffer, offset + allReadBytes, count - allReadBytes).status)
+                            byte[] restBuffer = new byte[count - allReadBytes];
+                            API_readreplica_Reyurn restRet = API_readreplica(ref restBuffer, offset + allReadBytes, count - allReadBytes);
+                            if (restRet.status)
                             {
-                                allReadBytes = allReadBytes + (count - allReadBytes);
-                                inPosition = inPosition + (count - allReadBytes);
+                                Array.Copy(restBuffer, 0, buffer, allReadBytes, restRet.bytesProcessed);
+                                inPosition = inPosition + restRet.bytesProcessed;
+                                allReadBytes = allReadBytes + restRet.bytesProcessed;
                             }
                             else
                             {
@@ -285,24 +294,27 @@ namespace RalvoRio
                         }
                     }
 
+                    long replicaBytes = 0;
                     if (string.IsNullOrEmpty(Replica_ID))
                     {
                         QAL.Add_QuickLOG("Read Replica_ID null  2 !!!");
                     }
                     else
                     {
-                        if (API_readreplica(ref buffer, offset, count).status)
+                        API_readreplica_Reyurn replicaRet = API_readreplica(ref buffer, offset, count);
+                        if (replicaRet.status)
                         {
-                            inPosition = inPosition + count;
+                            replicaBytes = replicaRet.bytesProcessed;
+                            inPosition = inPosition + replicaBytes;
                         }
                         else
                         {
                             QAL.Add_QuickLOG("API_readreplica ERR 3 !!!");
                         }
                     }
-                    // count is returned whether or not readreplica succeeded. A failure appears
-                    // only in the log, and in that case inPosition does not move.
-                    return (int)count;
+                    // The bytes readreplica returned are reported. A failure reports 0 and
+                    // inPosition does not move.
+                    return (int)replicaBytes;
                 }
             }
             else
@@ -343,9 +355,11 @@ namespace RalvoRio
                     }
                     else
                     {
-                        if (API_readreplica(ref buffer, offset, count).status)
+                        API_readreplica_Reyurn replicaRet = API_readreplica(ref buffer, offset, count);
+                        if (replicaRet.status)
                         {
-                            inPosition = inPosition + count;
+                            inPosition = inPosition + replicaRet.bytesProcessed;
+                            return (int)replicaRet.bytesProcessed;
                         }
                         else
                         {
@@ -353,7 +367,7 @@ namespace RalvoRio
                         }
 
                     }
-                    return (int)count;
+                    return 0;
                 }
 
             }
@@ -562,15 +576,15 @@ namespace RalvoRio
 
                     Read_Buffer_item rbin = new Read_Buffer_item();
                     rbin.inBuffer = new byte[iReadLen];
-                    rbin.startPos = Offset;
+                    rbin.startPos = tmpStartPos;
                     if (API_DirectDownload(ref rbin.inBuffer, tmpStartPos, iReadLen, false))
                     {
                         // The block is cached before the copy, so later reads inside its range
                         // skip the download.
                         Read_Buffer.Add(System.DateTime.Now.Ticks, rbin);
 
-                        long copycount = iReadLen;
-                        if (count - waitingBuffer < iReadLen)
+                        long copycount = rbin.inBuffer.Length;
+                        if (count - waitingBuffer < copycount)
                         {
                             copycount = count - waitingBuffer;
                         }
@@ -623,9 +637,10 @@ namespace RalvoRio
         /// uploads what is pending and then starts over with the new chunk. The bytes are copied so
         /// later reuse of the caller's array cannot change what is uploaded.
         /// </summary>
-        private bool Write_Buffer_Check(ref byte[] inbuffer, long Offset, long count)
+        private bool Write_Buffer_Check(ref byte[] inbuffer, long Offset, long count, out bool chunkLost)
         {
             bool RetVal = false;
+            chunkLost = false;
             // locker1 is static, so buffered writes and flushes are serialized across every stream
             // in the process, not just this one.
             lock (locker1)
@@ -655,7 +670,35 @@ namespace RalvoRio
                             byte[] newbuffer = new byte[count];
                             Array.Copy(inbuffer, newbuffer, count);
 
-                            Write_Buffer.Add(Offset, newbuffer);
+                            if (Write_Buffer.Count > 0)
+                            {
+                                // The pending chunks were not uploaded, so the new chunk is not
+                                // joined to them. It is uploaded at its own offset, and then
+                                // overlapping buffered bytes take the new values.
+                                if (API_Resumebinaryupload(Stream_TOKEN, Stream_isG, Offset, newbuffer, count).statsu == "0")
+                                {
+                                    for (int ii = 0; ii < Write_Buffer.Count; ii++)
+                                    {
+                                        long chunkStart = (long)(Write_Buffer.GetKey(ii));
+                                        byte[] chunk = (byte[])(Write_Buffer.GetByIndex(ii));
+                                        long ovStart = Math.Max(chunkStart, Offset);
+                                        long ovEnd = Math.Min(chunkStart + chunk.Length, Offset + count);
+                                        if (ovStart < ovEnd)
+                                        {
+                                            Array.Copy(newbuffer, ovStart - Offset, chunk, ovStart - chunkStart, ovEnd - ovStart);
+                                        }
+                                    }
+                                }
+                                else
+                                {
+                                    QAL.Add_QuickLOG("resumebinaryupload separate chunk error !!!");
+                                    chunkLost = true;
+                                }
+                            }
+                            else
+                            {
+                                Write_Buffer.Add(Offset, newbuffer);
+                            }
                         }
                     }
                     else
@@ -779,11 +822,13 @@ namespace RalvoRio
                 if (isExplorerTypeOP())
                 {
                     // Explorer writes are only buffered here. They are reported as fully written
-                    // before any upload happens.
-                    Write_Buffer_Check(ref buffer, Offset, count);
+                    // before any upload happens, unless a chunk that could not be buffered also
+                    // failed to upload.
+                    bool chunkLost;
+                    Write_Buffer_Check(ref buffer, Offset, count, out chunkLost);
 
                     rback.statsu = "0";
-                    rback.WriteBytes = count;
+                    rback.WriteBytes = chunkLost ? 0 : count;
                 }
                 else
                 {
@@ -849,10 +894,11 @@ namespace RalvoRio
 
                 if (isExplorerTypeOP())
                 {
-                    Write_Buffer_Check(ref newInBuffer, Offset, count);
+                    bool chunkLost;
+                    Write_Buffer_Check(ref newInBuffer, Offset, count, out chunkLost);
 
                     rback.statsu = "0";
-                    rback.WriteBytes = count;
+                    rback.WriteBytes = chunkLost ? 0 : count;
                     
                 }
                 else
@@ -980,10 +1026,7 @@ namespace RalvoRio
                 }
                 System.Threading.Thread.Sleep(20);
             }
-            if (setReplicalengthReturn.SetLenOK)
-            {
-                SetLengthOK = true;
-            }
+            SetLengthOK = setReplicalengthReturn.SetLenOK;
 
             if (SetLengthOK)
             {
@@ -1132,8 +1175,8 @@ namespace RalvoRio
         }
 
         /// <summary>
-        /// For Explorer, buffered chunks are uploaded and finishbinaryupload runs even if that
-        /// upload failed. Replica_ID is cleared only when finish succeeds, so after a failure a
+        /// For Explorer, buffered chunks are uploaded and finishbinaryupload runs only when none
+        /// remain. Replica_ID is cleared only when finish succeeds, so after a failure a
         /// later write reuses the same transaction. If the stream never opened a transaction, Close
         /// makes no request.
         /// </summary>
@@ -1150,7 +1193,11 @@ namespace RalvoRio
                         Write_Buffer.Clear();
                     }
 
-                    if (API_finishbinaryupload(Replica_ID))
+                    if (Write_Buffer.Count > 0)
+                    {
+                        QAL.Add_QuickLOG("finishbinaryupload skipped, buffered chunks remain !!!");
+                    }
+                    else if (API_finishbinaryupload(Replica_ID))
                     {
                         Replica_ID = "";
                     }
@@ -2206,12 +2253,16 @@ namespace RalvoRio
             // attempts do not wait for the next collection.
             GC.Collect();
 
-            // True means at least one byte arrived, not that len bytes did. The rest of the buffer
-            // stays zero.
+            // True means at least one byte arrived. When fewer than len bytes did, the buffer is
+            // shortened to the bytes received.
             if (bytesProcessed > 0)
             {
                 try
                 {
+                    if (bytesProcessed < len)
+                    {
+                        Array.Resize(ref buffer, (int)bytesProcessed);
+                    }
                     readfile = true;
                 }
                 catch (Exception ex)
