@@ -189,7 +189,7 @@ namespace RalvoRio
                 System.Net.ServicePointManager.Expect100Continue = false;
                 String proxyUrl = "http://" + strProxy + ":" + strPPt + "/";
                 WebClientproxy = new WebProxy(proxyUrl);
-                if (strPUID.Length > 0)
+                if (!string.IsNullOrEmpty(strPUID))
                 {
                     NetworkCredential Credential = new NetworkCredential(strPUID, strPPase);
                     if (strPDomain.Length > 0)
@@ -284,7 +284,7 @@ namespace RalvoRio
                 System.Net.ServicePointManager.Expect100Continue = false;
                 String proxyUrl = "http://" + strProxy + ":" + strPPt + "/";
                 WebClientproxy = new WebProxy(proxyUrl);
-                if (strPUID.Length > 0)
+                if (!string.IsNullOrEmpty(strPUID))
                 {
                     NetworkCredential Credential = new NetworkCredential(strPUID, strPPase);
                     if (strPDomain.Length > 0)
