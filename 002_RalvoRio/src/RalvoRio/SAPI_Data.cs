@@ -211,7 +211,7 @@ namespace RalvoRio
                 WebClientproxy = new WebProxy(strFullProxyUrl);
                 // Credentials are attached only when a user name is stored; otherwise the proxy is
                 // used without them.
-                if (strProxyUID.Length > 0)
+                if (!string.IsNullOrEmpty(strProxyUID))
                 {
                     NetworkCredential ntwkcredential = new NetworkCredential(strProxyUID, strProxyPassword);
                     if (strProxyDomain.Length > 0) ntwkcredential.Domain = strProxyDomain;
@@ -304,7 +304,7 @@ namespace RalvoRio
                 System.Net.ServicePointManager.Expect100Continue = false;
                 string strFullProxyUrl = "http://" + strProxyUrl + ":" + strProxyPort + "/";
                 WebClientproxy = new WebProxy(strFullProxyUrl);
-                if (strProxyUID.Length > 0)
+                if (!string.IsNullOrEmpty(strProxyUID))
                 {
                     NetworkCredential ntwkcredential = new NetworkCredential(strProxyUID, strProxyPassword);
                     if (strProxyDomain.Length > 0) ntwkcredential.Domain = strProxyDomain;
