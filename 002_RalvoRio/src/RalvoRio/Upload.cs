@@ -27,10 +27,10 @@ namespace RalvoRio
         /// <summary>
         /// 最終キーを保持
         /// </summary>
-        private long inIndex = 0;
+        private static long inIndex = 0;
 
         /// <summary>
-        /// Static and shared by every instance, while the key counter belongs to each instance.
+        /// Static and shared by every instance, like the key counter.
         /// </summary>
         private static SortedList<long, FINFO> inDeleteEvent = new SortedList<long, FINFO>();
 
@@ -146,7 +146,7 @@ namespace RalvoRio
                         {
                             // A process counts as Explorer when its path ends in "\explorer.exe",
                             // ignoring case; a bare "explorer.exe" does not match.
-                            if (item.Value.ProcessName.ToLower(System.Globalization.CultureInfo.InvariantCulture).EndsWith("\\explorer.exe"))
+                            if ((item.Value.ProcessName ?? "").ToLower(System.Globalization.CultureInfo.InvariantCulture).EndsWith("\\explorer.exe"))
                             {
                                 rtn = true;
                             }
@@ -157,7 +157,7 @@ namespace RalvoRio
                         }
                         else
                         {
-                            if (item.Value.ProcessName.ToLower(System.Globalization.CultureInfo.InvariantCulture).EndsWith("\\explorer.exe"))
+                            if ((item.Value.ProcessName ?? "").ToLower(System.Globalization.CultureInfo.InvariantCulture).EndsWith("\\explorer.exe"))
                             {
                                 rtn = false;
                             }
@@ -214,13 +214,15 @@ namespace RalvoRio
 
         private InfoRelay inIR;
 
+        private static readonly object SyncRoot = new object();
+
         /// <summary>
         /// 最終キーを保持
         /// </summary>
-        private long inIndex = 0;
+        private static long inIndex = 0;
 
         /// <summary>
-        /// Static and shared by every instance, while the key counter and CheckFlag belong to each
+        /// Static and shared by every instance, like the key counter, while CheckFlag belongs to each
         /// instance. Keys only increase, so the lowest key is the oldest event.
         /// </summary>
         private static SortedList<long, FINFO> inDeleteEvent = new SortedList<long, FINFO>();
@@ -259,11 +261,14 @@ namespace RalvoRio
             f.FID = FID;
             f.UserID = inUser;
             f.isGW = isGW;
-            inDeleteEvent.Add(GetIndex(), f);
-            // Runs after the add. Queued entries under this folder are dropped, while the folder
-            // itself stays because equal paths are excluded.
-            ClearChildDeleteEvent(cp, isFolder);
-            StartSendThread();
+            lock (SyncRoot)
+            {
+                inDeleteEvent.Add(GetIndex(), f);
+                // Runs after the add. Queued entries under this folder are dropped, while the folder
+                // itself stays because equal paths are excluded.
+                ClearChildDeleteEvent(cp, isFolder);
+                StartSendThread();
+            }
         }
 
         /// <summary>
@@ -288,11 +293,18 @@ namespace RalvoRio
         {
             // The loop drains the queue oldest first, and CheckFlag is cleared only once the queue
             // is empty.
-            while (inDeleteEvent.Count > 0)
+            while (true)
             {
+                lock (SyncRoot)
+                {
+                    if (inDeleteEvent.Count == 0)
+                    {
+                        CheckFlag = false;
+                        return;
+                    }
+                }
                 SendFirstEvent();
             }
-            CheckFlag = false;
         }
 
 
@@ -351,7 +363,14 @@ namespace RalvoRio
         /// <param name="key"></param>
         private void SendDeleteEvent(long key)
         {
-            var fi = inDeleteEvent[key];
+            FINFO fi;
+            lock (SyncRoot)
+            {
+                if (!inDeleteEvent.TryGetValue(key, out fi))
+                {
+                    return;
+                }
+            }
             var rtn = inIR.API_DeleteFitem(fi.UserID, fi.FID, fi.isFolder, fi.isGW);
             // A "999" result gets exactly one more attempt. The entry is removed whatever the
             // second result is, so a failed delete is not queued again.
@@ -359,7 +378,10 @@ namespace RalvoRio
             {
                 rtn = inIR.API_DeleteFitem(fi.UserID, fi.FID, fi.isFolder, fi.isGW);
             }
-            inDeleteEvent.Remove(key);
+            lock (SyncRoot)
+            {
+                inDeleteEvent.Remove(key);
+            }
         }
 
         /// <summary>
@@ -369,7 +391,11 @@ namespace RalvoRio
         {
             // First() throws on an empty list; BackgroundTask calls this only while Count is above
             // zero.
-            var fi_key = inDeleteEvent.First().Key;
+            long fi_key;
+            lock (SyncRoot)
+            {
+                fi_key = inDeleteEvent.First().Key;
+            }
             SendDeleteEvent(fi_key);
         }
     }
