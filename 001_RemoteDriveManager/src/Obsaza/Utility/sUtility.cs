@@ -181,11 +181,12 @@ namespace Obsaza.Utility
         }
 
         /// <summary>
-        /// The caller's array is cleared after encryption, so callers must not reuse bytIn
-        /// afterwards. A null bytIn throws at the first line, outside the try block.
+        /// A copy of bytIn is encrypted and cleared, so the caller's array is left intact. A null
+        /// bytIn throws at the first line, outside the try block.
         /// </summary>
         public static string BinaryEncrypt(byte[] bytIn, bool UseSystemKey)
         {
+            bytIn = (byte[])bytIn.Clone();
             String RS1;
 
             AES RijnTest;
