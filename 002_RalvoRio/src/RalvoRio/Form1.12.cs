@@ -101,9 +101,9 @@ namespace RalvoRio
                     Obsaza.Utility.log.writeLog2("OpenFile add FileInfo error: " + ex.Message, true);
                 }
 
-                // An even DesiredAccess value marks the open as a write open, and an odd value as
-                // read-only.
-                if (e.DesiredAccess % 2 == 0)
+                // A DesiredAccess with the write-data bit (2) marks the open as a write open, and
+                // any other as read-only.
+                if ((e.DesiredAccess & 2) != 0)
                 {
                     tempItem.OpenFileAccess_isWrite = true;
                 }
