@@ -31,9 +31,12 @@ namespace RalvoRio
                 {
                     try
                     {
-                        System.Security.Principal.WindowsIdentity wi = new System.Security.Principal.WindowsIdentity(new IntPtr(mCbFs.GetOriginatorToken()));
-                        OP_UserID = wi.Name;
-                        wi.Dispose();
+                        using (Microsoft.Win32.SafeHandles.SafeAccessTokenHandle originatorToken = new Microsoft.Win32.SafeHandles.SafeAccessTokenHandle(new IntPtr(mCbFs.GetOriginatorToken())))
+                        {
+                            System.Security.Principal.WindowsIdentity wi = new System.Security.Principal.WindowsIdentity(originatorToken.DangerousGetHandle());
+                            OP_UserID = wi.Name;
+                            wi.Dispose();
+                        }
                     }
                     catch
                     {

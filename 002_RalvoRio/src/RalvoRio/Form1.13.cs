@@ -1,3 +1,4 @@
+using Microsoft.Win32.SafeHandles;
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -50,9 +51,12 @@ public partial class Form1 : Form
 			{
 				try
 				{
-					WindowsIdentity windowsIdentity = new WindowsIdentity(new IntPtr(mCbFs.GetOriginatorToken()));
-					userName = windowsIdentity.Name;
-					windowsIdentity.Dispose();
+					using (SafeAccessTokenHandle originatorToken = new SafeAccessTokenHandle(new IntPtr(mCbFs.GetOriginatorToken())))
+					{
+						WindowsIdentity windowsIdentity = new WindowsIdentity(originatorToken.DangerousGetHandle());
+						userName = windowsIdentity.Name;
+						windowsIdentity.Dispose();
+					}
 				}
 				catch
 				{

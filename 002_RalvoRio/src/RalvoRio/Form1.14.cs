@@ -48,9 +48,12 @@ namespace RalvoRio
                     // The originator token identifies the process that issued the delete. If it
                     // cannot be turned into an identity, userName stays empty and later owner
                     // comparisons and the token lookup use "".
-                    WindowsIdentity windowsIdentity = new WindowsIdentity(new IntPtr((long)Form1.mCbFs.GetOriginatorToken()));
-                    userName = windowsIdentity.Name;
-                    windowsIdentity.Dispose();
+                    using (SafeAccessTokenHandle originatorToken = new SafeAccessTokenHandle(new IntPtr((long)Form1.mCbFs.GetOriginatorToken())))
+                    {
+                        WindowsIdentity windowsIdentity = new WindowsIdentity(originatorToken.DangerousGetHandle());
+                        userName = windowsIdentity.Name;
+                        windowsIdentity.Dispose();
+                    }
                 }
                 catch
                 {

@@ -1,3 +1,4 @@
+using Microsoft.Win32.SafeHandles;
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -38,9 +39,12 @@ namespace RalvoRio
 				{
 					try
 					{
-						WindowsIdentity windowsIdentity = new WindowsIdentity(new IntPtr(mCbFs.GetOriginatorToken()));
-						userName = windowsIdentity.Name;
-						windowsIdentity.Dispose();
+						using (SafeAccessTokenHandle originatorToken = new SafeAccessTokenHandle(new IntPtr(mCbFs.GetOriginatorToken())))
+						{
+							WindowsIdentity windowsIdentity = new WindowsIdentity(originatorToken.DangerousGetHandle());
+							userName = windowsIdentity.Name;
+							windowsIdentity.Dispose();
+						}
 					}
 					catch
 					{

@@ -1,3 +1,4 @@
+using Microsoft.Win32.SafeHandles;
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -888,9 +889,12 @@ namespace RalvoRio
                 var text2 = "";
                 try
                 {
-                    var windowsIdentity = new WindowsIdentity(new IntPtr(mCbFs.GetOriginatorToken()));
-                    text = windowsIdentity.Name;
-                    windowsIdentity.Dispose();
+                    using (var originatorToken = new SafeAccessTokenHandle(new IntPtr(mCbFs.GetOriginatorToken())))
+                    {
+                        var windowsIdentity = new WindowsIdentity(originatorToken.DangerousGetHandle());
+                        text = windowsIdentity.Name;
+                        windowsIdentity.Dispose();
+                    }
                 }
                 catch
                 {

@@ -1,3 +1,4 @@
+using Microsoft.Win32.SafeHandles;
 using System;
 using System.Collections.Specialized;
 using System.Threading;
@@ -74,7 +75,8 @@ namespace RalvoRio
             string EventName = "";
             try
             {
-                using (WindowsIdentity wi = new WindowsIdentity(new IntPtr(mCbFs.GetOriginatorToken())))
+                using (SafeAccessTokenHandle originatorToken = new SafeAccessTokenHandle(new IntPtr(mCbFs.GetOriginatorToken())))
+                using (WindowsIdentity wi = new WindowsIdentity(originatorToken.DangerousGetHandle()))
                 {
                     EventName = wi.Name;
                     wi.Dispose();
