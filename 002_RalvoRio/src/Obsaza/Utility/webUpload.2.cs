@@ -168,7 +168,7 @@ namespace Obsaza.Utility
 
                 string ProxyUrl = "http://"+ProxyMyUrl+":"+ProxyPort+"/";
                 WebClientproxy = new WebProxy(ProxyUrl);
-                if (ProxyUID.Length > 0)
+                if (!string.IsNullOrEmpty(ProxyUID))
                 {
                     NetworkCredential netCredentials = new NetworkCredential(ProxyUID, ProxyPWD);
                     if (NetDomain.Length > 0)
@@ -743,7 +743,7 @@ namespace Obsaza.Utility
 
                     string ProxyUrl = "http://" + ProxyMyUrl + ":" + ProxyPort + "/";
                     proxy = new WebProxy(ProxyUrl);
-                    if (ProxyUID.Length > 0)
+                    if (!string.IsNullOrEmpty(ProxyUID))
                     {
                         NetworkCredential netCredentials = new NetworkCredential(ProxyUID, ProxyPWD);
                         if (NetDomain.Length > 0)
@@ -1054,7 +1054,7 @@ namespace Obsaza.Utility
 
                     string ProxyUrl = "http://" + ProxyMyUrl + ":" + ProxyPort + "/";
                     proxy = new WebProxy(ProxyUrl);
-                    if (ProxyUID.Length > 0)
+                    if (!string.IsNullOrEmpty(ProxyUID))
                     {
                         NetworkCredential netCredentials = new NetworkCredential(ProxyUID, ProxyPWD);
                         if (NetDomain.Length > 0)
@@ -1519,7 +1519,7 @@ namespace Obsaza.Utility
 
                         string ProxyUrl = "http://" + ProxyMyUrl + ":" + ProxyPort + "/";
                         proxy = new WebProxy(ProxyUrl);
-                        if (ProxyUID.Length > 0)
+                        if (!string.IsNullOrEmpty(ProxyUID))
                         {
                             NetworkCredential netCredentials = new NetworkCredential(ProxyUID, ProxyPWD);
                             if (NetDomain.Length > 0)
@@ -1842,7 +1842,7 @@ namespace Obsaza.Utility
 
                     string ProxyUrl = "http://" + ProxyMyUrl + ":" + ProxyPort + "/";
                     proxy = new WebProxy(ProxyUrl);
-                    if (ProxyUID.Length > 0)
+                    if (!string.IsNullOrEmpty(ProxyUID))
                     {
                         NetworkCredential netCredentials = new NetworkCredential(ProxyUID, ProxyPWD);
                         if (NetDomain.Length > 0)
@@ -2144,7 +2144,7 @@ namespace Obsaza.Utility
 
                     string ProxyUrl = "http://" + ProxyMyUrl + ":" + ProxyPort + "/";
                     proxy = new WebProxy(ProxyUrl);
-                    if (ProxyUID.Length > 0)
+                    if (!string.IsNullOrEmpty(ProxyUID))
                     {
                         NetworkCredential netCredentials = new NetworkCredential(ProxyUID, ProxyPWD);
                         if (NetDomain.Length > 0)
@@ -2399,7 +2399,7 @@ namespace Obsaza.Utility
 
                     string ProxyUrl = "http://" + ProxyMyUrl + ":" + ProxyPort + "/";
                     proxy = new WebProxy(ProxyUrl);
-                    if (ProxyUID.Length > 0)
+                    if (!string.IsNullOrEmpty(ProxyUID))
                     {
                         NetworkCredential netCredentials = new NetworkCredential(ProxyUID, ProxyPWD);
                         if (NetDomain.Length > 0)
