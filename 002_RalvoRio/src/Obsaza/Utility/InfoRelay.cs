@@ -405,7 +405,7 @@ namespace Obsaza.Utility
         /// <summary>HMAC-SHA1 header signed with the program key given to init (as WebRelay.makeAuthorizeString).</summary>
         public string makeAuthorizeString()
         {
-            string timestamp = Convert.ToString(WebRelay.GetTimestamp(DateTime.Now));
+            string timestamp = Convert.ToString(WebRelay.GetTimestamp(DateTime.UtcNow));
             string signature = WebRelay.doHMacSH1(WebRelay.UrlEncodeUpperCase("nonce=" + timestamp + "&signature_method=HMAC-SHA1&timestamp=" + timestamp), stringProgKey);
             return "signature_method=\"HMAC-SHA1\",timestamp=\"" + timestamp + "\",nonce=\"" + timestamp + "\",signature=\"" + signature + "\"";
         }

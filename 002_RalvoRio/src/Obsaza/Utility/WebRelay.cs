@@ -367,7 +367,7 @@ namespace Obsaza.Utility
         public string makeAuthorizeString()
         {
             string signature_method = "HMAC-SHA1";
-            string timestamp = Convert.ToString(GetTimestamp(DateTime.Now));
+            string timestamp = Convert.ToString(GetTimestamp(DateTime.UtcNow));
             string nonce = timestamp;
 
             StringBuilder targetStr = new StringBuilder();

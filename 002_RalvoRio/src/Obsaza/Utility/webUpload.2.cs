@@ -1321,7 +1321,7 @@ namespace Obsaza.Utility
         {
             string signature_method = "HMAC-SHA1";
 
-            string timestamp = "" + GetTimestamp(DateTime.Now);
+            string timestamp = "" + GetTimestamp(DateTime.UtcNow);
             string nonce = "" + timestamp;
             StringBuilder sb = new StringBuilder();
             // The keys are in alphabetical order (nonce, signature_method, timestamp), and the
