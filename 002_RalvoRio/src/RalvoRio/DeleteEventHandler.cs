@@ -22,7 +22,7 @@ namespace RalvoRio {
             inIR = IR;
         }
 
-        private long inIndex = 0;
+        static private long inIndex = 0;
         private long GetIndex() {
             return inIndex++;
         }
