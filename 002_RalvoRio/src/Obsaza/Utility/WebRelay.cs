@@ -225,7 +225,12 @@ namespace Obsaza.Utility
                                         else
                                         {
                                             redo_flag = true;
-                                            break;
+                                            ret_code++;
+                                            if (ret_code > commandReadMaxRetry)
+                                            {
+                                                break;
+                                            }
+                                            System.Threading.Thread.Sleep(1000);
                                         }
                                     }
                                 }
@@ -254,11 +259,11 @@ namespace Obsaza.Utility
                         }
                         webReq = null;
                     }
-                    catch (System.Net.WebException we)
+                    catch (Exception we)
                     {
-                        // Only WebExceptions count toward the limit. With commandReadMaxRetry at
-                        // 3, the fourth failure ends the loop, with a one-second pause between
-                        // attempts.
+                        // Every attempt that throws counts toward the limit. With
+                        // commandReadMaxRetry at 3, the fourth failure ends the loop, with a
+                        // one-second pause between attempts.
                         redo_flag = true;
                         ret_code++;
                         log.writeLog2("TempFileReadFromDirectdownload retry " + Convert.ToString(ret_code - 1) + ": exception 2:" + we.Message + "\n" + we.StackTrace, true);
@@ -282,9 +287,8 @@ namespace Obsaza.Utility
             log.writeLog2("TempFileReadFromDirectdownload end: " + (bytesProcessed == Size).ToString(), false);
             string rtn = "";
 
-            // bytesProcessed starts at 0 and only grows, so a file is always written, even when
-            // empty. Compare its length with Size to detect a short range.
-            if (bytesProcessed >= 0)
+            // The file is written only when all Size bytes were received.
+            if (bytesProcessed == Size)
             {
                 try
                 {
