@@ -30,7 +30,8 @@ namespace RalvoRio {
             Finfo.Path = path2;
             Finfo.isFolder = isFolder;
             Finfo.DelTime = System.DateTime.Now;
-            inDeleteEvent.Add(GetIndex(), Finfo);
+            lock (inDeleteEvent)
+                inDeleteEvent.Add(GetIndex(), Finfo);
         }
         /// <summary>
         /// Returns true if the same path was deleted less than 2 seconds ago. Entries 5 seconds or
@@ -40,6 +41,7 @@ namespace RalvoRio {
             bool RES = false;
             string path2 = path.ToLower(System.Globalization.CultureInfo.InvariantCulture).Trim();
             HashSet<long> DeleteList = new HashSet<long>();
+            lock (inDeleteEvent)
             foreach (KeyValuePair<long, FINFO> k1 in inDeleteEvent) {
                 long now = System.DateTime.Now.Ticks;
                 double elapsedSecs = new TimeSpan(now - k1.Value.DelTime.Ticks).TotalSeconds;
@@ -55,6 +57,7 @@ namespace RalvoRio {
             }
             // Removal waits until enumeration is done, because a SortedList cannot change while it
             // is being enumerated.
+            lock (inDeleteEvent)
             foreach (long index in DeleteList) {
                 try {
                     inDeleteEvent.Remove(index);
@@ -70,7 +73,8 @@ namespace RalvoRio {
             Finfo.isFolder = isFolder;
             Finfo.ProcessName = Process;
             Finfo.DelTime = System.DateTime.Now;
-            inDeleteEvent.Add(GetIndex(), Finfo);
+            lock (inDeleteEvent)
+                inDeleteEvent.Add(GetIndex(), Finfo);
         }
         /// <summary>
         /// Only the first entry with a matching path is considered, and it is always removed, so
@@ -80,6 +84,7 @@ namespace RalvoRio {
         public bool isJustDelItemByProcess(string path, bool isExplorerEXE) {
             bool RES = false;
             string path2 = path.ToLower(System.Globalization.CultureInfo.InvariantCulture).Trim();
+            lock (inDeleteEvent)
             foreach (KeyValuePair<long, FINFO> k1 in inDeleteEvent) {
                 if (k1.Value.Path == path2) {
                     long now = System.DateTime.Now.Ticks;
