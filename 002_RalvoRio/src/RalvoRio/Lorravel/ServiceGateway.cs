@@ -137,8 +137,8 @@ namespace RalvoRio.Lorravel
         }
 
         /// <summary>
-        /// status is never filled from a successful reply. It stays null and is set to empty only
-        /// when parsing fails, so callers check Err_Msg and the list.
+        /// status is "0" after a successful reply, stays null after another status and is set to
+        /// empty when parsing fails.
         /// </summary>
         public struct listmerchandise_Return
         {
@@ -215,6 +215,7 @@ namespace RalvoRio.Lorravel
                     // and Err_Msg.
                     if (nodeLstCommand.Item(0).SelectNodes("status").Item(0).InnerText == "0")
                     {
+                        result.status = "0";
                         nodeLst1 = nodeLstCommand.Item(0).SelectNodes("merchandise");
                         if (nodeLst1.Count > 0)
                         {
@@ -257,8 +258,9 @@ namespace RalvoRio.Lorravel
                                                 {
                                                     // Same rule per trait: fields after the first
                                                     // missing one stay null, and the trait is still
-                                                    // added.
-                                                    merchandisetrait_tmp.traitid = nodeLstTmp.Item(j).SelectNodes("traitid").Item(0).InnerText;
+                                                    // added. traitid is optional.
+                                                    if (nodeLstTmp.Item(j).SelectNodes("traitid").Count > 0)
+                                                        merchandisetrait_tmp.traitid = nodeLstTmp.Item(j).SelectNodes("traitid").Item(0).InnerText;
                                                     merchandisetrait_tmp.name = nodeLstTmp.Item(j).SelectNodes("name").Item(0).InnerText;
                                                     merchandisetrait_tmp.type = nodeLstTmp.Item(j).SelectNodes("type").Item(0).InnerText;
                                                     merchandisetrait_tmp.quantity = nodeLstTmp.Item(j).SelectNodes("quantity").Item(0).InnerText;

@@ -233,6 +233,7 @@ namespace RalvoRio.Lorravel
                     // catch below.
                     if (nodes.Item(0).SelectNodes("status").Item(0).InnerText == "0")
                     {
+                        ret.status = "0";
 
                         XmlNodeList merchandiseNodes = nodes.Item(0).SelectNodes("merchandise");
 
@@ -276,10 +277,11 @@ namespace RalvoRio.Lorravel
                                                 merchandisetrait merchandisetraitItem = new merchandisetrait();
 
                                                 // A trait missing a child keeps the fields read
-                                                // before it and is still added.
+                                                // before it and is still added. traitid is optional.
                                                 try
                                                 {
-                                                    merchandisetraitItem.traitid = merchandisetraitNodes.Item(ii).SelectNodes("traitid").Item(0).InnerText;
+                                                    if (merchandisetraitNodes.Item(ii).SelectNodes("traitid").Count > 0)
+                                                        merchandisetraitItem.traitid = merchandisetraitNodes.Item(ii).SelectNodes("traitid").Item(0).InnerText;
                                                     merchandisetraitItem.name = merchandisetraitNodes.Item(ii).SelectNodes("name").Item(0).InnerText;
                                                     merchandisetraitItem.type = merchandisetraitNodes.Item(ii).SelectNodes("type").Item(0).InnerText;
                                                     merchandisetraitItem.quantity = merchandisetraitNodes.Item(ii).SelectNodes("quantity").Item(0).InnerText;
