@@ -15,7 +15,7 @@ namespace RalvoRio
                 // any token, cache or stream work.
                 if (AppInRgOpenEventPassList(mCbFs.GetHandleCreatorProcessName(e.HandleInfo)))
                 {
-                    e.ResultCode = 2;
+                    e.ResultCode = ERROR_FILE_NOT_FOUND;
                     return;
                 }
             }
@@ -650,7 +650,7 @@ namespace RalvoRio
             catch (Exception ex)
             {
                 // ResultCode is set before the exception is rethrown to the caller.
-                e.ResultCode = 16;
+                e.ResultCode = ERROR_CURRENT_DIRECTORY;
                 QAL.Add_QuickLOG("CbFsWriteFile error 2: " + ex.Message);
                 throw ex;
             }

@@ -48,7 +48,7 @@ namespace RalvoRio
                     // The originator token identifies the process that issued the delete. If it
                     // cannot be turned into an identity, userName stays empty and later owner
                     // comparisons and the token lookup use "".
-                    using (SafeAccessTokenHandle originatorToken = new SafeAccessTokenHandle(new IntPtr((long)Form1.mCbFs.GetOriginatorToken())))
+                    using (SafeAccessTokenHandle originatorToken = new SafeAccessTokenHandle(new IntPtr(Form1.mCbFs.GetOriginatorToken())))
                     {
                         WindowsIdentity windowsIdentity = new WindowsIdentity(originatorToken.DangerousGetHandle());
                         userName = windowsIdentity.Name;
@@ -123,7 +123,7 @@ namespace RalvoRio
                         // evaluated.
                         if (parentItem.id == "co" || parentItem.id == "ps")
                         {
-                            e.ResultCode = 19;
+                            e.ResultCode = ERROR_WRITE_PROTECT;
                             return;
                         }
                         // Rights come from the contributor fields when a contributor is set, and
@@ -137,13 +137,13 @@ namespace RalvoRio
                             {
                                 if (!rightFromEntityMode.CanDelete)
                                 {
-                                    e.ResultCode = 19;
+                                    e.ResultCode = ERROR_WRITE_PROTECT;
                                     return;
                                 }
                             }
                             else if (!rightFromEntityMode.CanDeleteT)
                             {
-                                e.ResultCode = 19;
+                                e.ResultCode = ERROR_WRITE_PROTECT;
                                 return;
                             }
                         }
@@ -154,13 +154,13 @@ namespace RalvoRio
                             {
                                 if (!rightFromPrivilege.CanDelete)
                                 {
-                                    e.ResultCode = 19;
+                                    e.ResultCode = ERROR_WRITE_PROTECT;
                                     return;
                                 }
                             }
                             else if (!rightFromPrivilege.CanDeleteT)
                             {
-                                e.ResultCode = 19;
+                                e.ResultCode = ERROR_WRITE_PROTECT;
                                 return;
                             }
                         }
@@ -357,7 +357,7 @@ namespace RalvoRio
                                     if (response.IndexOf("<status>2</status>") != -1)
                                     {
                                         this.Status2Handle(userName);
-                                        e.ResultCode = 19;
+                                        e.ResultCode = ERROR_WRITE_PROTECT;
                                         return;
                                     }
                                 }
@@ -380,7 +380,7 @@ namespace RalvoRio
                                     if (removeNodes.Item(0).SelectNodes("status").Item(0).InnerText == "245")
                                     {
                                         writeProtected = true;
-                                        e.ResultCode = 19;
+                                        e.ResultCode = ERROR_WRITE_PROTECT;
                                         return;
                                     }
                                     if (removed)
@@ -394,7 +394,7 @@ namespace RalvoRio
                                     }
                                     else
                                     {
-                                        e.ResultCode = 19;
+                                        e.ResultCode = ERROR_WRITE_PROTECT;
                                     }
                                 }
                                 catch (Exception ex)
@@ -405,7 +405,7 @@ namespace RalvoRio
                                     }
                                     if (!removed)
                                     {
-                                        e.ResultCode = 19;
+                                        e.ResultCode = ERROR_WRITE_PROTECT;
                                     }
                                 }
                                 // The folder branch always returns here, so the file code below
@@ -416,7 +416,7 @@ namespace RalvoRio
                             {
                                 log.writeLog2("OnRemoveDirectory error:" + ex.Message + "\n" + ex.StackTrace, true);
                                 // Any unexpected error in the folder branch is reported as 16.
-                                e.ResultCode = 16;
+                                e.ResultCode = ERROR_CURRENT_DIRECTORY;
                                 return;
                             }
                         }
@@ -561,7 +561,7 @@ namespace RalvoRio
                                 if (fileResponse.IndexOf("<status>245</status>") >= 0)
                                 {
                                     writeProtected = true;
-                                    e.ResultCode = 19;
+                                    e.ResultCode = ERROR_WRITE_PROTECT;
                                     return;
                                 }
                                 // Unlike the folder branch, status 2 does not return here.
@@ -639,7 +639,7 @@ namespace RalvoRio
                                 }
                                 else
                                 {
-                                    e.ResultCode = 19;
+                                    e.ResultCode = ERROR_WRITE_PROTECT;
                                     log.writeLog2("DeleteFile fail:" + fileResponse, false);
                                 }
                             }
@@ -668,7 +668,7 @@ namespace RalvoRio
                 log.writeLog2("DeleteFile error: " + ex.Message + "\n" + ex.StackTrace, true);
                 // Every exception that reaches this point, including the rethrown parent-check
                 // errors, is reported as 16.
-                e.ResultCode = 16;
+                e.ResultCode = ERROR_CURRENT_DIRECTORY;
             }
         }
 

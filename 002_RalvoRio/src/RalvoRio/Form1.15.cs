@@ -706,7 +706,7 @@ private void CbFsRenameOrMoveFile( object sender , callback.CBFSConnect.CbfsRena
                     }
                     else
                     {
-                        e.ResultCode = 1;
+                        e.ResultCode = ERROR_INVALID_FUNCTION;
                     }
                         
                         
@@ -954,7 +954,7 @@ private void CbFsRenameOrMoveFile( object sender , callback.CBFSConnect.CbfsRena
                 // Only status 0 touches the cache. Status 225 maps to write protect, and every
                 // other reply maps to result code 1.
                 if (resultXmlNode.IndexOf("<status>0</status>") < 0)
-                    e.ResultCode = resultXmlNode.IndexOf("<status>225</status>") >= 0 ? ERROR_WRITE_PROTECT : 1;
+                    e.ResultCode = resultXmlNode.IndexOf("<status>225</status>") >= 0 ? ERROR_WRITE_PROTECT : ERROR_INVALID_FUNCTION;
                 if (resultXmlNode.IndexOf("<status>0</status>") >= 0)
                 {
                     itemStorage item = new itemStorage();
