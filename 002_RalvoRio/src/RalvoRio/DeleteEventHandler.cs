@@ -54,8 +54,8 @@ namespace RalvoRio {
             // empty.
             if (CheckFlag == false) {
                 CheckFlag = true;
-                System.Threading.Thread table = new System.Threading.Thread(BackgroundTask);
-                table.Start();
+                System.Threading.Thread sender = new System.Threading.Thread(BackgroundTask);
+                sender.Start();
             }
         }
         private void BackgroundTask() {
