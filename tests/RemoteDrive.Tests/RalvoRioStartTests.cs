@@ -30,7 +30,7 @@ namespace RemoteDrive.Tests
             box.Dispose();
         }
 
-        /// <summary>UID and PWD are written 3DES-encoded, as the program reads them (Form1.7.cs DecodeEnSetting).</summary>
+        /// <summary>UID and PWD are written 3DES-encoded, as the program reads them (Form1.Load.cs DecodeEnSetting).</summary>
         static string Des3(string s) => Convert.ToBase64String(RalvoRio.Form1.Des3.Des3EncodeECB(
             Encoding.UTF8.GetBytes("PLACEHOLDER_SETTING_KEY_"), new byte[] { 1, 2, 3, 4, 5, 6, 7, 8 }, Encoding.UTF8.GetBytes(s)));
 

@@ -20,7 +20,7 @@ namespace Remote_Drive_Manager.API
         }
 
         /// <summary>
-        /// Key of the token encryption; the same as the drive program's PCID (Form1.7.cs): first 16 hex digits of
+        /// Key of the token encryption; the same as the drive program's PCID (Form1.Load.cs): first 16 hex digits of
         /// SHA-1(UTF-8(MachineGuid + user name)), MachineGuid the longer of the 64- and 32-bit values, "" when absent.
         /// </summary>
         public string PCID
