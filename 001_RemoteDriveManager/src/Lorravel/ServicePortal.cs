@@ -194,50 +194,50 @@ namespace Remote_Drive_Manager.Lorravel
 
                                     try
                                     {
-                                        XmlNodeList dinosaursXNodes = eachXNodes.Item(j).SelectNodes("merchandisetrait");
-                                        if (dinosaursXNodes.Count > 0)
+                                        XmlNodeList traitXNodes = eachXNodes.Item(j).SelectNodes("merchandisetrait");
+                                        if (traitXNodes.Count > 0)
                                         {
-                                            for (int k = 0; k <= dinosaursXNodes.Count - 1; k++)
+                                            for (int k = 0; k <= traitXNodes.Count - 1; k++)
                                             {
 
 
                                                 // merchandisetrait has no initialising constructor,
                                                 // so fields missing from the reply stay null, unlike
                                                 // the "" defaults in merchandise.
-                                                merchandisetrait dinosaursRet_obj;
-                                                dinosaursRet_obj = new merchandisetrait();
+                                                merchandisetrait traitRet_obj;
+                                                traitRet_obj = new merchandisetrait();
 
                                                 try
                                                 {
-                                                    if (dinosaursXNodes.Item(k).SelectNodes("traitid").Count > 0)
-                                                        dinosaursRet_obj.traitid = dinosaursXNodes.Item(k).SelectNodes("traitid").Item(0).InnerText;
+                                                    if (traitXNodes.Item(k).SelectNodes("traitid").Count > 0)
+                                                        traitRet_obj.traitid = traitXNodes.Item(k).SelectNodes("traitid").Item(0).InnerText;
 
-                                                    if (dinosaursXNodes.Item(k).SelectNodes("name").Count > 0)
-                                                        dinosaursRet_obj.name = dinosaursXNodes.Item(k).SelectNodes("name").Item(0).InnerText;
+                                                    if (traitXNodes.Item(k).SelectNodes("name").Count > 0)
+                                                        traitRet_obj.name = traitXNodes.Item(k).SelectNodes("name").Item(0).InnerText;
 
-                                                    if (dinosaursXNodes.Item(k).SelectNodes("type").Count > 0)
-                                                        dinosaursRet_obj.type = dinosaursXNodes.Item(k).SelectNodes("type").Item(0).InnerText;
+                                                    if (traitXNodes.Item(k).SelectNodes("type").Count > 0)
+                                                        traitRet_obj.type = traitXNodes.Item(k).SelectNodes("type").Item(0).InnerText;
 
-                                                    if (dinosaursXNodes.Item(k).SelectNodes("quantity").Count > 0)
-                                                        dinosaursRet_obj.quantity = dinosaursXNodes.Item(k).SelectNodes("quantity").Item(0).InnerText;
+                                                    if (traitXNodes.Item(k).SelectNodes("quantity").Count > 0)
+                                                        traitRet_obj.quantity = traitXNodes.Item(k).SelectNodes("quantity").Item(0).InnerText;
 
-                                                    if (dinosaursXNodes.Item(k).SelectNodes("unit").Count > 0)
-                                                        dinosaursRet_obj.unit = dinosaursXNodes.Item(k).SelectNodes("unit").Item(0).InnerText;
-                                                    if (dinosaursXNodes.Item(k).SelectNodes("begintime").Count > 0)
-                                                        dinosaursRet_obj.begintime = dinosaursXNodes.Item(k).SelectNodes("begintime").Item(0).InnerText;
-                                                    if (dinosaursXNodes.Item(k).SelectNodes("endtime").Count > 0)
-                                                        dinosaursRet_obj.endtime = dinosaursXNodes.Item(k).SelectNodes("endtime").Item(0).InnerText;
+                                                    if (traitXNodes.Item(k).SelectNodes("unit").Count > 0)
+                                                        traitRet_obj.unit = traitXNodes.Item(k).SelectNodes("unit").Item(0).InnerText;
+                                                    if (traitXNodes.Item(k).SelectNodes("begintime").Count > 0)
+                                                        traitRet_obj.begintime = traitXNodes.Item(k).SelectNodes("begintime").Item(0).InnerText;
+                                                    if (traitXNodes.Item(k).SelectNodes("endtime").Count > 0)
+                                                        traitRet_obj.endtime = traitXNodes.Item(k).SelectNodes("endtime").Item(0).InnerText;
 
 
-                                                    if (dinosaursXNodes.Item(k).SelectNodes("displayname").Count > 0)
-                                                        dinosaursRet_obj.displayname = dinosaursXNodes.Item(k).SelectNodes("displayname").Item(0).InnerText;
+                                                    if (traitXNodes.Item(k).SelectNodes("displayname").Count > 0)
+                                                        traitRet_obj.displayname = traitXNodes.Item(k).SelectNodes("displayname").Item(0).InnerText;
 
                                                 }
                                                 catch { }
 
                                                 // The trait is added even when reading it threw part
                                                 // way through.
-                                                eachRet_obj.dinosaurs.Add(dinosaursRet_obj);
+                                                eachRet_obj.traits.Add(traitRet_obj);
 
                                             }
                                         }
@@ -250,7 +250,7 @@ namespace Remote_Drive_Manager.Lorravel
 
                                 // The plan is added even when reading it failed part way, so the
                                 // list keeps the reply's order and count.
-                                ret_obj.dinosaurs.Add(eachRet_obj);
+                                ret_obj.merchandises.Add(eachRet_obj);
                             }
                         }
 
@@ -319,30 +319,30 @@ namespace Remote_Drive_Manager.Lorravel
                 postdata_str.Append("</remark>");
                 // One merchandisetrait element is written per entry, in list order. name, type,
                 // displayname, quantity, unit and begintime are always written, empty or not.
-                if (merchandise.dinosaurs.Count > 0)
+                if (merchandise.traits.Count > 0)
                 {
                     {
-                        for (int i = 0; i <= merchandise.dinosaurs.Count - 1; i++)
+                        for (int i = 0; i <= merchandise.traits.Count - 1; i++)
                         {
                             postdata_str.Append("<merchandisetrait><name>");
-                            postdata_str.Append(System.Security.SecurityElement.Escape(merchandise.dinosaurs[i].name));
+                            postdata_str.Append(System.Security.SecurityElement.Escape(merchandise.traits[i].name));
                             postdata_str.Append("</name><type>");
-                            postdata_str.Append(System.Security.SecurityElement.Escape(merchandise.dinosaurs[i].type));
+                            postdata_str.Append(System.Security.SecurityElement.Escape(merchandise.traits[i].type));
                             postdata_str.Append("</type><displayname>");
-                            postdata_str.Append(System.Security.SecurityElement.Escape(merchandise.dinosaurs[i].displayname));
+                            postdata_str.Append(System.Security.SecurityElement.Escape(merchandise.traits[i].displayname));
                             postdata_str.Append("</displayname><quantity>");
-                            postdata_str.Append(System.Security.SecurityElement.Escape(merchandise.dinosaurs[i].quantity));
+                            postdata_str.Append(System.Security.SecurityElement.Escape(merchandise.traits[i].quantity));
                             postdata_str.Append("</quantity><unit>");
-                            postdata_str.Append(System.Security.SecurityElement.Escape(merchandise.dinosaurs[i].unit));
+                            postdata_str.Append(System.Security.SecurityElement.Escape(merchandise.traits[i].unit));
                             postdata_str.Append("</unit><begintime>");
-                            postdata_str.Append(System.Security.SecurityElement.Escape(merchandise.dinosaurs[i].begintime));
+                            postdata_str.Append(System.Security.SecurityElement.Escape(merchandise.traits[i].begintime));
                             postdata_str.Append("</begintime>");
                             // endtime is left out entirely when null or empty rather than sent as
                             // an empty element.
-                            if (!string.IsNullOrEmpty(merchandise.dinosaurs[i].endtime))
+                            if (!string.IsNullOrEmpty(merchandise.traits[i].endtime))
                             {
                                 postdata_str.Append("<endtime>");
-                                postdata_str.Append(System.Security.SecurityElement.Escape(merchandise.dinosaurs[i].endtime));
+                                postdata_str.Append(System.Security.SecurityElement.Escape(merchandise.traits[i].endtime));
                                 postdata_str.Append("</endtime>");
                             }
 
@@ -443,7 +443,7 @@ namespace Remote_Drive_Manager.Lorravel
             /// <summary>
             /// The list is a reference, so copies of this struct share the same trait list.
             /// </summary>
-            public List<merchandisetrait> dinosaurs;
+            public List<merchandisetrait> traits;
 
 
             /// <summary>
@@ -462,7 +462,7 @@ namespace Remote_Drive_Manager.Lorravel
                 this.begintime = "";
                 this.endtime = "";
 
-                dinosaurs = new List<merchandisetrait>();
+                traits = new List<merchandisetrait>();
 
             }
         }
@@ -503,7 +503,7 @@ namespace Remote_Drive_Manager.Lorravel
 
             public string merchandisestatus;
 
-            public List<merchandisetrait> dinosaurs;
+            public List<merchandisetrait> traits;
 
             public string remark;
 
@@ -525,7 +525,7 @@ namespace Remote_Drive_Manager.Lorravel
                 lastModified = "";
                 txtime = "";
                 merchandisestatus = "";
-                dinosaurs = new List<merchandisetrait>();
+                traits = new List<merchandisetrait>();
                 remark = "";
 
             }
@@ -533,12 +533,12 @@ namespace Remote_Drive_Manager.Lorravel
 
         /// <summary>
         /// status "0" means the listing succeeded. "" means no request was made or the reply could
-        /// not be read. dinosaurs holds the plans.
+        /// not be read. merchandises holds the plans.
         /// </summary>
         public struct listmerchandise_Return
         {
             public string status;
-            public List<merchandise> dinosaurs;
+            public List<merchandise> merchandises;
             public string Err_Msg;
 
 
@@ -547,7 +547,7 @@ namespace Remote_Drive_Manager.Lorravel
                 status = "";
                 Err_Msg = "";
 
-                dinosaurs = new List<merchandise>();
+                merchandises = new List<merchandise>();
  
             }
         }

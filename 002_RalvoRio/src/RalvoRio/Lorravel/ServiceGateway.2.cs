@@ -85,10 +85,10 @@ namespace RalvoRio.Lorravel
             public string duration;//<duration>100</duration> 
             public string begintime;//<begintime>2017-11-23T01:00:00Z</begintime>
             public string endtime;//<endtime>2017-12-03T01:00:00Z</endtime>
-            public List<merchandisetrait> dinosaurs;
+            public List<merchandisetrait> traits;
             public void init()
             {
-                this.dinosaurs = new List<merchandisetrait>();
+                this.traits = new List<merchandisetrait>();
             }
         }
         // Parameter Type = InputMerchandise
@@ -112,11 +112,11 @@ namespace RalvoRio.Lorravel
             public string lastModified;//<lastModified>2015-06-17T00:00:00Z</lastModified> 
             public string txtime;//<txtime>2014-06-17T12:12:12Z</txtime> 
             public string merchandisestatus;//<merchandisestatus>1</merchandisestatus>  
-            public List<merchandisetrait> dinosaurs;
+            public List<merchandisetrait> traits;
             public string remark;
             public void init()
             {
-                this.dinosaurs = new List<merchandisetrait>();
+                this.traits = new List<merchandisetrait>();
             }
         }
 
@@ -127,11 +127,11 @@ namespace RalvoRio.Lorravel
         public struct listmerchandise_Return
         {
             public string status;
-            public List<merchandise> dinosaurs;
+            public List<merchandise> merchandises;
             public string Err_Msg;
             public void init()
             {
-                this.dinosaurs = new List<merchandise>();
+                this.merchandises = new List<merchandise>();
             }
         }
 
@@ -305,7 +305,7 @@ namespace RalvoRio.Lorravel
                                                     mer_temp_2.displayname = xml_mer_temp_2.Item(j).SelectNodes("displayname").Item(0).InnerText;
                                                 }
                                                 catch { }
-                                                mer_temp.dinosaurs.Add(mer_temp_2);
+                                                mer_temp.traits.Add(mer_temp_2);
                                             }
 
                                         }
@@ -314,7 +314,7 @@ namespace RalvoRio.Lorravel
                                 }
                                 catch { }
                                 // Added even when some of its fields failed to parse.
-                                retrun_vaule.dinosaurs.Add(mer_temp);
+                                retrun_vaule.merchandises.Add(mer_temp);
                             }
                         }
                     }
@@ -384,24 +384,24 @@ namespace RalvoRio.Lorravel
                 XmlNodeList xml_extended_temp;
                 // Traits are sent in list order with name, type, displayname, quantity, unit,
                 // begintime and endtime; traitid is not sent.
-                if (merchandise.dinosaurs.Count > 0)
+                if (merchandise.traits.Count > 0)
                 {
-                    for (int i = 0; i <= merchandise.dinosaurs.Count - 1; i++)
+                    for (int i = 0; i <= merchandise.traits.Count - 1; i++)
                     {
                         paramString.Append("<merchandisetrait><name>");
-                        paramString.Append(SecurityElement.Escape(merchandise.dinosaurs[i].name));
+                        paramString.Append(SecurityElement.Escape(merchandise.traits[i].name));
                         paramString.Append("</name><type>");
-                        paramString.Append(SecurityElement.Escape(merchandise.dinosaurs[i].type));
+                        paramString.Append(SecurityElement.Escape(merchandise.traits[i].type));
                         paramString.Append("</type><displayname>");
-                        paramString.Append(SecurityElement.Escape(merchandise.dinosaurs[i].displayname));
+                        paramString.Append(SecurityElement.Escape(merchandise.traits[i].displayname));
                         paramString.Append("</displayname><quantity>");
-                        paramString.Append(SecurityElement.Escape(merchandise.dinosaurs[i].quantity));
+                        paramString.Append(SecurityElement.Escape(merchandise.traits[i].quantity));
                         paramString.Append("</quantity><unit>");
-                        paramString.Append(SecurityElement.Escape(merchandise.dinosaurs[i].unit));
+                        paramString.Append(SecurityElement.Escape(merchandise.traits[i].unit));
                         paramString.Append("</unit><begintime>");
-                        paramString.Append(SecurityElement.Escape(merchandise.dinosaurs[i].begintime));
+                        paramString.Append(SecurityElement.Escape(merchandise.traits[i].begintime));
                         paramString.Append("</begintime><endtime>");
-                        paramString.Append(SecurityElement.Escape(merchandise.dinosaurs[i].endtime));
+                        paramString.Append(SecurityElement.Escape(merchandise.traits[i].endtime));
                         paramString.Append("</endtime></merchandisetrait>");
                     }
                 }

@@ -89,10 +89,10 @@ namespace RalvoRio.Lorravel
             public string begintime;
             public string endtime;
 
-            public List<merchandisetrait> dinosaurs;
+            public List<merchandisetrait> traits;
             public void init()
             {
-                dinosaurs = new List<merchandisetrait>();
+                traits = new List<merchandisetrait>();
             }
         }
 
@@ -108,7 +108,7 @@ namespace RalvoRio.Lorravel
             public string displayname;
         }
         /// <summary>
-        /// init must run before applymerchandise reads dinosaurs; otherwise Count throws and the
+        /// init must run before applymerchandise reads traits; otherwise Count throws and the
         /// call returns false.
         /// </summary>
         public struct merchandise_apply
@@ -127,11 +127,11 @@ namespace RalvoRio.Lorravel
             public string lastModified;
             public string txtime;
             public string merchandisestatus;
-            public List<merchandisetrait> dinosaurs;
+            public List<merchandisetrait> traits;
             public string remark;
             public void init()
             {
-                dinosaurs = new List<merchandisetrait>();
+                traits = new List<merchandisetrait>();
             }
  
         }
@@ -143,11 +143,11 @@ namespace RalvoRio.Lorravel
         public struct listmerchandise_Return
         {
             public string status;
-            public List<merchandise> dinosaurs;
+            public List<merchandise> merchandises;
             public string Err_Msg;
             
             public void init() {
-                dinosaurs = new List<merchandise>();
+                merchandises = new List<merchandise>();
             }
 
         }
@@ -273,7 +273,7 @@ namespace RalvoRio.Lorravel
                                                 {
 
                                                 }
-                                                merchandise_tmp.dinosaurs.Add(merchandisetrait_tmp);
+                                                merchandise_tmp.traits.Add(merchandisetrait_tmp);
                                             }
 
                                         }
@@ -286,7 +286,7 @@ namespace RalvoRio.Lorravel
                                 {
 
                                 }
-                                result.dinosaurs.Add(merchandise_tmp);
+                                result.merchandises.Add(merchandise_tmp);
                             }
                         }
                     }
@@ -342,25 +342,25 @@ namespace RalvoRio.Lorravel
                 SendData.Append("</merchandisedisplayname><remark>");
                 SendData.Append(System.Security.SecurityElement.Escape(merchandise.remark));
                 SendData.Append("</remark>");
-                if (merchandise.dinosaurs.Count > 0)
+                if (merchandise.traits.Count > 0)
                 {
-                    for (int i = 0; i <= merchandise.dinosaurs.Count - 1; i++)
+                    for (int i = 0; i <= merchandise.traits.Count - 1; i++)
                     {
                         // Each trait becomes one merchandisetrait element, without its traitid.
                         SendData.Append("<merchandisetrait><name>");
-                        SendData.Append(System.Security.SecurityElement.Escape(merchandise.dinosaurs[i].name));
+                        SendData.Append(System.Security.SecurityElement.Escape(merchandise.traits[i].name));
                         SendData.Append("</name><type>");
-                        SendData.Append(System.Security.SecurityElement.Escape(merchandise.dinosaurs[i].type));
+                        SendData.Append(System.Security.SecurityElement.Escape(merchandise.traits[i].type));
                         SendData.Append("</type><displayname>");
-                        SendData.Append(System.Security.SecurityElement.Escape(merchandise.dinosaurs[i].displayname));
+                        SendData.Append(System.Security.SecurityElement.Escape(merchandise.traits[i].displayname));
                         SendData.Append("</displayname><quantity>");
-                        SendData.Append(System.Security.SecurityElement.Escape(merchandise.dinosaurs[i].quantity));
+                        SendData.Append(System.Security.SecurityElement.Escape(merchandise.traits[i].quantity));
                         SendData.Append("</quantity><unit>");
-                        SendData.Append(System.Security.SecurityElement.Escape(merchandise.dinosaurs[i].unit));
+                        SendData.Append(System.Security.SecurityElement.Escape(merchandise.traits[i].unit));
                         SendData.Append("</unit><begintime>");
-                        SendData.Append(System.Security.SecurityElement.Escape(merchandise.dinosaurs[i].begintime));
+                        SendData.Append(System.Security.SecurityElement.Escape(merchandise.traits[i].begintime));
                         SendData.Append("</begintime><endtime>");
-                        SendData.Append(System.Security.SecurityElement.Escape(merchandise.dinosaurs[i].endtime));
+                        SendData.Append(System.Security.SecurityElement.Escape(merchandise.traits[i].endtime));
                         SendData.Append("</endtime></merchandisetrait>");
                     }
                 }

@@ -85,7 +85,7 @@ namespace RalvoRio.Lorravel
 		public listmerchandise_Return listmerchandise (string userID, string token)
 		{
 
-			// A struct. init() must run before anything is added, or dinosaurs is null.
+			// A struct. init() must run before anything is added, or merchandises is null.
 			listmerchandise_Return ReturnObj;
 			ReturnObj = new listmerchandise_Return();
 			ReturnObj.init ();
@@ -196,7 +196,7 @@ namespace RalvoRio.Lorravel
 
 												}
 
-												ReturnMerchandise.dinosaurs.Add (newMerchandisetrait);
+												ReturnMerchandise.traits.Add (newMerchandisetrait);
 											}
 										}
 									}catch{
@@ -205,7 +205,7 @@ namespace RalvoRio.Lorravel
 								}catch{
 								}
 
-								ReturnObj.dinosaurs.Add(ReturnMerchandise);
+								ReturnObj.merchandises.Add(ReturnMerchandise);
 
 							}
 						}
@@ -263,22 +263,22 @@ namespace RalvoRio.Lorravel
 				sbXML.Append (@"</remark>");
 
 				// traitid is not sent, only the descriptive trait fields.
-				if (merchandise.dinosaurs.Count > 0) {
-					for (int comcount = 0; comcount <= merchandise.dinosaurs.Count - 1; comcount++) {
+				if (merchandise.traits.Count > 0) {
+					for (int comcount = 0; comcount <= merchandise.traits.Count - 1; comcount++) {
 						sbXML.Append (@"<merchandisetrait><name>");
-						sbXML.Append (System.Security.SecurityElement.Escape (merchandise.dinosaurs [comcount].name));
+						sbXML.Append (System.Security.SecurityElement.Escape (merchandise.traits [comcount].name));
 						sbXML.Append (@"</name><type>");
-						sbXML.Append (System.Security.SecurityElement.Escape (merchandise.dinosaurs [comcount].type));
+						sbXML.Append (System.Security.SecurityElement.Escape (merchandise.traits [comcount].type));
 						sbXML.Append (@"</type><displayname>");
-						sbXML.Append (System.Security.SecurityElement.Escape (merchandise.dinosaurs [comcount].displayname));
+						sbXML.Append (System.Security.SecurityElement.Escape (merchandise.traits [comcount].displayname));
 						sbXML.Append (@"</displayname><quantity>");
-						sbXML.Append (System.Security.SecurityElement.Escape (merchandise.dinosaurs [comcount].quantity));
+						sbXML.Append (System.Security.SecurityElement.Escape (merchandise.traits [comcount].quantity));
 						sbXML.Append (@"</quantity><unit>");
-						sbXML.Append (System.Security.SecurityElement.Escape (merchandise.dinosaurs [comcount].unit));
+						sbXML.Append (System.Security.SecurityElement.Escape (merchandise.traits [comcount].unit));
 						sbXML.Append (@"</unit><begintime>");
-						sbXML.Append (System.Security.SecurityElement.Escape (merchandise.dinosaurs [comcount].begintime));
+						sbXML.Append (System.Security.SecurityElement.Escape (merchandise.traits [comcount].begintime));
 						sbXML.Append (@"</begintime><endtime>");
-						sbXML.Append (System.Security.SecurityElement.Escape (merchandise.dinosaurs [comcount].endtime));
+						sbXML.Append (System.Security.SecurityElement.Escape (merchandise.traits [comcount].endtime));
 						sbXML.Append (@"</endtime></merchandisetrait>");
 
 					}
@@ -357,11 +357,11 @@ namespace RalvoRio.Lorravel
 			/// <summary>
 			/// Null until init() runs.
 			/// </summary>
-			public List<merchandisetrait>	dinosaurs;
+			public List<merchandisetrait>	traits;
 
 			public void init()
 			{
-				dinosaurs	= new List<merchandisetrait> ();
+				traits	= new List<merchandisetrait> ();
 			}
 
 		}
@@ -388,12 +388,12 @@ namespace RalvoRio.Lorravel
 			/// Null until init() runs. applymerchandise reads its Count, so init() must be called
 			/// first.
 			/// </summary>
-			public List<merchandisetrait>	dinosaurs;
+			public List<merchandisetrait>	traits;
 			public string	remark;				//動作備註
 
 			public void init()
 			{
-				dinosaurs	= new List<merchandisetrait>();
+				traits	= new List<merchandisetrait>();
 			}
 
 		}
@@ -409,12 +409,12 @@ namespace RalvoRio.Lorravel
 		public struct listmerchandise_Return
 		{
 			public string	status;
-			public List<merchandise>	dinosaurs;
+			public List<merchandise>	merchandises;
 			public string	Err_Msg;
 
 			public void init()
 			{
-				dinosaurs = new List<merchandise>();
+				merchandises = new List<merchandise>();
 			}
 
 		}

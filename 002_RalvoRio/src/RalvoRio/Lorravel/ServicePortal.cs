@@ -84,7 +84,7 @@ namespace RalvoRio.Lorravel
 
 
         /// <summary>
-        /// A struct, so init must run before dinosaurs is used or the list is null. Copies share
+        /// A struct, so init must run before traits is used or the list is null. Copies share
         /// the same list object, so a trait added through one copy shows in all of them.
         /// </summary>
         public struct merchandise
@@ -97,17 +97,17 @@ namespace RalvoRio.Lorravel
             public string duration;
             public string begintime;
             public string endtime;
-            public List<merchandisetrait> dinosaurs;
+            public List<merchandisetrait> traits;
 
             public void init()
             {
-                dinosaurs = new List<merchandisetrait>();
+                traits = new List<merchandisetrait>();
             }
         }
 
         /// <summary>
         /// applymerchandise reads only merchandisename, merchandisedisplayname, remark and
-        /// dinosaurs from this struct.
+        /// traits from this struct.
         /// </summary>
         public struct merchandise_apply
         {
@@ -140,24 +140,24 @@ namespace RalvoRio.Lorravel
 
             public string merchandisestatus;
 
-            public List<merchandisetrait> dinosaurs;
+            public List<merchandisetrait> traits;
 
             public string remark;
 
             public void init()
             {
-                dinosaurs = new List<merchandisetrait>();
+                traits = new List<merchandisetrait>();
             }
         }
 
         public struct listmerchandise_Return
         {
             public string status;
-            public List<merchandise> dinosaurs;
+            public List<merchandise> merchandises;
             public string Err_Msg;
             public void init()
             {
-                dinosaurs = new List<merchandise>();
+                merchandises = new List<merchandise>();
             }
         }
 
@@ -291,7 +291,7 @@ namespace RalvoRio.Lorravel
                                                     merchandisetraitItem.displayname = merchandisetraitNodes.Item(ii).SelectNodes("displayname").Item(0).InnerText;
                                                 }
                                                 catch { }
-                                                merchandiseItem.dinosaurs.Add(merchandisetraitItem);
+                                                merchandiseItem.traits.Add(merchandisetraitItem);
                                             }
                                         }
                                     }
@@ -300,7 +300,7 @@ namespace RalvoRio.Lorravel
                                 catch { }
                                 // Every merchandise node yields exactly one entry, even one that
                                 // failed to parse.
-                                ret.dinosaurs.Add(merchandiseItem);
+                                ret.merchandises.Add(merchandiseItem);
                             }
                         }
 
@@ -359,29 +359,29 @@ namespace RalvoRio.Lorravel
                 sbPost.Append(System.Security.SecurityElement.Escape(merchandise.remark));
                 sbPost.Append("</remark>");
 
-                // dinosaurs must have been set with init; a null list throws here, and the outer
+                // traits must have been set with init; a null list throws here, and the outer
                 // catch turns that into false.
-                if (merchandise.dinosaurs.Count > 0)
+                if (merchandise.traits.Count > 0)
                 {
                     int i = default(int);
-                    for (i = 0; i <= merchandise.dinosaurs.Count - 1; i++)
+                    for (i = 0; i <= merchandise.traits.Count - 1; i++)
                     {
                         // traitid is not sent; each trait goes out with name, type, displayname,
                         // quantity, unit, begintime and endtime.
                         sbPost.Append("<merchandisetrait><name>");
-                        sbPost.Append(System.Security.SecurityElement.Escape(merchandise.dinosaurs[i].name));
+                        sbPost.Append(System.Security.SecurityElement.Escape(merchandise.traits[i].name));
                         sbPost.Append("</name><type>");
-                        sbPost.Append(System.Security.SecurityElement.Escape(merchandise.dinosaurs[i].type));
+                        sbPost.Append(System.Security.SecurityElement.Escape(merchandise.traits[i].type));
                         sbPost.Append("</type><displayname>");
-                        sbPost.Append(System.Security.SecurityElement.Escape(merchandise.dinosaurs[i].displayname));
+                        sbPost.Append(System.Security.SecurityElement.Escape(merchandise.traits[i].displayname));
                         sbPost.Append("</displayname><quantity>");
-                        sbPost.Append(System.Security.SecurityElement.Escape(merchandise.dinosaurs[i].quantity));
+                        sbPost.Append(System.Security.SecurityElement.Escape(merchandise.traits[i].quantity));
                         sbPost.Append("</quantity><unit>");
-                        sbPost.Append(System.Security.SecurityElement.Escape(merchandise.dinosaurs[i].unit));
+                        sbPost.Append(System.Security.SecurityElement.Escape(merchandise.traits[i].unit));
                         sbPost.Append("</unit><begintime>");
-                        sbPost.Append(System.Security.SecurityElement.Escape(merchandise.dinosaurs[i].begintime));
+                        sbPost.Append(System.Security.SecurityElement.Escape(merchandise.traits[i].begintime));
                         sbPost.Append("</begintime><endtime>");
-                        sbPost.Append(System.Security.SecurityElement.Escape(merchandise.dinosaurs[i].endtime));
+                        sbPost.Append(System.Security.SecurityElement.Escape(merchandise.traits[i].endtime));
                         sbPost.Append("</endtime></merchandisetrait>");
                     }
                 }
