@@ -326,7 +326,7 @@ namespace RalvoRio
             }
         }
 
-        private string GetEventUerName(string FunctionName, IntPtr FileInfo_UserContext)
+        private string GetEventUserName(string FunctionName, IntPtr FileInfo_UserContext)
         {
             string userName = "";
             try

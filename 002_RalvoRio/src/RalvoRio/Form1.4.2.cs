@@ -1125,7 +1125,7 @@ namespace RalvoRio
 
                 // The user comes from the open file's context, not from the originating token. The
                 // domain prefix is removed as in CbFsCreateFile.
-                usern = GetEventUerName("SetAllocationSize", FileInfo.UserContext);
+                usern = GetEventUserName("SetAllocationSize", FileInfo.UserContext);
 
 
 

@@ -104,9 +104,9 @@ namespace RalvoRio
 
 
                 //[20190920_1] Handle user (login)
-                UserName64 = GetEventUerName("DeleteFile", FileInfo.UserContext);
+                UserName64 = GetEventUserName("DeleteFile", FileInfo.UserContext);
 
-                //[20190923_1] GetEventUerName may return DOMAIN\user or the user only
+                //[20190923_1] GetEventUserName may return DOMAIN\user or the user only
                 try
                 {
                     if (UserName64.IndexOf(@"\") > 0)

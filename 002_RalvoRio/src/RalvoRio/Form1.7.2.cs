@@ -137,7 +137,7 @@ namespace RalvoRio
 
                 string UserEarnToken = "";
                 string EventUserId = "";
-                EventUserId = GetEventUerName("RenameOrMoveFile", FileInfo.UserContext);
+                EventUserId = GetEventUserName("RenameOrMoveFile", FileInfo.UserContext);
                 log.writeLog2("RenameOrMoveFile user WindowsIdentity usern: " + EventUserId, false);
                 try
                 {

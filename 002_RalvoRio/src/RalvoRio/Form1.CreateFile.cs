@@ -689,7 +689,7 @@ namespace RalvoRio
 				string inToken = "";
 				// The user comes from the file context, with the domain part stripped as in
 				// CbFsCreateFile.
-				inUID = GetEventUerName("SetAllocationSize", e.FileContext);
+				inUID = GetEventUserName("SetAllocationSize", e.FileContext);
 				try
 				{
 					if (inUID.IndexOf("\\") > 0)

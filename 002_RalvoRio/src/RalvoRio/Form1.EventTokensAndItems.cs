@@ -70,7 +70,7 @@ namespace RalvoRio
         /// The user name stored in the file's stream context wins over the originator token's
         /// identity when it is non-empty. Any failure leaves the other value or an empty string.
         /// </summary>
-        private string GetEventUerName(string FunctionName, IntPtr FileInfo_UserContext)
+        private string GetEventUserName(string FunctionName, IntPtr FileInfo_UserContext)
         {
             string EventName = "";
             try

@@ -304,7 +304,7 @@ private void CbFsRenameOrMoveFile( object sender , callback.CBFSConnect.CbfsRena
 
 
 
-        tokenUserName =GetEventUerName("RenameOrMoveFile", e.FileContext);
+        tokenUserName =GetEventUserName("RenameOrMoveFile", e.FileContext);
 
 
         Obsaza.Utility.log.writeLog2("RenameOrMoveFile user WindowsIdentity usern: " + tokenUserName ,false );
@@ -988,8 +988,8 @@ private void CbFsRenameOrMoveFile( object sender , callback.CBFSConnect.CbfsRena
                             else
                             {
 
-                                string myfodlwname = e.NewFileName.Substring(e.NewFileName.LastIndexOf("\\") + 1);
-                                item.NameInServer = myfodlwname;
+                                string newFolderName = e.NewFileName.Substring(e.NewFileName.LastIndexOf("\\") + 1);
+                                item.NameInServer = newFolderName;
                             }
 
 

@@ -67,12 +67,12 @@ namespace RalvoRio
 		public bool isApiFinishOK = true;
 		String ServerCheckSum = "";
 		long CloudMaxFileSize = 0;
-		private struct API_readreplica_Reyurn {
+		private struct API_readreplica_Return {
 			public bool status;
 			public long bytesProcessed;
 		}
 		private struct Resumebinaryupload_Return {
-			public string statsu;
+			public string status;
 			public long WriteBytes;
 		}
 
@@ -245,7 +245,7 @@ namespace RalvoRio
 					}
                     else
                     {
-                        API_readreplica_Reyurn tmpWrittenReadReturn = API_readreplica(ref buffer, offset, count);
+                        API_readreplica_Return tmpWrittenReadReturn = API_readreplica(ref buffer, offset, count);
                         if (tmpWrittenReadReturn.status)
                         {
                             /// 讀取成功則修改為該次讀取的長度
@@ -285,7 +285,7 @@ namespace RalvoRio
 						return 0;
 					}
 					else {
-						API_readreplica_Reyurn tmpReadReturn = API_readreplica(ref buffer, offset, count);
+						API_readreplica_Return tmpReadReturn = API_readreplica(ref buffer, offset, count);
 						if (tmpReadReturn.status)
 						{
 							/// 讀取成功則修改為該次讀取的長度
@@ -520,7 +520,7 @@ namespace RalvoRio
 							Write_Buffer.Add(Offset, tmpbuffer);
 						}
                         else{
-                            if (API_Resumebinaryupload_MBuffer(Stream_TOKEN, Stream_isG).statsu == "0"){
+                            if (API_Resumebinaryupload_MBuffer(Stream_TOKEN, Stream_isG).status == "0"){
                                 // The buffer is cleared only when the server answers status 0. On
                                 // any other result the blocks stay and go out again with the next
                                 // flush.
@@ -531,7 +531,7 @@ namespace RalvoRio
 							System.Array.Copy(inbuffer, tmpbuffer, count);
 							if (Write_Buffer.Count == 0)
 								Write_Buffer.Add(Offset, tmpbuffer);
-							else if (API_Resumebinaryupload(Stream_TOKEN, Stream_isG, Offset, tmpbuffer, count).statsu == "0")
+							else if (API_Resumebinaryupload(Stream_TOKEN, Stream_isG, Offset, tmpbuffer, count).status == "0")
 							{
 								// Overlapping buffered bytes take the new values, so a later flush keeps them.
 								for (int ii = 0; ii < Write_Buffer.Count; ii++)
@@ -566,7 +566,7 @@ namespace RalvoRio
                         }
                         else
                         {
-                            if (API_Resumebinaryupload_MBuffer(Stream_TOKEN, Stream_isG).statsu == "0")
+                            if (API_Resumebinaryupload_MBuffer(Stream_TOKEN, Stream_isG).status == "0")
                             {
                                 Write_Buffer.Clear();
 							}
@@ -612,7 +612,7 @@ namespace RalvoRio
                         }
                         else
                         {
-                            if (API_Resumebinaryupload_MBuffer(Stream_TOKEN, Stream_isG).statsu == "0")
+                            if (API_Resumebinaryupload_MBuffer(Stream_TOKEN, Stream_isG).status == "0")
                             {
                                 Write_Buffer.Clear();
 						    }
@@ -650,7 +650,7 @@ namespace RalvoRio
                     }
 
 					/// because Explore no need really upload
-					inReturn.statsu = "0";
+					inReturn.status = "0";
 					inReturn.WriteBytes = count;
 
 				}
@@ -666,9 +666,9 @@ namespace RalvoRio
                         int i = 0;
                         // Up to three more calls follow the first, and each may itself try three
                         // times, so one Write can issue as many as 12 POSTs.
-                        while (inReturn.statsu != "0" && i < 3)
+                        while (inReturn.status != "0" && i < 3)
                         {
-                            if (inReturn.statsu == "251") Replica_ID = API_initreplica(); /// because Server back to Pending, need initreplica before resend.
+                            if (inReturn.status == "251") Replica_ID = API_initreplica(); /// because Server back to Pending, need initreplica before resend.
 
                             if (string.IsNullOrEmpty(Replica_ID))
                             {
@@ -715,9 +715,9 @@ namespace RalvoRio
                     // Writes at the current position, not at an explicit offset.
                     Resumebinaryupload_Return tmpReturn = API_Resumebinaryupload(Stream_TOKEN, Stream_isG, inPosition, inbuffer, 1);
                     int i = 0;
-                    while (tmpReturn.statsu != "0" && i < 3)
+                    while (tmpReturn.status != "0" && i < 3)
                     {
-                        if (tmpReturn.statsu == "251") Replica_ID = API_initreplica(); /// because Server back to Pending, need initreplica before resend.
+                        if (tmpReturn.status == "251") Replica_ID = API_initreplica(); /// because Server back to Pending, need initreplica before resend.
 												
                         if (string.IsNullOrEmpty(Replica_ID))
                         {
@@ -866,7 +866,7 @@ namespace RalvoRio
                 else
                 {
                     ///  改善  最後回復
-                    if (API_Resumebinaryupload_MBuffer(Stream_TOKEN, Stream_isG).statsu == "0")
+                    if (API_Resumebinaryupload_MBuffer(Stream_TOKEN, Stream_isG).status == "0")
                     {
                         Write_Buffer.Clear();
                     }
@@ -898,7 +898,7 @@ namespace RalvoRio
             // Without a session ID nothing is sent, and the buffer keeps its blocks.
             if (!string.IsNullOrEmpty(Replica_ID))
             {
-                if (API_Resumebinaryupload_MBuffer(Stream_TOKEN, Stream_isG).statsu == "0")
+                if (API_Resumebinaryupload_MBuffer(Stream_TOKEN, Stream_isG).status == "0")
                 {
                     Write_Buffer.Clear();
                 }
@@ -917,7 +917,7 @@ namespace RalvoRio
 			{
 				if (!string.IsNullOrEmpty(Replica_ID))
 				{
-					if (API_Resumebinaryupload_MBuffer(Stream_TOKEN, Stream_isG).statsu == "0")
+					if (API_Resumebinaryupload_MBuffer(Stream_TOKEN, Stream_isG).status == "0")
 					{
 						Write_Buffer.Clear();
 					}
@@ -1086,17 +1086,17 @@ namespace RalvoRio
 						XmlDocument xd = new XmlDocument();
 						xd.LoadXml(response);
 						XmlNodeList xnl = xd.SelectNodes("resumebinaryupload");
-						returnValues.statsu = xnl.Item(0).SelectNodes("status").Item(0).InnerText;
-						QAL.Add_QuickLOG("resumebinaryupload MBuffer status:" + returnValues.statsu );
-						if (returnValues.statsu == "0") {
+						returnValues.status = xnl.Item(0).SelectNodes("status").Item(0).InnerText;
+						QAL.Add_QuickLOG("resumebinaryupload MBuffer status:" + returnValues.status );
+						if (returnValues.status == "0") {
 							returnValues.WriteBytes = outContentLen;
 							tryAgain = false;
 							break;
 						}
 
-						QAL.Add_QuickLOG("resumebinaryupload MBuffer error status:" + returnValues.statsu );
+						QAL.Add_QuickLOG("resumebinaryupload MBuffer error status:" + returnValues.status );
 
-                        if (returnValues.statsu == "4901")
+                        if (returnValues.status == "4901")
                         {
                             tryAgain = true;
                         }
@@ -1196,17 +1196,17 @@ namespace RalvoRio
 						XmlDocument xd = new XmlDocument();
 						xd.LoadXml(response);
 						XmlNodeList xnl = xd.SelectNodes("resumebinaryupload");
-						returnValues.statsu = xnl.Item(0).SelectNodes("status").Item(0).InnerText;
-						QAL.Add_QuickLOG("resumebinaryupload status:" + returnValues.statsu);
+						returnValues.status = xnl.Item(0).SelectNodes("status").Item(0).InnerText;
+						QAL.Add_QuickLOG("resumebinaryupload status:" + returnValues.status);
 						
-						if (returnValues.statsu == "0") {
+						if (returnValues.status == "0") {
 							returnValues.WriteBytes = BytesToWrite;
 
 							tryAgain = false;
 							break;
 						}
 
-						if (returnValues.statsu == "4901") {
+						if (returnValues.status == "4901") {
 							tryAgain = true;
 						}
 						else {
@@ -1458,11 +1458,11 @@ namespace RalvoRio
 			}
 			return tmpReturn;
 		}
-		private API_readreplica_Reyurn API_readreplica(ref byte[] inbuffer,  long offset, long len)
+		private API_readreplica_Return API_readreplica(ref byte[] inbuffer,  long offset, long len)
 		{
 			//Parameter:	tk=<TemporaryToken>
 			//Parameter: tx = <TransactionID>//
-			API_readreplica_Reyurn inrtn = new API_readreplica_Reyurn();
+			API_readreplica_Return inrtn = new API_readreplica_Return();
 			string tmpString = "";
             string path = "";
 			if (Stream_isG)

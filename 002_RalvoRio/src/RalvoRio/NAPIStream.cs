@@ -146,7 +146,7 @@ namespace RalvoRio
         /// <summary>
         /// status true means a response was obtained. bytesProcessed may be less than requested.
         /// </summary>
-        private struct API_readreplica_Reyurn
+        private struct API_readreplica_Return
         {
             public bool status;
             public long bytesProcessed;
@@ -266,7 +266,7 @@ namespace RalvoRio
                         else
                         {
                             byte[] restBuffer = new byte[count - allReadBytes];
-                            API_readreplica_Reyurn restRet = API_readreplica(ref restBuffer, offset + allReadBytes, count - allReadBytes);
+                            API_readreplica_Return restRet = API_readreplica(ref restBuffer, offset + allReadBytes, count - allReadBytes);
                             if (restRet.status)
                             {
                                 Array.Copy(restBuffer, 0, buffer, allReadBytes, restRet.bytesProcessed);
@@ -301,7 +301,7 @@ namespace RalvoRio
                     }
                     else
                     {
-                        API_readreplica_Reyurn replicaRet = API_readreplica(ref buffer, offset, count);
+                        API_readreplica_Return replicaRet = API_readreplica(ref buffer, offset, count);
                         if (replicaRet.status)
                         {
                             replicaBytes = replicaRet.bytesProcessed;
@@ -355,7 +355,7 @@ namespace RalvoRio
                     }
                     else
                     {
-                        API_readreplica_Reyurn replicaRet = API_readreplica(ref buffer, offset, count);
+                        API_readreplica_Return replicaRet = API_readreplica(ref buffer, offset, count);
                         if (replicaRet.status)
                         {
                             inPosition = inPosition + replicaRet.bytesProcessed;
@@ -663,7 +663,7 @@ namespace RalvoRio
                         }
                         else
                         {
-                            if (API_Resumebinaryupload_MBuffer(Stream_TOKEN, Stream_isG).statsu == "0")
+                            if (API_Resumebinaryupload_MBuffer(Stream_TOKEN, Stream_isG).status == "0")
                             {
                                 Write_Buffer.Clear();
                             }
@@ -675,7 +675,7 @@ namespace RalvoRio
                                 // The pending chunks were not uploaded, so the new chunk is not
                                 // joined to them. It is uploaded at its own offset, and then
                                 // overlapping buffered bytes take the new values.
-                                if (API_Resumebinaryupload(Stream_TOKEN, Stream_isG, Offset, newbuffer, count).statsu == "0")
+                                if (API_Resumebinaryupload(Stream_TOKEN, Stream_isG, Offset, newbuffer, count).status == "0")
                                 {
                                     for (int ii = 0; ii < Write_Buffer.Count; ii++)
                                     {
@@ -724,7 +724,7 @@ namespace RalvoRio
                         }
                         else
                         {
-                            if (API_Resumebinaryupload_MBuffer(Stream_TOKEN, Stream_isG).statsu == "0")
+                            if (API_Resumebinaryupload_MBuffer(Stream_TOKEN, Stream_isG).status == "0")
                             {
                                 Write_Buffer.Clear();
                             }
@@ -778,7 +778,7 @@ namespace RalvoRio
                         }
                         else
                         {
-                            if (API_Resumebinaryupload_MBuffer(Stream_TOKEN, Stream_isG).statsu == "0")
+                            if (API_Resumebinaryupload_MBuffer(Stream_TOKEN, Stream_isG).status == "0")
                             {
                                 Write_Buffer.Clear();
                             }
@@ -827,7 +827,7 @@ namespace RalvoRio
                     bool chunkLost;
                     Write_Buffer_Check(ref buffer, Offset, count, out chunkLost);
 
-                    rback.statsu = "0";
+                    rback.status = "0";
                     rback.WriteBytes = chunkLost ? 0 : count;
                 }
                 else
@@ -843,9 +843,9 @@ namespace RalvoRio
                         // transaction before retrying.
                         rback = API_Resumebinaryupload(Stream_TOKEN, Stream_isG, Offset, buffer, count);
                         int reTryc = 0;
-                        while ((rback.statsu != "0") && reTryc < 3)
+                        while ((rback.status != "0") && reTryc < 3)
                         {
-                            if (rback.statsu == "251")
+                            if (rback.status == "251")
                             {
                                 Replica_ID = API_initreplica();
                             }
@@ -897,7 +897,7 @@ namespace RalvoRio
                     bool chunkLost;
                     Write_Buffer_Check(ref newInBuffer, Offset, count, out chunkLost);
 
-                    rback.statsu = "0";
+                    rback.status = "0";
                     rback.WriteBytes = chunkLost ? 0 : count;
                     
                 }
@@ -911,9 +911,9 @@ namespace RalvoRio
                     {
                         rback = API_Resumebinaryupload(Stream_TOKEN, Stream_isG, Offset, newInBuffer, count);
                         int reTryc = 0;
-                        while ((rback.statsu != "0") && reTryc < 3)
+                        while ((rback.status != "0") && reTryc < 3)
                         {
-                            if (rback.statsu == "251")
+                            if (rback.status == "251")
                             {
                                 Replica_ID = API_initreplica();
                             }
@@ -967,9 +967,9 @@ namespace RalvoRio
                 {
                     Resumebinaryupload_Return rback = API_Resumebinaryupload(Stream_TOKEN, Stream_isG, inPosition, mybuffer, 1);
                     int reTryc = 0;
-                    while ((rback.statsu != "0") && reTryc < 3)
+                    while ((rback.status != "0") && reTryc < 3)
                     {
-                        if (rback.statsu == "251")
+                        if (rback.status == "251")
                         {
                             Replica_ID = API_initreplica();
                         }
@@ -1188,7 +1188,7 @@ namespace RalvoRio
             {
                 if (!string.IsNullOrEmpty(Replica_ID))
                 {
-                    if (API_Resumebinaryupload_MBuffer(Stream_TOKEN, Stream_isG).statsu == "0")
+                    if (API_Resumebinaryupload_MBuffer(Stream_TOKEN, Stream_isG).status == "0")
                     {
                         Write_Buffer.Clear();
                     }
@@ -1225,7 +1225,7 @@ namespace RalvoRio
 
             if (!string.IsNullOrEmpty(Replica_ID))
             {
-                if (API_Resumebinaryupload_MBuffer(Stream_TOKEN, Stream_isG).statsu == "0")
+                if (API_Resumebinaryupload_MBuffer(Stream_TOKEN, Stream_isG).status == "0")
                 {
                     Write_Buffer.Clear();
                 }
@@ -1243,7 +1243,7 @@ namespace RalvoRio
             {
                 if (!string.IsNullOrEmpty(Replica_ID))
                 {
-                    if (API_Resumebinaryupload_MBuffer(Stream_TOKEN, Stream_isG).statsu == "0")
+                    if (API_Resumebinaryupload_MBuffer(Stream_TOKEN, Stream_isG).status == "0")
                     {
                         Write_Buffer.Clear();
                     }
@@ -1301,7 +1301,7 @@ namespace RalvoRio
 
         private struct Resumebinaryupload_Return
         {
-            public string statsu;
+            public string status;
             public long WriteBytes;
         }
 
@@ -1318,7 +1318,7 @@ namespace RalvoRio
             {
                 allCounts += ((byte[])(Write_Buffer.GetByIndex(i))).Length;
             }
-            // When nothing is buffered the method returns before any request, leaving statsu null.
+            // When nothing is buffered the method returns before any request, leaving status null.
             // Callers then see a value other than "0" and skip Clear, which is harmless because
             // the buffer is empty anyway.
             if (allCounts == 0)
@@ -1417,10 +1417,10 @@ namespace RalvoRio
                         XmlDocument xmldoc = new XmlDocument();
                         xmldoc.LoadXml(responseXML);
                         records = xmldoc.SelectNodes("resumebinaryupload");
-                        rfa.statsu = records.Item(0).SelectNodes("status").Item(0).InnerText;
+                        rfa.status = records.Item(0).SelectNodes("status").Item(0).InnerText;
 
-                        QAL.Add_QuickLOG("resumebinaryupload MBuffer status:" + rfa.statsu);
-                        if (rfa.statsu == "0")
+                        QAL.Add_QuickLOG("resumebinaryupload MBuffer status:" + rfa.status);
+                        if (rfa.status == "0")
                         {
                             rfa.WriteBytes = allCounts;
                             tryAgain = false;
@@ -1428,8 +1428,8 @@ namespace RalvoRio
                         }
                         else
                         {
-                            QAL.Add_QuickLOG("resumebinaryupload MBuffer error status:" + rfa.statsu);
-                            if (rfa.statsu == "4901")
+                            QAL.Add_QuickLOG("resumebinaryupload MBuffer error status:" + rfa.status);
+                            if (rfa.status == "4901")
                             {
                                 tryAgain = true;
                             }
@@ -1561,10 +1561,10 @@ namespace RalvoRio
                         XmlDocument xmldoc = new XmlDocument();
                         xmldoc.LoadXml(responseXML);
                         records = xmldoc.SelectNodes("resumebinaryupload");
-                        rfa.statsu = records.Item(0).SelectNodes("status").Item(0).InnerText;
+                        rfa.status = records.Item(0).SelectNodes("status").Item(0).InnerText;
 
-                        QAL.Add_QuickLOG("resumebinaryupload status:" + rfa.statsu);
-                        if (rfa.statsu == "0")
+                        QAL.Add_QuickLOG("resumebinaryupload status:" + rfa.status);
+                        if (rfa.status == "0")
                         {
                             rfa.WriteBytes = BytesToWrite;
                             tryAgain = false;
@@ -1572,7 +1572,7 @@ namespace RalvoRio
                         }
                         else
                         {
-                            if (rfa.statsu == "4901")
+                            if (rfa.status == "4901")
                             {
                                 tryAgain = true;
                             }
@@ -1826,9 +1826,9 @@ namespace RalvoRio
         }
 
 
-        private API_readreplica_Reyurn API_readreplica(ref byte[] inbuffer, long offset, long len)
+        private API_readreplica_Return API_readreplica(ref byte[] inbuffer, long offset, long len)
         {
-            API_readreplica_Reyurn tstatus = new API_readreplica_Reyurn();
+            API_readreplica_Return tstatus = new API_readreplica_Return();
             tstatus.status = false;
 
             string targetUrl_WebRelay = "";

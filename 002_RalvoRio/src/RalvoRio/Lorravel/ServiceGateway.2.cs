@@ -202,8 +202,8 @@ namespace RalvoRio.Lorravel
         {
             // Posts the user ID and token and returns the plans from a reply whose status is "0".
             // Err_Msg is set only when the request or the parsing throws.
-            listmerchandise_Return retrun_vaule = new listmerchandise_Return();
-            retrun_vaule.init();
+            listmerchandise_Return return_value = new listmerchandise_Return();
+            return_value.init();
             StringBuilder paramString = new StringBuilder("");
             string XMLrequest = "";
             string status = "";
@@ -214,7 +214,7 @@ namespace RalvoRio.Lorravel
                 // result without sending a request.
                 if (string.IsNullOrEmpty(userID) || string.IsNullOrEmpty(token))
                 {
-                    return retrun_vaule;
+                    return return_value;
                 }
                 paramString.Append("<listmerchandise><userid>");
                 paramString.Append(userID);
@@ -245,7 +245,7 @@ namespace RalvoRio.Lorravel
                 XMLrequest = lorravelWebClient.UploadString(SAPIDATA.ServiceGatewayURL + "/member/listmerchandise/", "POST", paramString.ToString());
                 if (XMLrequest == "")
                 {
-                    return retrun_vaule;
+                    return return_value;
                 }
                 xmlDoc.LoadXml(XMLrequest);
                 try
@@ -314,7 +314,7 @@ namespace RalvoRio.Lorravel
                                 }
                                 catch { }
                                 // Added even when some of its fields failed to parse.
-                                retrun_vaule.merchandises.Add(mer_temp);
+                                return_value.merchandises.Add(mer_temp);
                             }
                         }
                     }
@@ -322,13 +322,13 @@ namespace RalvoRio.Lorravel
                     {
                         // On a non-zero status, returns the empty list without Err_Msg.
                         xmlDoc = null;
-                        return retrun_vaule;
+                        return return_value;
                     }
                 }
                 catch (Exception ex)
                 {
-                    retrun_vaule.status = "";
-                    retrun_vaule.Err_Msg = ex.Message;
+                    return_value.status = "";
+                    return_value.Err_Msg = ex.Message;
                 }
                 xmlDoc = null;
             }
@@ -336,9 +336,9 @@ namespace RalvoRio.Lorravel
             {
                 // Network, HTTP and XML load errors end here, and the list stays empty.
                 Console.WriteLine("listmerchandise error:" + ex.Message);
-                retrun_vaule.Err_Msg = ex.Message;
+                return_value.Err_Msg = ex.Message;
             }
-            return retrun_vaule;
+            return return_value;
         }
 
         /// <summary>
