@@ -3,7 +3,7 @@ using Remote_Drive_Manager;
 
 namespace RalvoRio
 {
-    /// <summary>The manager's part of SAPI_Data (the rest is 002_RalvoRio/src/RalvoRio/SAPI_Data.2.cs).</summary>
+    /// <summary>The manager's part of SAPI_Data (the rest is RalvoRio/src/RalvoRio/SAPI_Data.2.cs).</summary>
     public partial class SAPI_Data
     {
         public string PRODUCT_NAME = "";
