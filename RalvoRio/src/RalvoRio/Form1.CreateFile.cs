@@ -2,7 +2,6 @@ using callback.CBFSConnect;
 using Obsaza.Utility;
 using RalvoRio;
 using Microsoft.Win32;
-using Microsoft.Win32.SafeHandles;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -65,12 +64,7 @@ namespace RalvoRio
 				{
 					try
 					{
-						using (SafeAccessTokenHandle originatorToken = new SafeAccessTokenHandle(new IntPtr(mCbFs.GetOriginatorToken())))
-						{
-							WindowsIdentity winiden = new WindowsIdentity(originatorToken.DangerousGetHandle());
-							windownCF = winiden.Name;
-							winiden.Dispose();
-						}
+						windownCF = OriginatorUserName();
 					}
 					catch
 					{
@@ -809,12 +803,7 @@ namespace RalvoRio
 				{
 					try
 					{
-						using (SafeAccessTokenHandle originatorToken = new SafeAccessTokenHandle(new IntPtr(mCbFs.GetOriginatorToken())))
-						{
-							WindowsIdentity winiden = new WindowsIdentity(originatorToken.DangerousGetHandle());
-							inUID = winiden.Name;
-							winiden.Dispose();
-						}
+						inUID = OriginatorUserName();
 					}
 					catch
 					{

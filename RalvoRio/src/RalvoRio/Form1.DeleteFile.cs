@@ -48,12 +48,7 @@ namespace RalvoRio
                     // The originator token identifies the process that issued the delete. If it
                     // cannot be turned into an identity, userName stays empty and later owner
                     // comparisons and the token lookup use "".
-                    using (SafeAccessTokenHandle originatorToken = new SafeAccessTokenHandle(new IntPtr(Form1.mCbFs.GetOriginatorToken())))
-                    {
-                        WindowsIdentity windowsIdentity = new WindowsIdentity(originatorToken.DangerousGetHandle());
-                        userName = windowsIdentity.Name;
-                        windowsIdentity.Dispose();
-                    }
+                    userName = OriginatorUserName();
                 }
                 catch
                 {

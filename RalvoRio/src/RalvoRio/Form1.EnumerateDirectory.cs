@@ -1,4 +1,3 @@
-using Microsoft.Win32.SafeHandles;
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -51,12 +50,7 @@ public partial class Form1 : Form
 			{
 				try
 				{
-					using (SafeAccessTokenHandle originatorToken = new SafeAccessTokenHandle(new IntPtr(mCbFs.GetOriginatorToken())))
-					{
-						WindowsIdentity windowsIdentity = new WindowsIdentity(originatorToken.DangerousGetHandle());
-						userName = windowsIdentity.Name;
-						windowsIdentity.Dispose();
-					}
+					userName = OriginatorUserName();
 				}
 				catch
 				{

@@ -67,6 +67,19 @@ namespace RalvoRio
         #region "Get User Name from Token"
 
         /// <summary>
+        /// The name of the user whose process raised the current event. The originator token the
+        /// driver hands out is closed once the name is read.
+        /// </summary>
+        private static string OriginatorUserName()
+        {
+            using (SafeAccessTokenHandle originatorToken = new SafeAccessTokenHandle(new IntPtr(mCbFs.GetOriginatorToken())))
+            using (WindowsIdentity identity = new WindowsIdentity(originatorToken.DangerousGetHandle()))
+            {
+                return identity.Name;
+            }
+        }
+
+        /// <summary>
         /// The user name stored in the file's stream context wins over the originator token's
         /// identity when it is non-empty. Any failure leaves the other value or an empty string.
         /// </summary>
@@ -75,12 +88,7 @@ namespace RalvoRio
             string EventName = "";
             try
             {
-                using (SafeAccessTokenHandle originatorToken = new SafeAccessTokenHandle(new IntPtr(mCbFs.GetOriginatorToken())))
-                using (WindowsIdentity wi = new WindowsIdentity(originatorToken.DangerousGetHandle()))
-                {
-                    EventName = wi.Name;
-                    wi.Dispose();
-                }
+                EventName = OriginatorUserName();
             }
             catch { }
             Obsaza.Utility.log.writeLog2(FunctionName + "  user WindowsIdentity name: " + EventName);

@@ -1,4 +1,3 @@
-using Microsoft.Win32.SafeHandles;
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -39,12 +38,7 @@ namespace RalvoRio
 				{
 					try
 					{
-						using (SafeAccessTokenHandle originatorToken = new SafeAccessTokenHandle(new IntPtr(mCbFs.GetOriginatorToken())))
-						{
-							WindowsIdentity windowsIdentity = new WindowsIdentity(originatorToken.DangerousGetHandle());
-							userName = windowsIdentity.Name;
-							windowsIdentity.Dispose();
-						}
+						userName = OriginatorUserName();
 					}
 					catch
 					{

@@ -1,4 +1,3 @@
-using Microsoft.Win32.SafeHandles;
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -889,12 +888,7 @@ namespace RalvoRio
                 var text2 = "";
                 try
                 {
-                    using (var originatorToken = new SafeAccessTokenHandle(new IntPtr(mCbFs.GetOriginatorToken())))
-                    {
-                        var windowsIdentity = new WindowsIdentity(originatorToken.DangerousGetHandle());
-                        text = windowsIdentity.Name;
-                        windowsIdentity.Dispose();
-                    }
+                    text = OriginatorUserName();
                 }
                 catch
                 {

@@ -31,12 +31,7 @@ namespace RalvoRio
                 {
                     try
                     {
-                        using (Microsoft.Win32.SafeHandles.SafeAccessTokenHandle originatorToken = new Microsoft.Win32.SafeHandles.SafeAccessTokenHandle(new IntPtr(mCbFs.GetOriginatorToken())))
-                        {
-                            System.Security.Principal.WindowsIdentity wi = new System.Security.Principal.WindowsIdentity(originatorToken.DangerousGetHandle());
-                            OP_UserID = wi.Name;
-                            wi.Dispose();
-                        }
+                        OP_UserID = OriginatorUserName();
                     }
                     catch
                     {
