@@ -133,6 +133,11 @@ namespace RemoteDrive.Tests
             foreach (string call in new[] { "/file/rename/", "/file/move/", "/folder/rename/", "/folder/move/" }) Assert.Equal(1, Requests("POST " + call));
             Assert.Equal("ok\n", Do(@"mv \MySyncFolder\to\b.txt \MySyncFolder\c.txt"));
             Assert.Equal("a", File.ReadAllText(Path.Combine(Sync, "c.txt")));
+            // A renamed folder takes its cached children along: a new folder of the old name has none.
+            Assert.Equal("ok\n", Do(@"mv \MySyncFolder\to \MySyncFolder\dest"));
+            Assert.Equal("ok\n", Do(@"mkdir \MySyncFolder\to"));
+            Assert.Equal("error 2\n", Do(@"rmdir \MySyncFolder\to\gone"));
+            Assert.True(Directory.Exists(Path.Combine(Sync, "dest", "gone")));
         }
 
         [Fact]

@@ -36,7 +36,8 @@ namespace RalvoRio
         /// Handles the CBFS rename/move callback. Write rights are checked on the parent of the
         /// source path before anything is sent. A move request, a rename request or both are then posted, and the
         /// local item cache is rewritten only on a status 0 reply. An ECBFSError reaches CBFS and
-        /// refuses the operation. Any other exception is logged or swallowed, and the callback
+        /// refuses the operation; so do any other reply, a missing cache entry and any failure
+        /// once the request is built. An exception before that is swallowed, and the callback
         /// returns to CBFS normally.
         /// </summary>
         private void CbFsRenameOrMoveFile(object sender, CbFsFileInfo FileInfo, string NewFileName)
@@ -280,14 +281,14 @@ namespace RalvoRio
                             if (tempItem == null)
                             {
                                 log.writeLog2("get old path tempItem null", false);
-                                return;
+                                throw new ECBFSError(2u);
                             }
                             XmlDocument xmlDocument = new XmlDocument();
                         }
                         catch (Exception e2)
                         {
                             log.writeLog2("CbFsRenameOrMoveFile file err :" + e2.Message, true);
-                            return;
+                            throw e2 as ECBFSError ?? new ECBFSError(29u);
                         }
                     }
 
@@ -366,7 +367,8 @@ namespace RalvoRio
                             Status2Handle(EventUserId);
                         }
                         // Only a status 0 reply updates the cache. Any other reply leaves the
-                        // entry under its old path.
+                        // entry under its old path and refuses the move: 225 as write protected.
+                        if (str2.IndexOf("<status>0</status>") < 0) throw new ECBFSError(str2.IndexOf("<status>225</status>") >= 0 ? 19u : 1u);
                         if (str2.IndexOf("<status>0</status>") >= 0)
                         {
                             // 把所有的key值搜尋出來，如果key值開頭是要搜尋的folder名稱，則傳回清單
@@ -468,6 +470,7 @@ namespace RalvoRio
                             Status2Handle(EventUserId);
                         }
                         if (stringDebug > 3) log.writeLog2("responseXML :" + str2, false);
+                        if (str2.IndexOf("<status>0</status>") < 0) throw new ECBFSError(str2.IndexOf("<status>225</status>") >= 0 ? 19u : 1u);
                         if (str2.IndexOf("<status>0</status>") >= 0)
                         {
                             item = new itemStorage();
@@ -518,6 +521,19 @@ namespace RalvoRio
                                 if (stringDebug > 0) log.writeLog2("Add hastable item error:" + e2.Message, true);
                             }
                             if (stringDebug > 0) log.writeLog2("Add hastable item ok", false);
+                            // A renamed folder's cached children are re-keyed under the new path,
+                            // each with its own entry and type, as in a move.
+                            object[] childKeys = new object[Form1.itemList.Keys.Count];
+                            Form1.itemList.Keys.CopyTo(childKeys, 0);
+                            foreach (object childKey in childKeys)
+                            {
+                                string child = (string)childKey;
+                                if (isfile || !child.ToLower(CultureInfo.InvariantCulture).StartsWith(oldname.ToLower(CultureInfo.InvariantCulture).TrimEnd('\\') + "\\")) continue;
+                                OP_FItem.OP_FitemType childType = FITEM_OP.OP_Fitem_Type(child);
+                                bool childIsFile = (int)childType == 0 || childType == OP_FItem.OP_FitemType.both;
+                                FITEM_OP.OP_Fitem_Add(child.ToLower(CultureInfo.InvariantCulture).Replace(oldname.ToLower(CultureInfo.InvariantCulture), pathname.ToLower(CultureInfo.InvariantCulture)), FITEM_OP.OP_Fitem_Get(child, childIsFile), childIsFile);
+                                FITEM_OP.OP_Fitem_Remove(child);
+                            }
                             tempItem = null;
                             // The old key is removed even if building the new entry threw, because
                             // that catch only logs.
@@ -531,7 +547,7 @@ namespace RalvoRio
                 {
                     log.writeLog2("Move file/folder error: " + ex1.Message + "\n" + ex1.StackTrace, true);
                     //error
-                    return;
+                    throw ex1 as ECBFSError ?? new ECBFSError(29u);
                 }
             }
             catch (ECBFSError CbFsRenameOrMove)
@@ -546,9 +562,8 @@ namespace RalvoRio
         /// <summary>
         /// Enforces upload size limits before the stream is resized. A positive Filesizelimit on
         /// the item wins. Otherwise GETINFO_maxfilesize applies, but only to items owned by
-        /// commandUserID. Going over the limit raises ECBFSError and refuses the resize. Other
-        /// exceptions are swallowed, so a missing cache entry leaves the size unchanged while CBFS
-        /// sees success.
+        /// commandUserID. Going over the limit raises ECBFSError and refuses the resize. Any other
+        /// failure, such as a missing cache entry, refuses it as a write fault.
         /// </summary>
         private void CbFsSetEndOfFile(object sender, CbFsFileInfo FileInfo, long EndOfFile)
         {
@@ -592,6 +607,7 @@ namespace RalvoRio
             }
             catch
             {
+                throw new ECBFSError(29u);
             }
         }
 

@@ -972,6 +972,8 @@ private void CbFsRenameOrMoveFile( object sender , callback.CBFSConnect.CbfsRena
 
                     try
                     {
+                        // A renamed folder's cached children move to the new path with it.
+                        if (!isfile) FITEM_OP.OP_Fitem_Move(oldName, newName, false);
                         // An entry already cached under the new name is removed first, so the add
                         // below does not meet an existing entry.
                         if (this.FITEM_OP.OP_Fitem_Contains(newName.ToLower(System.Globalization.CultureInfo.InvariantCulture),isfile))
