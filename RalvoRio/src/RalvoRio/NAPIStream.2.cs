@@ -517,7 +517,7 @@ namespace RalvoRio
 						{
 							byte[] tmpbuffer = new byte[count];
 							System.Array.Copy(inbuffer, tmpbuffer, count);
-							Write_Buffer.Add(Offset, tmpbuffer);
+							Write_Buffer[Offset] = tmpbuffer;
 						}
                         else{
                             if (API_Resumebinaryupload_MBuffer(Stream_TOKEN, Stream_isG).status == "0"){

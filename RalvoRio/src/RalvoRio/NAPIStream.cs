@@ -657,9 +657,9 @@ namespace RalvoRio
                             byte[] newbuffer = new byte[count];
                             Array.Copy(inbuffer, newbuffer, count);
 
-                            // If the offset is already a key, Add throws and the catch drops this
-                            // chunk without any log entry.
-                            Write_Buffer.Add(Offset, newbuffer);
+                            // A key already at this offset can only hold an empty chunk, which
+                            // this one replaces.
+                            Write_Buffer[Offset] = newbuffer;
                         }
                         else
                         {
