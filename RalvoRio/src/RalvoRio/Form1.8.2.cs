@@ -212,8 +212,7 @@ namespace RalvoRio
     public string makeAuthorizeString()
     {
       string str1 = "HMAC-SHA1";
-      string str2 = Convert.ToString(Form1.GetTimestamp(DateTime.Now));
-      str2 = "1496809207";
+      string str2 = Convert.ToString(Form1.GetTimestamp(DateTime.UtcNow));
       string str4 = str2;
       StringBuilder stringBuilder1 = new StringBuilder();
       stringBuilder1.Append("nonce=").Append(str4).Append("&signature_method=").Append(str1).Append("&timestamp=").Append(str2);

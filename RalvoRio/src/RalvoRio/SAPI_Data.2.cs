@@ -82,7 +82,7 @@ namespace RalvoRio
         public string makeAuthorizeString()
         {
             string Signature_method = "HMAC-SHA1";
-            String timestamp = System.Convert.ToString(GetTimestamp(DateTime.Now));
+            String timestamp = System.Convert.ToString(GetTimestamp(DateTime.UtcNow));
             String nonce = timestamp;
             StringBuilder paramString = new StringBuilder();
             paramString.Append("nonce=").Append(nonce).Append("&signature_method=").Append(Signature_method).Append("&timestamp=").Append(timestamp);
@@ -101,7 +101,7 @@ namespace RalvoRio
         }
         /// <summary>
         /// Milliseconds between 1970-01-01 and the given value, with no time zone conversion;
-        /// makeAuthorizeString passes local time. The result is a whole number held in a double,
+        /// makeAuthorizeString passes UTC. The result is a whole number held in a double,
         /// and Convert.ToString prints 13 digits without an exponent, e.g. 1500000000000.
         /// </summary>
         public static double GetTimestamp(DateTime now)

@@ -108,7 +108,7 @@ namespace RalvoRio
             string methodString = "HMAC-SHA1";
             // A whole-number double, so Convert.ToString prints plain digits while the value stays
             // under 15 digits.
-            string timestampString = Convert.ToString(GetTimestamp(DateTime.Now));
+            string timestampString = Convert.ToString(GetTimestamp(DateTime.UtcNow));
             string nonceString = timestampString;
             System.Text.StringBuilder sbSignatureBase = new System.Text.StringBuilder();
             // The signed text is nonce=T&signature_method=HMAC-SHA1&timestamp=T. Once URL-encoded

@@ -13,9 +13,9 @@ namespace Remote_Drive_Manager.Utility
         public static double GetTimestamp(DateTime now)
         {
 
-            // The epoch is converted to local time, so now should be local. Convert.ToInt64 rounds
-            // to the nearest second with ties to even, so 12.5 s gives 12.
-            TimeSpan cha = now - new DateTime(1970, 1, 1, 0, 0, 0, 0).ToLocalTime();
+            // now is counted in UTC from the epoch, so the offset in force at now applies.
+            // Convert.ToInt64 rounds to the nearest second with ties to even, so 12.5 s gives 12.
+            TimeSpan cha = now.ToUniversalTime() - new DateTime(1970, 1, 1, 0, 0, 0, 0);
 
             return Convert.ToInt64(cha.TotalSeconds);
         }

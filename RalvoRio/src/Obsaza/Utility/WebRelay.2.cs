@@ -284,7 +284,7 @@ public class WebRelay {
         string signatureMethod = "HMAC-SHA1";
         // A whole-number double converts without a decimal point, e.g. "1500". A 13-digit
         // millisecond value stays within the 15 significant digits of the default format.
-        string timestamp = Convert.ToString(GetTimestamp(DateTime.Now));
+        string timestamp = Convert.ToString(GetTimestamp(DateTime.UtcNow));
         string nonce = timestamp;
 
         StringBuilder p0 = new StringBuilder();
