@@ -136,7 +136,7 @@ namespace Obsaza.Utility
             string UseProxy, ProxyUID, ProxyPWD, ProxyMyUrl, ProxyPort;
             string NetDomain = "";
 
-            regKey = Registry.CurrentUser.CreateSubKey(@"Software\OBSAZA\OmniStore\LorraVel");
+            regKey = Registry.CurrentUser.CreateSubKey(@"Software\OBSAZA\OmniStore\RemoteDrive");
             try
             {
                 // A missing value reads as null without throwing: Convert.ToInt32 turns a null
@@ -2252,7 +2252,7 @@ namespace Obsaza.Utility
                 // Write out our post header
                 requestStream.Write(postHeaderBytes, 0, postHeaderBytes.Length);
 
-                byte[] buffer = new Byte[checked((uint)Math.Min(4096, (int)fileStream.Length))];
+                byte[] buffer = new Byte[checked((uint)Math.Min(4096, fileStream.Length))];
                 int bytesRead = 0, tempTotal = 0, lastTotal = 0;
 
                 while ((bytesRead = fileStream.Read(buffer, 0, buffer.Length)) != 0)
@@ -2324,7 +2324,10 @@ namespace Obsaza.Utility
                     downloadPath,
                     downloadPath, offset);
 
-                debugLog("INFO", "download file ok!:" + downloadPath, false);
+                if (fSize < 0)
+                    debugLog("ERROR", "download file fail (" + fSize + "):" + downloadPath, true);
+                else
+                    debugLog("INFO", "download file ok!:" + downloadPath, false);
                 setPercentage("");
             }
             catch (Exception e)

@@ -99,9 +99,8 @@ namespace Obsaza.Utility
 			string sProxyUrl = "";
 			string sProxyPort = "";
 			string sProxyDomain = "";
-			// Reads from the LorraVel subkey, while the other request builders in this class read
-			// RemoteDrive.
-			key = (Registry.CurrentUser.CreateSubKey("Software\\OBSAZA\\OmniStore\\LorraVel"));
+			// Reads the RemoteDrive subkey, as the other request builders in this class do.
+			key = (Registry.CurrentUser.CreateSubKey("Software\\OBSAZA\\OmniStore\\RemoteDrive"));
 			try
 			{
 				// A non-numeric or non-string speed value throws here, which discards every proxy
@@ -1364,7 +1363,7 @@ namespace Obsaza.Utility
 		{
 			string nonce;
 			String signatureMethod = "HMAC-SHA1";
-			String timestamp = Convert.ToString(GetTimestamp(System.DateTime.Now));
+			String timestamp = Convert.ToString(GetTimestamp(System.DateTime.UtcNow));
 			nonce = timestamp;
 			StringBuilder paramBuffer = new StringBuilder();
 			paramBuffer.Append("nonce=" ).Append(nonce).Append( "&signature_method=" ).Append(signatureMethod).Append( "&timestamp=" ).Append(timestamp);
@@ -2283,7 +2282,7 @@ namespace Obsaza.Utility
 				requestStream.Write(postHeaderBytes, 0, postHeaderBytes.Length);
 
 				// Write out the file contents
-				byte[] buffer = new Byte[checked((uint)Math.Min(4096, (int)fileStream.Length))];
+				byte[] buffer = new Byte[checked((uint)Math.Min(4096, fileStream.Length))];
 				int bytesRead = 0;
 				int totalBytesRead = 0;
 				int lastTotalBytesRead = 0;
@@ -2338,10 +2337,13 @@ namespace Obsaza.Utility
 			try
 			{
 				// Offset 0 makes downloadFileFromWeb truncate and rewrite the file from the start.
-				downloadFileFromWeb(webRelayURL
+				Int64 fSize = downloadFileFromWeb(webRelayURL
 					+ "/webrelay/directdownload/" + tokenString
 					+ "/?fi=" + downloadFileID + strUrlOption, this.downloadPath, this.downloadPath, offset);
-				debugLog("INFO", "download file ok!:" + this.downloadPath);
+				if (fSize < 0)
+					debugLog("ERROR", "download file fail (" + fSize + "):" + this.downloadPath, true);
+				else
+					debugLog("INFO", "download file ok!:" + this.downloadPath);
 				setPercentage("");
 			}
 			catch
