@@ -523,16 +523,19 @@ namespace RalvoRio
                             if (stringDebug > 0) log.writeLog2("Add hastable item ok", false);
                             // A renamed folder's cached children are re-keyed under the new path,
                             // each with its own entry and type, as in a move.
-                            object[] childKeys = new object[Form1.itemList.Keys.Count];
-                            Form1.itemList.Keys.CopyTo(childKeys, 0);
-                            foreach (object childKey in childKeys)
+                            if (!isfile)
                             {
-                                string child = (string)childKey;
-                                if (isfile || !child.ToLower(CultureInfo.InvariantCulture).StartsWith(oldname.ToLower(CultureInfo.InvariantCulture).TrimEnd('\\') + "\\")) continue;
-                                OP_FItem.OP_FitemType childType = FITEM_OP.OP_Fitem_Type(child);
-                                bool childIsFile = (int)childType == 0 || childType == OP_FItem.OP_FitemType.both;
-                                FITEM_OP.OP_Fitem_Add(child.ToLower(CultureInfo.InvariantCulture).Replace(oldname.ToLower(CultureInfo.InvariantCulture), pathname.ToLower(CultureInfo.InvariantCulture)), FITEM_OP.OP_Fitem_Get(child, childIsFile), childIsFile);
-                                FITEM_OP.OP_Fitem_Remove(child);
+                                object[] childKeys = new object[Form1.itemList.Keys.Count];
+                                Form1.itemList.Keys.CopyTo(childKeys, 0);
+                                foreach (object childKey in childKeys)
+                                {
+                                    string child = (string)childKey;
+                                    if (!child.ToLower(CultureInfo.InvariantCulture).StartsWith(oldname.ToLower(CultureInfo.InvariantCulture).TrimEnd('\\') + "\\")) continue;
+                                    OP_FItem.OP_FitemType childType = FITEM_OP.OP_Fitem_Type(child);
+                                    bool childIsFile = (int)childType == 0 || childType == OP_FItem.OP_FitemType.both;
+                                    FITEM_OP.OP_Fitem_Add(child.ToLower(CultureInfo.InvariantCulture).Replace(oldname.ToLower(CultureInfo.InvariantCulture), pathname.ToLower(CultureInfo.InvariantCulture)), FITEM_OP.OP_Fitem_Get(child, childIsFile), childIsFile);
+                                    FITEM_OP.OP_Fitem_Remove(child);
+                                }
                             }
                             tempItem = null;
                             // The old key is removed even if building the new entry threw, because
